@@ -98,7 +98,7 @@ namespace GoldDigger
             requiredStationRank = Mathf.Max(0, requiredRank);
         }
 
-        public void Initialize(GameProgressManager progress, Transform player, GoldDiggerHUD hud)
+        public void Initialize(GameProgressManager progress, Transform player, GoldDiggerHUD hud = null)
         {
             _progress = progress;
             _player = player;

@@ -125,7 +125,7 @@ namespace GoldDigger
                         float y = baseHeight + (ring == 0 ? 0f :
                             ring == 1 ? 0.006f : -0.008f);
                         y += Mathf.Cos(angle + hash * 17f) * radius * Relief;
-                        Vector2 offset = new(
+                        Vector2 offset = new Vector2(
                             Mathf.Cos(angle), Mathf.Sin(angle)) * ringRadius;
                         int vertex = v + 1 + ring * Sides + side;
                         patch.template[vertex] = new Vector3(

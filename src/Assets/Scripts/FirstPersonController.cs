@@ -177,8 +177,8 @@ namespace GoldDigger
             return true;
         }
 
-        public void Initialize(Transform cameraTransform, GoldDiggerHUD hud, GameAudio audio,
-            CoinFieldManager coinField)
+        public void Initialize(Transform cameraTransform, GoldDiggerHUD hud = null, GameAudio audio = null,
+            CoinFieldManager coinField = null)
         {
             _controller = GetComponent<CharacterController>();
             _tools = GetComponent<ToolController>();

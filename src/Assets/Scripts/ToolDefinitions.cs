@@ -40,7 +40,7 @@ namespace GoldDigger
 
         public ToolDefinition(ToolId id, string displayName, float radius, int strength,
                               float interval, float flightDuration, float reach,
-                              bool continuous)
+                              bool continuous = true)
         {
             this.id = id;
             this.displayName = displayName;

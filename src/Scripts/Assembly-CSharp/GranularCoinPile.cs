@@ -68,9 +68,9 @@ namespace GoldDigger
         }
 
 
-        int EligiblePocketDepth(int layer,Matrix4x4 world,Vector3 center,Vector3 origin,float radiusSquared,int maximum,float minimumWorldY,Vector3? rangeOrigin,float maximumRange)
+        int EligiblePocketDepth(int layer,Matrix4x4 world,Vector3 center,Vector3 origin,float radiusSquared,int maximumCount,float minimumWorldY,Vector3? rangeOrigin,float maximumRange)
         {
-            int stock=Model.LayerCounts[layer], count=Mathf.Min(stock,maximum);
+            int stock=Model.LayerCounts[layer], count=Mathf.Min(stock,maximumCount);
             if(count==0)return 0;
             Vector3 local=Model.LayerCenter(layer);
             Vector3 Point(int depth){Vector3 p=local;p.y=Model.LayerBase(layer)+(stock-depth+1)*Model.PackedRise;return world.MultiplyPoint3x4(p);}
@@ -408,7 +408,7 @@ namespace GoldDigger
             return 0;
         }
 
-        public int Extract(Vector3 worldCenter, float radius, int maximum, List<GranularCoinPose> feedback, bool surfaceOnly = false, float minimumWorldY=float.NegativeInfinity, Vector3? rangeOrigin = null, float maximumRange=float.PositiveInfinity)
+        public int Extract(Vector3 worldCenter, float radius, int maximum, List<GranularCoinPose> feedback, bool surfaceOnly = false, float minimumWorldY=float.NegativeInfinity, Vector3? rangeOrigin = null, float maximumRange=float.PositiveInfinity, bool followSlope = true)
         {
             using(ExtractionMarker.Auto())
             {

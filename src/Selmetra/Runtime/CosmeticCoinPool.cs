@@ -37,15 +37,16 @@ namespace GoldDigger
         /// exhausted.
         /// </summary>
         public bool FlyCoin(Vector3 origin, Quaternion rotation, Transform target, ToolId tool,
-                            float flightDuration, Action onArrived, bool exactTarget = false,
-                            Vector3? intakeApproach = null, Vector3? excavationCenter = null)
+                            float flightDuration, Action onArrived = null, bool exactTarget = false,
+                            Vector3? intakeApproach = null, Vector3? excavationCenter = null, bool soundLocalPitch = false,
+                            Vector3? trajectoryHorizontalOffset = null, Vector3? trajectoryVerticalOffset = null)
         {
             Initialize();
             if (_available.Count == 0) return false;
             CosmeticCoin coin = _available.Dequeue();
             float duration = Mathf.Max(0.08f, flightDuration) * UnityEngine.Random.Range(0.9f, 1.1f);
             coin.Launch(origin, rotation, target, duration, tool, this, onArrived, exactTarget,
-                        intakeApproach, excavationCenter);
+                        intakeApproach ?? trajectoryHorizontalOffset, excavationCenter);
             return true;
         }
 

@@ -20,6 +20,7 @@ namespace GoldDigger
         public const int MaximumPointCost = 25704;
         public const int ShovelUnlockCoins = 1500;
         public const int MagnetUnlockCoins = 3000;
+        public const SkillId ChuteOverdrive = SkillId.ChuteOverdrive;
 
         internal static string PlainTooltip(string text)
         {

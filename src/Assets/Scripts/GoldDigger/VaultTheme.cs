@@ -120,6 +120,7 @@ public sealed class VaultTheme : IDisposable
             VaultUI.Fill(new Rect(rect.x + 24, rect.y + headerHeight, rect.width - 48, 1), Line, 0);
     }
 
+    public static void DrawPanel(Rect rect) => DrawPanel(rect, Gold);
     public static void DrawPanel(Rect rect, Color accent, bool emphasized = false)
     {
         VaultUI.Fill(new Rect(rect.x + 3, rect.y + 4, rect.width, rect.height), new Color(0.015f, 0.02f, 0.024f, 0.8f), 7);

@@ -1344,12 +1344,12 @@ namespace GoldDigger
             => Mathf.Max(1, Mathf.FloorToInt(hands.strength * 1.2f * (hands.id == ToolId.Hands ? 1 : .7f)
                 * Mathf.Exp(_skillBonuses.GhostPowerGrowth) * GhostGrabInterval / Mathf.Sqrt(hands.interval)));
         public bool JackhammerUnlocked => HasSkill(SkillId.JackhammerPass);
-        public float JackhammerInterval => HasSkill(SkillId.Jackhammer) ? .8f : 1f;
-        public float MinimumJackhammerInterval => HasSkill(SkillId.Jackhammer) ? .16f : .2f;
-        public float JackhammerCooldown => HasSkill(SkillId.EruptionProtocol) ? 9f : HasSkill(SkillId.Jackhammer) ? 11f : 14f;
-        public float JackhammerPower => HasSkill(SkillId.EruptionProtocol) ? 120f : HasSkill(SkillId.Tectonic) ? 80f : HasSkill(SkillId.Jackhammer) ? 40f : 20f;
+        public float JackhammerInterval => HasSkill(SkillId.HeavyPiston) ? .8f : 1f;
+        public float MinimumJackhammerInterval => HasSkill(SkillId.HeavyPiston) ? .16f : .2f;
+        public float JackhammerCooldown => HasSkill(SkillId.EruptionProtocol) ? 9f : HasSkill(SkillId.HeavyPiston) ? 11f : 14f;
+        public float JackhammerPower => HasSkill(SkillId.EruptionProtocol) ? 120f : HasSkill(SkillId.Tectonic) ? 80f : HasSkill(SkillId.HeavyPiston) ? 40f : 20f;
         public float JackhammerWidth => HasSkill(SkillId.Wrecking) ? 3f : 2f;
-        public float JackhammerLayerDepth => HasSkill(SkillId.EruptionProtocol) ? 3f : HasSkill(SkillId.Tectonic) ? 2.25f : HasSkill(SkillId.Jackhammer) ? 1.5f : .8f;
+        public float JackhammerLayerDepth => HasSkill(SkillId.EruptionProtocol) ? 3f : HasSkill(SkillId.Tectonic) ? 2.25f : HasSkill(SkillId.HeavyPiston) ? 1.5f : .8f;
 
         public bool FlowStateUnlocked => HasSkill(SkillId.FlowState);
         public bool PocketBankDeposits => HasSkill(SkillId.ImmaculateBags);

@@ -66,6 +66,7 @@ namespace GoldDigger
         public bool IsMechanic => _customMechanic || SkillCatalog.IsMechanic(Id);
         public bool IsMilestone => IsMechanic || IsKeystone;
         public string MilestoneLabel => IsKeystone ? "MASTERY" : IsMechanic ? "NEW MECHANIC" : "IMPROVEMENT";
+        public SkillType Type => Icon == ItemId.Chute ? SkillType.QoL : SkillType.Standard;
         public SkillDefinition(SkillId id,string name,string description,int cost,int branch,int tier,int lane,ItemId icon,
             SkillId? parent=null,SkillId? excludes=null,SkillBonuses bonuses=default,ItemId? reward=null,int minimumCoins=0,bool keystone=false,
             SkillId[] connections=null,SkillId[] requires=null,SkillId? sourceId=null,bool mechanic=false,bool plainDescription=false)

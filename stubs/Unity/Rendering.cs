@@ -1,6 +1,0 @@
-// Stand-in for UnityEngine.Rendering: render settings the game sets and reads back.
-namespace UnityEngine.Rendering
-{
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-}
