@@ -3,7 +3,6 @@ namespace Steamworks
 {
     public enum EResult
     {
-        k_EResultNone = 0,
         k_EResultOK = 1,
         k_EResultFail = 2,
     }
@@ -13,7 +12,6 @@ namespace Steamworks
         k_ESteamAPIInitResult_OK = 0,
         k_ESteamAPIInitResult_FailedGeneric = 1,
         k_ESteamAPIInitResult_NoSteamClient = 2,
-        k_ESteamAPIInitResult_VersionMismatch = 3,
     }
 
     public enum ELeaderboardDataRequest
@@ -21,7 +19,6 @@ namespace Steamworks
         k_ELeaderboardDataRequestGlobal = 0,
         k_ELeaderboardDataRequestGlobalAroundUser = 1,
         k_ELeaderboardDataRequestFriends = 2,
-        k_ELeaderboardDataRequestUsers = 3,
     }
 
     public enum ELeaderboardSortMethod
@@ -35,13 +32,11 @@ namespace Steamworks
     {
         k_ELeaderboardDisplayTypeNone = 0,
         k_ELeaderboardDisplayTypeNumeric = 1,
-        k_ELeaderboardDisplayTypeTimeSeconds = 2,
         k_ELeaderboardDisplayTypeTimeMilliSeconds = 3,
     }
 
     public enum ELeaderboardUploadScoreMethod
     {
-        k_ELeaderboardUploadScoreMethodNone = 0,
         k_ELeaderboardUploadScoreMethodKeepBest = 1,
         k_ELeaderboardUploadScoreMethodForceUpdate = 2,
     }

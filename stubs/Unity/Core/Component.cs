@@ -21,23 +21,44 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
+        bool _enabled = true;
+        public bool enabled
+        {
+            get => _enabled;
+            set
+            {
+                if (_enabled == value) return;
+                _enabled = value;
+                if (this is MonoBehaviour behaviour) UnityStandIn.Engine.EnabledChanged(behaviour);
+            }
+        }
+        public bool isActiveAndEnabled => _enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
+        internal bool Awoken, Started, Enabled;
+        internal int Order, Serial;
         public bool useGUILayout { get; set; } = true;
-        public Coroutine StartCoroutine(IEnumerator routine) => throw new NotImplementedException();
-        public void StopCoroutine(Coroutine routine) => throw new NotImplementedException();
-        public void StopAllCoroutines() => throw new NotImplementedException();
-        public void Invoke(string methodName, float time) => throw new NotImplementedException();
-        public void CancelInvoke() => throw new NotImplementedException();
+        public Coroutine StartCoroutine(IEnumerator routine) => UnityStandIn.Engine.StartCoroutine(this, routine);
+        public void StopCoroutine(Coroutine routine) => UnityStandIn.Engine.StopCoroutine(routine);
+        public void StopAllCoroutines() => UnityStandIn.Engine.StopCoroutines(this);
+        public void Invoke(string methodName, float time) => UnityStandIn.Engine.Invoke(this, methodName, time);
+        public void CancelInvoke() => UnityStandIn.Engine.CancelInvoke(this);
         public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
-    public sealed class Coroutine : YieldInstruction { }
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal readonly MonoBehaviour Owner;
+        internal readonly System.Collections.Generic.Stack<IEnumerator> Stack = new System.Collections.Generic.Stack<IEnumerator>();
+        internal object Waiting;
+        internal double Until;
+        internal int Frame;
+        internal bool Done;
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Stack.Push(routine); }
+    }
     public sealed class WaitForSeconds : YieldInstruction { public readonly float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForFixedUpdate : YieldInstruction { }

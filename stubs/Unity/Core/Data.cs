@@ -1,5 +1,11 @@
 // Stand-in for UnityEngine's data services: PlayerPrefs, Resources and JsonUtility.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
 
 namespace UnityEngine
 {
@@ -10,15 +16,35 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        public static int GetInt(string key, int defaultValue = 0) => throw new NotImplementedException();
-        public static void SetInt(string key, int value) => throw new NotImplementedException();
-        public static float GetFloat(string key, float defaultValue = 0f) => throw new NotImplementedException();
-        public static void SetFloat(string key, float value) => throw new NotImplementedException();
-        public static string GetString(string key, string defaultValue = "") => throw new NotImplementedException();
-        public static void SetString(string key, string value) => throw new NotImplementedException();
-        public static bool HasKey(string key) => throw new NotImplementedException();
-        public static void DeleteKey(string key) => throw new NotImplementedException();
-        public static void Save() => throw new NotImplementedException();
+        static Dictionary<string, string> _values;
+        static string _file;
+
+        static Dictionary<string, string> Values
+        {
+            get
+            {
+                string file = Path.Combine(UnityStandIn.Engine.PersistentDataPath, "PlayerPrefs.json");
+                if (_values != null && _file == file) return _values;
+                _file = file;
+                _values = File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : new Dictionary<string, string>();
+                return _values;
+            }
+        }
+        static string Get(string key, char kind) => Values.TryGetValue(key, out string value) && value[0] == kind ? value.Substring(2) : null;
+
+        public static int GetInt(string key, int defaultValue = 0) => Get(key, 'i') is string v ? int.Parse(v, CultureInfo.InvariantCulture) : defaultValue;
+        public static void SetInt(string key, int value) => Values[key] = "i:" + value.ToString(CultureInfo.InvariantCulture);
+        public static float GetFloat(string key, float defaultValue = 0f) => Get(key, 'f') is string v ? float.Parse(v, CultureInfo.InvariantCulture) : defaultValue;
+        public static void SetFloat(string key, float value) => Values[key] = "f:" + value.ToString("R", CultureInfo.InvariantCulture);
+        public static string GetString(string key, string defaultValue = "") => Get(key, 's') ?? defaultValue;
+        public static void SetString(string key, string value) => Values[key] = "s:" + value;
+        public static bool HasKey(string key) => Values.ContainsKey(key);
+        public static void DeleteKey(string key) => Values.Remove(key);
+        public static void Save()
+        {
+            if (_values != null) File.WriteAllText(_file, JsonSerializer.Serialize(_values));
+        }
+        internal static void Forget() { _values = null; _file = null; }
     }
 
     public class AsyncOperation : YieldInstruction
@@ -35,11 +61,60 @@ namespace UnityEngine
         public Object asset { get; internal set; }
     }
 
+    // Data assets are JSON files under Resources/ beside the game; art the project does not ship comes back as a blank placeholder named after its path.
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => throw new NotImplementedException();
-        public static T[] LoadAll<T>(string path) where T : Object => throw new NotImplementedException();
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => throw new NotImplementedException();
-    }
+        static readonly Dictionary<(Type, string), Object> Cache = new Dictionary<(Type, string), Object>();
+        static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+        static bool IsData(Type type) => type.Assembly != typeof(Object).Assembly;
 
+        public static T Load<T>(string path) where T : Object => (T)Load(typeof(T), path);
+        public static Object Load(Type type, string path)
+        {
+            if (Cache.TryGetValue((type, path), out Object cached) && cached) return cached;
+            string file = Path.Combine(Root, path + ".json");
+            Object asset = IsData(type) ? File.Exists(file) ? Data(type, file) : null : Placeholder(type, path);
+            if (asset) Cache[(type, path)] = asset;
+            return asset;
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            string folder = Path.Combine(Root, path);
+            if (!IsData(typeof(T)) || !Directory.Exists(folder)) return Array.Empty<T>();
+            return Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal)
+                .Select(f => Load<T>(Path.Combine(path, Path.GetFileNameWithoutExtension(f)).Replace('\\', '/'))).Where(a => a).ToArray();
+        }
+
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object
+        {
+            var request = new ResourceRequest { asset = Load<T>(path) };
+            request.Complete();
+            return request;
+        }
+
+        static Object Data(Type type, string file)
+        {
+            var asset = (Object)Activator.CreateInstance(type, true);
+            asset.name = Path.GetFileNameWithoutExtension(file);
+            string json = File.ReadAllText(file);
+            JsonUtility.FromJsonOverwrite(json, asset);
+            using JsonDocument document = JsonDocument.Parse(json);
+            for (Type t = type; t != typeof(ScriptableObject) && t != null; t = t.BaseType)
+                foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (typeof(Object).IsAssignableFrom(field.FieldType) && document.RootElement.TryGetProperty(field.Name, out JsonElement reference)
+                        && reference.ValueKind == JsonValueKind.String)
+                        field.SetValue(asset, Load(field.FieldType, reference.GetString()));
+            return asset;
+        }
+
+        static Object Placeholder(Type type, string path)
+        {
+            Object blank = type == typeof(Texture2D) ? new Texture2D(1, 1) : (Object)Activator.CreateInstance(type, true);
+            blank.name = path;
+            return blank;
+        }
+
+        internal static void Forget() => Cache.Clear();
+    }
 }

@@ -1,6 +1,7 @@
-// Stand-in for UnityEngine.GameObject: a named, layered, active-or-not holder of components with a Transform.
+// Stand-in for UnityEngine.GameObject: a named, layered, active-or-not holder of components with a Transform, living in a scene.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -10,6 +11,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
+        internal int SceneHandle;
         bool _activeSelf = true;
 
         public GameObject() : this("New Game Object") { }
@@ -18,20 +20,28 @@ namespace UnityEngine
             this.name = name;
             transform = new Transform();
             Attach(transform);
+            UnityStandIn.Engine.Register(this);
             foreach (Type type in components) AddComponent(type);
         }
 
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene { get; internal set; }
+        public bool activeInHierarchy => _activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
+        public Scene scene => UnityStandIn.Engine.SceneOf(transform.root.gameObject);
         public bool isStatic { get; set; }
 
-        public void SetActive(bool value) => _activeSelf = value;
+        public void SetActive(bool value)
+        {
+            if (_activeSelf == value) return;
+            bool was = activeInHierarchy;
+            _activeSelf = value;
+            if (was != activeInHierarchy) UnityStandIn.Engine.ActiveChanged(this);
+        }
         public bool CompareTag(string value) => tag == value;
+        internal void SetActiveQuietly(bool value) => _activeSelf = value;
 
         void Attach(Component component)
         {
@@ -41,8 +51,25 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            foreach (RequireComponent require in type.GetCustomAttributes<RequireComponent>(true))
+                foreach (Type needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
+                    if (needed != null && GetComponent(needed) == null) AddComponent(needed == typeof(Collider) ? typeof(BoxCollider) : needed);
             var component = (Component)Activator.CreateInstance(type, true);
+            if (component is Transform replacement)
+            {
+                Transform old = transform;
+                replacement.localPosition = old.localPosition; replacement.localRotation = old.localRotation; replacement.localScale = old.localScale;
+                Transform parent = old.parent;
+                foreach (Transform child in old) child.SetParent(replacement, false);
+                old.SetParent(null, false);
+                Components.Remove(old);
+                transform = replacement;
+                Attach(replacement);
+                replacement.SetParent(parent, false);
+                return replacement;
+            }
             Attach(component);
+            if (component is MonoBehaviour behaviour) UnityStandIn.Engine.Added(behaviour);
             return component;
         }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -66,11 +93,11 @@ namespace UnityEngine
         }
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
-            for (Transform node = transform; node != null; node = node.parent)
+            for (Transform node = transform; node is not null; node = node.parent)
                 if ((includeInactive || node.gameObject.activeInHierarchy) && node.GetComponent<T>() is T found && found != null) return found;
             return default;
         }
 
-        public static GameObject CreatePrimitive(PrimitiveType type) => throw new NotImplementedException();
+        public static GameObject CreatePrimitive(PrimitiveType type) => UnityStandIn.Engine.CreatePrimitive(type);
     }
 }

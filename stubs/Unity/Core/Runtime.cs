@@ -5,14 +5,30 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
+        static float _deltaTime;
+        static bool _fixed;
+        public static float time { get; private set; }
+        public static float deltaTime => _fixed ? fixedDeltaTime : _deltaTime;
+        public static float fixedDeltaTime { get; set; } = UnityStandIn.Engine.FixedStep;
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
-        public static double realtimeSinceStartupAsDouble { get; internal set; }
+        public static double realtimeSinceStartupAsDouble { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
+        public static int frameCount { get; private set; }
+
+        internal static void Advance(float step)
+        {
+            frameCount++;
+            unscaledDeltaTime = step; unscaledTime += step; realtimeSinceStartupAsDouble += step;
+            _deltaTime = step * timeScale; time += _deltaTime;
+        }
+        internal static void InFixedStep(bool value) => _fixed = value;
+        internal static void Reset()
+        {
+            time = unscaledTime = unscaledDeltaTime = _deltaTime = 0f;
+            realtimeSinceStartupAsDouble = 0; frameCount = 0; timeScale = 1f; _fixed = false;
+        }
     }
 
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
@@ -25,15 +41,17 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool isFocused { get; internal set; } = true;
+        internal static string openedURL { get; private set; }
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string version => "1.0";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string persistentDataPath => throw new NotImplementedException();
-        public static string dataPath => throw new NotImplementedException();
-        public static bool CanStreamedLevelBeLoaded(string scenePath) => throw new NotImplementedException();
-        public static void Quit(int exitCode = 0) => throw new NotImplementedException();
-        public static void OpenURL(string url) => throw new NotImplementedException();
+        public static string persistentDataPath => UnityStandIn.Engine.PersistentDataPath;
+        public static string dataPath => AppContext.BaseDirectory;
+        public static bool CanStreamedLevelBeLoaded(string scenePath) => UnityStandIn.Engine.CanLoad(scenePath);
+        public static void Quit(int exitCode = 0) => UnityStandIn.Engine.Quit(exitCode);
+        public static void OpenURL(string url) { openedURL = url; Debug.Log("Open URL: " + url); }
+        internal static void Reset() { isFocused = true; openedURL = null; runInBackground = false; targetFrameRate = -1; logMessageReceived = null; }
         internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
     }
 

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.SceneManagement: scenes of the build list, their loading and the sceneLoaded event.
-using System;
 using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
@@ -9,25 +8,31 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal int handle;
-        public string path { get; internal set; }
-        public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool isLoaded { get; internal set; }
+        internal Scene(int handle, string path, int buildIndex)
+        {
+            this.handle = handle; this.path = path; this.buildIndex = buildIndex;
+            name = System.IO.Path.GetFileNameWithoutExtension(path);
+        }
+        public string path { get; }
+        public string name { get; }
+        public int buildIndex { get; }
+        public bool isLoaded => UnityStandIn.Engine.IsLoaded(handle);
         public bool IsValid() => handle != 0;
         public static bool operator ==(Scene lhs, Scene rhs) => lhs.handle == rhs.handle;
         public static bool operator !=(Scene lhs, Scene rhs) => lhs.handle != rhs.handle;
         public override bool Equals(object other) => other is Scene scene && scene.handle == handle;
         public override int GetHashCode() => handle;
-        public GameObject[] GetRootGameObjects() => throw new NotImplementedException();
+        public GameObject[] GetRootGameObjects() => UnityStandIn.Engine.Roots(handle);
     }
 
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static Scene GetActiveScene() => throw new NotImplementedException();
-        public static AsyncOperation LoadSceneAsync(string sceneName) => throw new NotImplementedException();
-        public static void LoadScene(string sceneName) => throw new NotImplementedException();
+        public static Scene GetActiveScene() => UnityStandIn.Engine.ActiveScene;
+        public static AsyncOperation LoadSceneAsync(string sceneName) => UnityStandIn.Engine.RequestScene(sceneName);
+        public static void LoadScene(string sceneName) => UnityStandIn.Engine.RequestScene(sceneName);
         internal static void RaiseLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
+        internal static void ClearHandlers() => sceneLoaded = null;
     }
 }
 

@@ -32,7 +32,7 @@ namespace UnityEngine
         public static void EndScrollView() => throw new NotImplementedException();
     }
 
-    public static class GUIUtility
+    public static partial class GUIUtility
     {
         public static int hotControl { get; set; }
 

@@ -8,7 +8,7 @@ namespace UnityEngine.InputSystem
 {
     public enum InputDeviceChange { Removed = 1, Disconnected = 2, Disabled = 5 }
 
-    public static class InputSystem
+    public static partial class InputSystem
     {
         internal static readonly List<InputDevice> Devices = new();
         static readonly Dictionary<string, string> BaseLayouts = new(StringComparer.OrdinalIgnoreCase)
