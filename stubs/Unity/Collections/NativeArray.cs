@@ -13,6 +13,7 @@ namespace Unity.Collections
         int _length;
 
         public NativeArray(int length, Allocator allocator) : this(new T[length], length) { }
+        public NativeArray(T[] array, Allocator allocator) : this((T[])array.Clone(), array.Length) { }
         internal NativeArray(T[] items, int length) { _items = items; _length = length; }
 
         public bool IsCreated => _items != null;

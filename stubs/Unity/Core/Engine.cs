@@ -31,7 +31,7 @@ namespace UnityStandIn
         public static readonly List<string> Errors = new List<string>();
         public static bool QuitRequested { get; private set; }
         public static int ExitCode { get; private set; }
-        public static event Action FrameStarted, FixedStepped;
+        public static event Action FrameStarted;
 
         public static string[] BuildScenes
         {
@@ -60,7 +60,7 @@ namespace UnityStandIn
             _activeScene = 0; _nextScene = 0; _serial = 0; _fixedTime = 0; _pendingScene = null;
             QuitRequested = false; ExitCode = 0; Errors.Clear();
             Time.Reset(); Application.Reset(); PlayerPrefs.Forget(); Resources.Forget(); SceneManager.ClearHandlers();
-            UnityEngine.InputSystem.InputSystem.EngineReset(); GUIUtility.EngineReset();
+            UnityEngine.InputSystem.InputSystem.EngineReset(); GUIUtility.EngineReset(); Physics.EngineReset();
         }
 
         // Unity's start: the load-type phases around the first scene, which is scene 0 of the build list unless one is named.
@@ -105,7 +105,7 @@ namespace UnityStandIn
             {
                 Time.InFixedStep(true);
                 Each("FixedUpdate");
-                FixedStepped?.Invoke();
+                Physics.EngineFixedStep();
                 Resume(c => c.Waiting is WaitForFixedUpdate);
                 Time.InFixedStep(false);
             }

@@ -13,6 +13,8 @@ namespace UnityEngine
 {
     public static class JsonUtility
     {
+        static readonly JsonSerializerOptions Plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint)
         {
@@ -122,7 +124,7 @@ namespace UnityEngine
                 if (!first) text.Append(',');
                 first = false;
                 Indent(text, pretty, depth + 1);
-                text.Append(JsonSerializer.Serialize(field.Name)).Append(pretty ? ": " : ":");
+                text.Append(JsonSerializer.Serialize(field.Name, Plain)).Append(pretty ? ": " : ":");
                 WriteValue(text, field.GetValue(obj), field.FieldType, pretty, depth + 1);
             }
             if (!first) Indent(text, pretty, depth);
@@ -131,7 +133,7 @@ namespace UnityEngine
 
         static void WriteValue(StringBuilder text, object value, Type type, bool pretty, int depth)
         {
-            if (type == typeof(string)) text.Append(JsonSerializer.Serialize((string)value ?? ""));
+            if (type == typeof(string)) text.Append(JsonSerializer.Serialize((string)value ?? "", Plain));
             else if (type == typeof(bool)) text.Append((bool)value ? "true" : "false");
             else if (type.IsEnum) text.Append(Convert.ToInt64(value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
             else if (type == typeof(float)) text.Append(((float)value).ToString("R", CultureInfo.InvariantCulture));

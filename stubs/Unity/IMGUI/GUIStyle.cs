@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.GUIStyle, GUIStyleState, GUIContent, RectOffset, GUISkin and the text enums: style state, and text measuring with a fixed-width font model.
+// Stand-in for UnityEngine.GUIStyle, GUIStyleState, GUIContent, RectOffset, GUISkin and the text enums: style state, Draw recorded on Repaint, and text measuring with a fixed-width font model.
 using System;
 using System.Text.RegularExpressions;
 
@@ -81,7 +81,7 @@ namespace UnityEngine
         }
 
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-            => throw new NotImplementedException();
+            => GUIUtility.Record("style", position, content.text);
 
         string[] Lines(GUIContent content)
         {
@@ -134,10 +134,21 @@ namespace UnityEngine
     {
         public GUIStyle label { get; set; } = new GUIStyle();
         public GUIStyle button { get; set; } = new GUIStyle();
+        public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle();
+        public GUIStyle horizontalScrollbarThumb { get; set; } = new GUIStyle();
+        public GUIStyle horizontalScrollbarLeftButton { get; set; } = new GUIStyle();
+        public GUIStyle horizontalScrollbarRightButton { get; set; } = new GUIStyle();
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle();
         public GUIStyle verticalScrollbarThumb { get; set; } = new GUIStyle();
         public GUIStyle verticalScrollbarUpButton { get; set; } = new GUIStyle();
         public GUIStyle verticalScrollbarDownButton { get; set; } = new GUIStyle();
+
+        // Unity's built-in skin draws 15-pixel scrollbars.
+        internal static GUISkin BuiltIn() => new GUISkin
+        {
+            horizontalScrollbar = { fixedHeight = 15f }, horizontalScrollbarThumb = { fixedHeight = 15f },
+            verticalScrollbar = { fixedWidth = 15f }, verticalScrollbarThumb = { fixedWidth = 15f }
+        };
     }
 
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }

@@ -3,7 +3,7 @@ namespace UnityEngine.InputSystem
 {
     public static partial class InputSystem
     {
-        internal static void EngineReset() { }
-        internal static void EngineUpdate() { }
+        internal static void EngineReset() => Reset();
+        internal static void EngineUpdate() => Update();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.InputSystem.InputControlPath: parses "<Layout>/control" paths against the Keyboard, Mouse and Gamepad layouts.
+// Stand-in for UnityEngine.InputSystem.InputControlPath: parses and matches "<Layout>/control" paths against the Keyboard, Mouse and Gamepad layouts.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,9 +39,15 @@ namespace UnityEngine.InputSystem
             {
                 var (layout, name) = parts[i];
                 if (layout != null && !InputSystem.IsFirstLayoutBasedOnSecond(chain[i].layout, layout)) return false;
-                if (name.Length > 0 && name != "*" && !string.Equals(name, chain[i].name, StringComparison.OrdinalIgnoreCase)) return false;
+                if (name.Length > 0 && name != "*" && !chain[i].Named(name)) return false;
             }
             return true;
+        }
+
+        internal static bool MatchesPrefix(string expected, InputControl control)
+        {
+            for (var c = control; c != null; c = c.Parent) if (Matches(expected, c)) return true;
+            return false;
         }
 
         public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None)

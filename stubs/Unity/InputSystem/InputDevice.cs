@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.InputSystem.InputDevice, Keyboard, Mouse and Gamepad: Unity's control names, display names and layouts; no device is added yet.
+// Stand-in for UnityEngine.InputSystem.InputDevice, Keyboard, Mouse and Gamepad: Unity's control names, display names and layouts over a state of floats.
+using System;
 using System.Linq;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Layouts;
@@ -12,6 +13,18 @@ namespace UnityEngine.InputSystem
         public InputDeviceDescription description { get; internal set; }
         public bool added => InputSystem.Devices.Contains(this);
         public ReadOnlyArray<InputControl> allControls => new(_allControls ??= Descendants().ToArray());
+
+        internal float[] State, Queued;
+        internal ButtonControl[] Buttons;
+        internal AxisControl[] Deltas = Array.Empty<AxisControl>();
+
+        internal void Seal()
+        {
+            var leaves = Descendants().OfType<AxisControl>().Where(a => a.Source == null).ToArray();
+            for (int i = 0; i < leaves.Length; i++) { int slot = leaves[i].Slot = i; leaves[i].Source = s => s[slot]; }
+            State = new float[leaves.Length]; Queued = new float[leaves.Length];
+            Buttons = Descendants().OfType<ButtonControl>().ToArray();
+        }
     }
 
     public class Keyboard : InputDevice
@@ -19,7 +32,7 @@ namespace UnityEngine.InputSystem
         public Keyboard()
         {
             Init("Keyboard", "Keyboard", "Keyboard");
-            Add<ButtonControl>("anyKey", "Any Key", "AnyKey");
+            var anyKey = Add<ButtonControl>("anyKey", "Any Key", "AnyKey");
             AddAll<KeyControl>(@"space:Space|enter:Enter|tab:Tab|backquote:`|quote:'|semicolon:;|comma:,|period:.|slash:/|backslash:\|leftBracket:[|rightBracket:]|minus:-|equals:=", "Key");
             for (char c = 'a'; c <= 'z'; c++) Add<KeyControl>(c.ToString(), char.ToUpperInvariant(c).ToString(), "Key");
             for (int i = 1; i <= 10; i++) Add<KeyControl>((i % 10).ToString(), (i % 10).ToString(), "Key");
@@ -32,6 +45,14 @@ namespace UnityEngine.InputSystem
             for (int i = 1; i <= 12; i++) Add<KeyControl>("f" + i, "F" + i, "Key");
             for (int i = 1; i <= 5; i++) Add<KeyControl>("OEM" + i, "OEM" + i, "Key");
             AddAll<ButtonControl>("shift:Shift|alt:Alt|ctrl:Control", "DiscreteButton");
+            var keys = Children.OfType<KeyControl>().ToArray();
+            anyKey.From(s => Array.Exists(keys, k => k.ReadRaw(s) > 0f) ? 1f : 0f);
+            foreach (string side in new[] { "Shift", "Alt", "Ctrl" })
+            {
+                AxisControl left = Key("left" + side), right = Key("right" + side);
+                ((AxisControl)Find(side)).From(s => Math.Max(left.ReadRaw(s), right.ReadRaw(s)));
+            }
+            Seal();
         }
         public static Keyboard current { get; internal set; }
         public ButtonControl shiftKey => (ButtonControl)Find("shift");
@@ -54,10 +75,13 @@ namespace UnityEngine.InputSystem
         public Mouse()
         {
             Init("Mouse", "Mouse", "Mouse");
-            Add<Vector2Control>("position", "Position", "Vector2");
+            var position = Add<Vector2Control>("position", "Position", "Vector2");
             delta = Add<DeltaControl>("delta", "Delta", "Delta");
             scroll = Add<DeltaControl>("scroll", "Scroll", "Delta");
             AddAll<ButtonControl>("leftButton:Left Button|rightButton:Right Button|middleButton:Middle Button|forwardButton:Forward|backButton:Back", "Button");
+            foreach (var control in position.Descendants().Concat(delta.Descendants()).Append(position).Append(delta)) control.Noisy = true;
+            Seal();
+            Deltas = new[] { delta.x, delta.y, scroll.x, scroll.y };
         }
         public static Mouse current { get; internal set; }
         public DeltaControl delta { get; }
@@ -75,6 +99,9 @@ namespace UnityEngine.InputSystem
                 "rightStickPress:Right Stick Press|leftShoulder:Left Shoulder|rightShoulder:Right Shoulder|start:Start|select:Select", "Button");
             AddAll<StickControl>("leftStick:Left Stick|rightStick:Right Stick", "Stick");
             AddAll<ButtonControl>("leftTrigger:Left Trigger|rightTrigger:Right Trigger", "Button");
+            foreach (string entry in "buttonSouth:a,cross|buttonEast:b,circle|buttonWest:x,square|buttonNorth:y,triangle".Split('|'))
+                Find(entry[..entry.IndexOf(':')]).Aliases = entry[(entry.IndexOf(':') + 1)..].Split(',');
+            Seal();
         }
         public static Gamepad current { get; internal set; }
         public static ReadOnlyArray<Gamepad> all => new(InputSystem.Devices.OfType<Gamepad>().ToArray());

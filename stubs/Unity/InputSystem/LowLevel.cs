@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.InputSystem.LowLevel: update state, event pointers and the onEvent listener; the event pump is not yet modelled.
+// Stand-in for UnityEngine.InputSystem.LowLevel: update state, state events (a device's whole state after one change) and the onEvent listener.
 using System;
 
 namespace UnityEngine.InputSystem.LowLevel
@@ -7,16 +7,25 @@ namespace UnityEngine.InputSystem.LowLevel
 
     public static class InputState
     {
-        public static double currentTime => throw new NotImplementedException();
+        public static double currentTime => Time.realtimeSinceStartupAsDouble;
         public static InputUpdateType currentUpdateType { get; internal set; }
     }
 
     public struct StateEvent { }
     public struct DeltaStateEvent { }
 
+    internal sealed class InputEventData
+    {
+        internal InputDevice Device;
+        internal float[] State;
+        internal bool Handled;
+    }
+
     public struct InputEventPtr
     {
-        public bool IsA<TOtherEvent>() where TOtherEvent : struct => throw new NotImplementedException();
+        internal InputEventPtr(InputEventData data) { Data = data; }
+        internal readonly InputEventData Data;
+        public bool IsA<TOtherEvent>() where TOtherEvent : struct => Data != null && typeof(TOtherEvent) == typeof(StateEvent);
     }
 
     public struct InputEventListener

@@ -3,30 +3,30 @@ namespace UnityEngine
 {
     public struct Bounds
     {
-        Vector3 _center, _extents;
+        [SerializeField] Vector3 m_Center, m_Extents;
 
-        public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * .5f; }
+        public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * .5f; }
 
-        public Vector3 center => _center;
-        public Vector3 size => _extents * 2f;
-        public Vector3 extents => _extents;
-        public Vector3 min => _center - _extents;
-        public Vector3 max => _center + _extents;
+        public Vector3 center => m_Center;
+        public Vector3 size => m_Extents * 2f;
+        public Vector3 extents => m_Extents;
+        public Vector3 min => m_Center - m_Extents;
+        public Vector3 max => m_Center + m_Extents;
 
         void SetMinMax(Vector3 min, Vector3 max)
         {
-            _extents = (max - min) * .5f;
-            _center = min + _extents;
+            m_Extents = (max - min) * .5f;
+            m_Center = min + m_Extents;
         }
 
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds bounds)
         {
-            Encapsulate(bounds._center - bounds._extents);
-            Encapsulate(bounds._center + bounds._extents);
+            Encapsulate(bounds.m_Center - bounds.m_Extents);
+            Encapsulate(bounds.m_Center + bounds.m_Extents);
         }
-        public void Expand(float amount) { amount *= .5f; _extents += new Vector3(amount, amount, amount); }
-        public void Expand(Vector3 amount) => _extents += amount * .5f;
+        public void Expand(float amount) { amount *= .5f; m_Extents += new Vector3(amount, amount, amount); }
+        public void Expand(Vector3 amount) => m_Extents += amount * .5f;
 
         public bool Intersects(Bounds bounds)
             => min.x <= bounds.max.x && max.x >= bounds.min.x && min.y <= bounds.max.y && max.y >= bounds.min.y && min.z <= bounds.max.z && max.z >= bounds.min.z;
@@ -34,7 +34,7 @@ namespace UnityEngine
         public bool Contains(Vector3 point)
         {
             for (int i = 0; i < 3; i++)
-                if (point[i] < _center[i] - _extents[i] || point[i] > _center[i] + _extents[i]) return false;
+                if (point[i] < m_Center[i] - m_Extents[i] || point[i] > m_Center[i] + m_Extents[i]) return false;
             return true;
         }
 
@@ -43,9 +43,9 @@ namespace UnityEngine
             float result = 0f;
             for (int i = 0; i < 3; i++)
             {
-                float d = point[i] - _center[i];
-                if (d < -_extents[i]) result += (d + _extents[i]) * (d + _extents[i]);
-                else if (d > _extents[i]) result += (d - _extents[i]) * (d - _extents[i]);
+                float d = point[i] - m_Center[i];
+                if (d < -m_Extents[i]) result += (d + m_Extents[i]) * (d + m_Extents[i]);
+                else if (d > m_Extents[i]) result += (d - m_Extents[i]) * (d - m_Extents[i]);
             }
             return result;
         }
@@ -54,11 +54,11 @@ namespace UnityEngine
         public bool IntersectRay(Ray ray, out float distance)
         {
             float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
-            Vector3 p = _center - ray.origin;
+            Vector3 p = m_Center - ray.origin;
             distance = 0f;
             for (int i = 0; i < 3; i++)
             {
-                float f = 1f / ray.direction[i], t0 = (p[i] + _extents[i]) * f, t1 = (p[i] - _extents[i]) * f;
+                float f = 1f / ray.direction[i], t0 = (p[i] + m_Extents[i]) * f, t1 = (p[i] - m_Extents[i]) * f;
                 if (t0 < t1)
                 {
                     if (t0 > tMin) tMin = t0;
@@ -75,7 +75,7 @@ namespace UnityEngine
             return true;
         }
 
-        public override string ToString() => "Center: " + _center + ", Extents: " + _extents;
+        public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
 
     public struct Ray

@@ -14,7 +14,7 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
     }
 
-    public static class Physics
+    public static partial class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
 

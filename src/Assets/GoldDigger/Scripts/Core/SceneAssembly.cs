@@ -4,7 +4,7 @@ using UnityEngine.SceneManagement;
 namespace GoldDigger
 {
     // No scene files ship: each scene's objects are built here when SceneManager loads it, as its scene file would hold them.
-    public static class SceneAssembly
+    public static partial class SceneAssembly
     {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void Register()
@@ -16,12 +16,17 @@ namespace GoldDigger
         private static void Build(Scene scene, LoadSceneMode mode)
         {
             if (scene.path == GameNavigation.MenuScene) MainMenu();
+            else if (scene.path == GameNavigation.GameScene) Vault();
         }
 
         private static void MainMenu()
         {
-            var camera = new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
-            camera.transform.SetPositionAndRotation(new Vector3(0f, 1.6f, -6f), Quaternion.identity);
+            var view = new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
+            view.transform.SetPositionAndRotation(new Vector3(0f, 1.6f, -6f), Quaternion.Euler(12f, 0f, 0f));
+            var carpet = new GameObject("Menu coin carpet").AddComponent<MenuCoinCarpet>();
+            carpet.Configure(Resources.Load<MenuCoinLayout>("UI/MenuCoinLayout"));
+            new GameObject("Menu backdrop").AddComponent<MainMenuBackdrop>().Configure(view.GetComponent<Camera>(), carpet);
+            new GameObject("Main menu").AddComponent<MainMenuUI>().ConfigureLogo(Resources.Load<Texture2D>("UI/Logo"));
         }
     }
 }
