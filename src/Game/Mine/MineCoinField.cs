@@ -221,7 +221,7 @@ namespace GoldDigger.Mine
                 foreach (int cell in active) Wake(cell);
                 Remaining = count; Revision++; return true;
             }
-            catch (Exception exception) when (exception is IOException || exception is FormatException || exception is ArgumentException)
+            catch (Exception exception) when (exception is IOException || exception is InvalidDataException || exception is FormatException || exception is ArgumentException)
             {
                 return false;
             }

@@ -14,7 +14,7 @@ namespace GoldDigger
     // poses them; this class adds, takes, saves and checks them.
     public sealed class GranularPileModel : IDisposable
     {
-        const int Magic = 0x4C495047, Version = 1, SettleSteps = 4000;
+        const int Magic = 0x4C495047, Version = 1, SettleSteps = 1000;
         readonly World _world;
         readonly bool _ownsWorld;
         readonly GranularFlowSystem _flow;
@@ -28,6 +28,7 @@ namespace GoldDigger
         NativeArray<byte> _valid;
         GranularCoinPose[] _lastPoses;
         int _phase;
+        bool _atRest;
 
         public GranularPileModel(int size, float pitch, float rise, int initialCoins, int firstId,
             World world = null, PileSupportGeometry geometry = null)
@@ -145,7 +146,7 @@ namespace GoldDigger
         {
             if ((uint)cell >= (uint)_counts.Length) return -1;
             for (int layer = LayerEnd(cell) - 1; layer >= LayerStart(cell); layer--)
-                if (localY >= _bases[layer] - .001f && localY <= _ceilings[layer] + .001f) return layer;
+                if (localY >= _bases[layer] && localY <= _ceilings[layer]) return layer;
             return -1;
         }
 
@@ -264,17 +265,19 @@ namespace GoldDigger
                 _valid = new NativeArray<byte>(InitialCoins, Allocator.Persistent);
             }
             bool changed = PosedInventoryRevision != Revision;
+            if (!changed && _atRest) return;
             _flow.Pose(_cells, _starts, _layerCounts, _bases, _ceilings, _poses, _positions, _valid, Size, Pitch, PackedRise, dt, FirstId);
             if (changed) _flow.Sides(_cells, _starts, _layerCounts, _bases, _ceilings, _sides, _sideStarts, Size, Pitch, PackedRise);
             for (int i = 0; i < _lastPoses.Length; i++)
             {
                 GranularCoinPose pose = _poses[i], last = _lastPoses[i];
-                if (pose.Id == last.Id && pose.Position.x == last.Position.x && pose.Position.y == last.Position.y
-                    && pose.Position.z == last.Position.z) continue;
+                if (pose.Id == last.Id && math.abs(pose.Position.x - last.Position.x) + math.abs(pose.Position.y - last.Position.y)
+                    + math.abs(pose.Position.z - last.Position.z) < 1e-4f) continue;
                 _lastPoses[i] = pose;
                 changed = true;
             }
             PosedInventoryRevision = Revision;
+            _atRest = !changed;
             if (changed) PoseRevision++;
         }
 

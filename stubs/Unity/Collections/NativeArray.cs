@@ -18,11 +18,16 @@ namespace Unity.Collections
 
         public bool IsCreated => _items != null;
         public int Length => _length;
-        public T this[int index] { get => Items[Check(index)]; set => Items[Check(index)] = value; }
+        public T this[int index]
+        {
+            get => (uint)index < (uint)_length ? _items[index] : throw Invalid(index);
+            set { if ((uint)index < (uint)_length) _items[index] = value; else throw Invalid(index); }
+        }
         public T[] ToArray() => Items.AsSpan(0, _length).ToArray();
         public void Dispose() { _items = null; _length = 0; }
 
         T[] Items => _items ?? throw new ObjectDisposedException("The NativeArray has been deallocated, it is not allowed to access it");
-        int Check(int index) => (uint)index < (uint)_length ? index : throw new IndexOutOfRangeException($"Index {index} is out of range of '{_length}' Length.");
+        Exception Invalid(int index) => _items == null ? new ObjectDisposedException("The NativeArray has been deallocated, it is not allowed to access it")
+            : new IndexOutOfRangeException($"Index {index} is out of range of '{_length}' Length.");
     }
 }

@@ -108,8 +108,17 @@ namespace UnityEngine
             return asset;
         }
 
+        // A prefab placeholder carries a blank cube model (MeshFilter and MeshRenderer), as the game measures a model's renderers; it lives in no scene.
         static Object Placeholder(Type type, string path)
         {
+            if (type == typeof(GameObject))
+            {
+                GameObject model = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                Object.DestroyImmediate(model.GetComponent<Collider>());
+                UnityStandIn.Engine.MakeAsset(model);
+                model.name = path;
+                return model;
+            }
             Object blank = type == typeof(Texture2D) ? new Texture2D(1, 1) : (Object)Activator.CreateInstance(type, true);
             blank.name = path;
             return blank;

@@ -141,6 +141,7 @@ namespace UnityStandIn
 
         // Registry, scenes and lifecycle.
         internal static void Register(GameObject go) { go.SceneHandle = _activeScene; Objects.Add(go); }
+        internal static void MakeAsset(GameObject go) { foreach (Transform t in go.GetComponentsInChildren<Transform>(true)) Objects.Remove(t.gameObject); }
 
         public static GameObject[] PersistentObjects => Roots(PersistentScene);
         public static Scene ActiveScene => Loaded.TryGetValue(_activeScene, out Scene scene) ? scene : default;

@@ -19,9 +19,8 @@ namespace Unity.Entities
     {
         readonly List<SystemBase> _systems = new List<SystemBase>();
 
-        public World(string name) { Name = name; EntityManager = new EntityManager(); }
+        public World(string name) { EntityManager = new EntityManager(); }
 
-        public string Name { get; }
         public EntityManager EntityManager { get; }
 
         public T CreateSystemManaged<T>() where T : SystemBase, new()
@@ -37,45 +36,48 @@ namespace Unity.Entities
 
     public sealed class EntityManager
     {
-        readonly Dictionary<Type, object> _buffers = new Dictionary<Type, object>();
+        readonly Dictionary<Type, IStore> _stores = new Dictionary<Type, IStore>();
         readonly List<int> _versions = new List<int>();
 
         public Entity CreateEntity() { _versions.Add(1); return new Entity { Index = _versions.Count - 1, Version = 1 }; }
-        public bool Exists(Entity entity) => (uint)entity.Index < (uint)_versions.Count && _versions[entity.Index] == entity.Version;
+        bool Exists(Entity entity) => (uint)entity.Index < (uint)_versions.Count && _versions[entity.Index] == entity.Version;
 
         public void DestroyEntity(Entity entity)
         {
             Check(entity);
             _versions[entity.Index]++;
-            foreach (object store in _buffers.Values) ((IStore)store).Remove(entity.Index);
+            foreach (IStore store in _stores.Values) store.Remove(entity.Index);
         }
 
         public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : unmanaged, IBufferElementData
         {
             Check(entity);
-            Dictionary<int, List<T>> store = Store<T>();
-            store[entity.Index] = new List<T>();
-            return new DynamicBuffer<T>(store[entity.Index]);
+            List<List<T>> store = Store<T>();
+            while (store.Count <= entity.Index) store.Add(null);
+            return new DynamicBuffer<T>(store[entity.Index] = new List<T>());
         }
 
         public DynamicBuffer<T> GetBuffer<T>(Entity entity, bool isReadOnly = false) where T : unmanaged, IBufferElementData
         {
             Check(entity);
-            return Store<T>().TryGetValue(entity.Index, out List<T> items) ? new DynamicBuffer<T>(items)
-                : throw new ArgumentException($"A component with type:{typeof(T).Name} has not been added to the entity.");
+            return Buffer(Store<T>(), entity);
         }
 
-        internal Dictionary<int, List<T>> Store<T>() where T : unmanaged
+        internal static DynamicBuffer<T> Buffer<T>(List<List<T>> store, Entity entity) where T : unmanaged
+            => new DynamicBuffer<T>((uint)entity.Index < (uint)store.Count ? store[entity.Index] ?? Missing<T>() : Missing<T>());
+        static List<T> Missing<T>() => throw new ArgumentException($"A component with type:{typeof(T).Name} has not been added to the entity.");
+
+        internal List<List<T>> Store<T>() where T : unmanaged
         {
-            if (!_buffers.TryGetValue(typeof(T), out object store)) _buffers[typeof(T)] = store = new BufferStore<T>();
+            if (!_stores.TryGetValue(typeof(T), out IStore store)) _stores[typeof(T)] = store = new BufferStore<T>();
             return (BufferStore<T>)store;
         }
 
-        internal void Clear() { _buffers.Clear(); _versions.Clear(); }
+        internal void Clear() { _stores.Clear(); _versions.Clear(); }
         void Check(Entity entity) { if (!Exists(entity)) throw new ArgumentException("The entity does not exist."); }
 
         interface IStore { void Remove(int index); }
-        sealed class BufferStore<T> : Dictionary<int, List<T>>, IStore { void IStore.Remove(int index) => Remove(index); }
+        sealed class BufferStore<T> : List<List<T>>, IStore { void IStore.Remove(int index) { if (index < Count) this[index] = null; } }
     }
 
     public abstract class SystemBase
@@ -83,15 +85,15 @@ namespace Unity.Entities
         public World World { get; internal set; }
         protected abstract void OnUpdate();
         public BufferLookup<T> GetBufferLookup<T>(bool isReadOnly = false) where T : unmanaged, IBufferElementData
-            => new BufferLookup<T>(World.EntityManager);
+            => new BufferLookup<T>(World.EntityManager.Store<T>());
     }
 
     public struct BufferLookup<T> where T : unmanaged, IBufferElementData
     {
-        readonly EntityManager _entities;
-        internal BufferLookup(EntityManager entities) { _entities = entities; }
+        readonly List<List<T>> _buffers;
+        internal BufferLookup(List<List<T>> buffers) { _buffers = buffers; }
 
-        public DynamicBuffer<T> this[Entity entity] => _entities.GetBuffer<T>(entity);
+        public DynamicBuffer<T> this[Entity entity] => EntityManager.Buffer(_buffers, entity);
     }
 
     public struct DynamicBuffer<T> where T : unmanaged
@@ -100,7 +102,7 @@ namespace Unity.Entities
         internal DynamicBuffer(List<T> items) { _items = items; }
 
         public int Length => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
         public int Add(T elem) { _items.Add(elem); return _items.Count - 1; }
         public void Insert(int index, T elem) => _items.Insert(index, elem);
         public void RemoveAt(int index) => _items.RemoveAt(index);

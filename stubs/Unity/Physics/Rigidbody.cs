@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rigidbody, Collision and ContactPoint: body state and the collision report handed to OnCollisionEnter.
+// Stand-in for UnityEngine.Rigidbody, Collision and ContactPoint: body state (moved by Physics.EngineFixedStep) and the report handed to OnCollisionEnter.
 namespace UnityEngine
 {
     public class Rigidbody : Component
@@ -15,6 +15,7 @@ namespace UnityEngine
         public Vector3 point { get; }
     }
 
+    // relativeVelocity is the other body's velocity less this one's, so a body falling onto the floor sees it pointing up.
     public class Collision
     {
         readonly ContactPoint[] _contacts;

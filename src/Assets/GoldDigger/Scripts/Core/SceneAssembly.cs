@@ -6,6 +6,8 @@ namespace GoldDigger
     // No scene files ship: each scene's objects are built here when SceneManager loads it, as its scene file would hold them.
     public static partial class SceneAssembly
     {
+        public const string PrototypeScene = "Assets/GoldDigger/Scenes/GranularPrototype.unity";
+
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void Register()
         {
@@ -17,6 +19,8 @@ namespace GoldDigger
         {
             if (scene.path == GameNavigation.MenuScene) MainMenu();
             else if (scene.path == GameNavigation.GameScene) Vault();
+            else if (scene.path == GameNavigation.SecondLevelScene) Mine();
+            else if (scene.path == PrototypeScene) Prototype();
         }
 
         private static void MainMenu()
