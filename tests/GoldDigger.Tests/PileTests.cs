@@ -197,6 +197,9 @@ namespace GoldDigger.Tests
             refill.SetEndingFill(.5f, 2f);
             Assert.InRange(refill.Model.Remaining, Million / 2 - 5000, Million / 2 + 5000);
             Assert.True(refill.EndingRainCount > 0);
+            refill.SetEndingFill(1f, 5f);
+            Assert.Equal(Million, refill.Model.Remaining);
+            refill.Model.ValidateInventory();
             Assert.Equal(remaining, field.TotalRemaining);
         }
 

@@ -304,7 +304,7 @@ namespace GoldDigger
             return Mathf.Atan2(steepest, Pitch) * Mathf.Rad2Deg;
         }
 
-        // Presentation only: the initial coins up to this fraction of the initial surface.
+        // Presentation only, for a pile shown through nothing else: its initial coins up to this fraction of the initial surface.
         public void SetEndingFill(float fraction)
         {
             fraction = Mathf.Clamp01(fraction);
@@ -402,6 +402,8 @@ namespace GoldDigger
         public void ImportCounts(int[] counts, int remaining)
         {
             if (remaining > InitialCoins || Sum(counts) != remaining) throw new ArgumentException("The counts do not hold the remaining coins.");
+            for (int column = 0; column < _counts.Length; column++) Coins(column).Clear();
+            for (int layer = 0; layer < LayerCount; layer++) _layerCounts[layer] = 0;
             Fill(_initialLayerCounts);
             Redistribute(counts);
         }
@@ -461,23 +463,26 @@ namespace GoldDigger
             }
         }
 
+        // Brings each layer to that many of its initial coins; the layers hold nothing but initial coins, bottom first.
         void Fill(int[] layers)
         {
             Remaining = 0;
             for (int column = 0, id = FirstId; column < _counts.Length; column++)
             {
                 DynamicBuffer<StoredPileCoin> coins = Coins(column);
-                coins.Clear();
-                for (int layer = LayerStart(column); layer < LayerEnd(column); layer++)
+                for (int layer = LayerStart(column), offset = 0; layer < LayerEnd(column); layer++)
                 {
-                    for (int i = 0; i < layers[layer]; i++) coins.Add(new StoredPileCoin { Id = id + i });
+                    int have = _layerCounts[layer], want = layers[layer];
+                    if (want < have) coins.RemoveRange(offset + want, have - want);
+                    for (; have < want; have++) coins.Insert(offset + have, new StoredPileCoin { Id = id + have });
+                    _layerCounts[layer] = want;
+                    offset += want;
                     id += _initialLayerCounts[layer];
-                    _layerCounts[layer] = layers[layer];
                 }
                 _counts[column] = coins.Length;
                 Remaining += coins.Length;
             }
-            Rearranged();
+            Revision++;
         }
 
         void Rearranged()

@@ -29,11 +29,13 @@ namespace GoldDigger
                 carts[i].stableId = "cart-" + i; carts[i].startsActive = i == 0;
                 cart.SetActive(true);
             }
-            var player = new GameObject("Player").AddComponent<FirstPersonController>();
-            player.transform.position = new Vector3(-2.5f, 1.05f, -18f);
-            var view = new GameObject("Main Camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" }.GetComponent<Camera>();
+            // The player root is at the feet.
+            var player = new GameObject("Player", typeof(CharacterController)).AddComponent<FirstPersonController>();
+            player.transform.position = new Vector3(-2.5f, 0f, -18f);
+            player.GetComponent<CharacterController>().center = Vector3.up;
+            var view = new GameObject("Player camera", typeof(Camera), typeof(AudioListener)).GetComponent<Camera>();
             view.transform.SetParent(player.transform, false);
-            view.transform.localPosition = new Vector3(0f, 0.6f, 0f);
+            view.transform.localPosition = Vector3.up * 1.6f;
             var mine = new GameObject("Mine");
             var field = mine.AddComponent<MineCoinField>();
             field.Configure(new Bounds(new Vector3(0f, 0f, 33f), new Vector3(86f, 0f, 114f)), Resources.Load<Material>("Mine/CoinSurface"));
