@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Globalization;
 using UnityStandIn;
 using Xunit;
 
@@ -24,6 +26,27 @@ namespace GoldDigger.Tests
 
         // A restart keeps the data folder, as quitting and starting the game again would.
         public void Restart(string scene = null) { Engine.Shutdown(); Start(scene); }
+
+        // The last recorded IMGUI screen, one line per drawn control: "kind x,y,w,h text".
+        public string Screen => GuiScreen.Last;
+        public bool Shows(string text) => GuiScreen.Lines.Any(l => l.Split(' ', 3) is var p && p.Length > 2 && p[2] == text);
+
+        // The screen rect (x, y, w, h) of a control of this kind showing this text (null: any): the topmost, or the first drawn after the line showing `after`.
+        public int[] Find(string text, string kind = "button", string after = null)
+        {
+            var lines = GuiScreen.Lines.Select(l => l.Split(' ', 3)).ToList();
+            int start = after == null ? 0 : lines.FindIndex(p => p.Length > 2 && p[2] == after) + 1;
+            if (start == 0 && after != null) return null;
+            var match = lines.Skip(start).Where(p => p[0] == kind && (text == null || p.Length > 2 && p[2] == text));
+            return (after == null ? match.LastOrDefault() : match.FirstOrDefault())?[1].Split(',').Select(int.Parse).ToArray();
+        }
+
+        // Clicks a control's centre, or the point at `across` (0..1) of its width, through the Player's click command as a player would.
+        public void Click(string text, string after = null, string kind = "button", float across = 0.5f)
+        {
+            int[] r = Find(text, kind, after) ?? throw new InvalidOperationException($"No {kind} '{text}' on the screen:\n{Screen}");
+            Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", r[0] + r[2] * across, r[1] + r[3] / 2f));
+        }
 
         public void Dispose()
         {

@@ -21,8 +21,6 @@ namespace GoldDigger.Mine
         private Material _material;
         private Mesh _mesh;
 
-        public int InFlight => _flights.Count;
-
         public void Initialize(Transform intake, Camera view, Material material, Mesh mesh)
         {
             _intake = intake; _view = view; _material = material; _mesh = mesh;

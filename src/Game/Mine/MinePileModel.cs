@@ -6,7 +6,7 @@ namespace GoldDigger.Mine
 {
     public sealed partial class MinePileModel
     {
-        /// <summary>Stacks exactly <paramref name="initialCoins"/> coins: each cell's loose coins, the rest shared by weight.</summary>
+        /// <summary>Stacks exactly <paramref name="initialCoins"/> coins, each cell's loose coins and the rest shared by weight, all awake to settle.</summary>
         public MinePileModel(MineCellSeed[] cells, float pitch, float rise, int initialCoins, string layoutId)
         {
             if (cells == null || cells.Length == 0 || !(pitch > 0f) || !(rise > 0f) || initialCoins < 0)
@@ -42,6 +42,8 @@ namespace GoldDigger.Mine
                 for (int coin = 0; coin < coins; coin++) _stock[cell].Add(id++);
             }
             Remaining = initialCoins;
+            for (int cell = 0; cell < count; cell++)
+                if (Count(cell) > 0) Wake(cell);
         }
 
         /// <summary>The coin <paramref name="depth"/> places below the top of a cell (0 = top).</summary>

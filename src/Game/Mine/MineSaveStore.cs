@@ -117,7 +117,8 @@ namespace GoldDigger.Mine
         public bool ContinueCompletedRun()
         {
             if (!CanSave || !_progress.IsComplete || _progress.CompletedVaults == int.MaxValue) return false;
-            MinePileModel model = _field.Model;
+            MinePileModel model = _field.Model, fresh = new MinePileModel(model.Cells, model.Pitch, model.Rise, model.InitialCoins, model.LayoutId);
+            fresh.Settle();
             GameSaveData data = _progress.Capture("");
             if (data.completedVaults == 0) data.firstCompletionSeconds = data.exactPlayTimeSeconds;
             data.completedVaults++;
@@ -127,7 +128,7 @@ namespace GoldDigger.Mine
             var save = new MineRunSave
             {
                 format = Format, levelId = data.levelId, version = FormatVersion, progress = data,
-                inventory = new MinePileModel(model.Cells, model.Pitch, model.Rise, model.InitialCoins, model.LayoutId).Capture(),
+                inventory = fresh.Capture(),
                 playerPosition = _player.position, playerYaw = _player.eulerAngles.y,
                 carts = Array.ConvertAll(_carts, cart => new MineCartSave { stableId = cart.stableId, active = cart.Active })
             };

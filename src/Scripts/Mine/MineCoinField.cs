@@ -10,7 +10,7 @@ namespace GoldDigger.Mine
         private const float ProbeHeight = 40f;
         private static readonly int[] QuadOwners = { 2, 3, 6 };
         [SerializeField, Min(0.02f)] private float pitch = 0.15f;
-        [SerializeField, Min(0.005f)] private float rise = 0.045f;
+        [SerializeField, Min(0.005f)] private float rise = 0.015f;
         [SerializeField] private LayerMask floorLayers = Physics.DefaultRaycastLayers;
         [SerializeField, Min(0.05f)] private float floorSampling = 0.5f;
         [SerializeField, Tooltip("Floor area that receives the loose scatter; the field's own height is the mine floor level.")]
@@ -81,6 +81,7 @@ namespace GoldDigger.Mine
             for (int cell = depositCells; cell < seeds.Count; cell++) InitialScatterCoins += seeds[cell].LooseCoins;
             DepositCount = deposits.Length;
             Model = new MinePileModel(seeds.ToArray(), pitch, rise, MinePileModel.CoinGoal, $"mine-{seeds.Count}-{layout:x8}");
+            Model.Settle();
             BuildChunks();
             MineCoinRenderer coins = GetComponent<MineCoinRenderer>();
             if (coins != null) coins.Initialize(this);

@@ -18,24 +18,18 @@ namespace GoldDigger
                 deposit.transform.position = new Vector3(-36f + i % 10 * 8f, 0f, -10f + i / 10 * 22f);
                 deposit.stableId = "deposit-" + i; deposit.form = (MineDepositForm)(i % 4); deposit.shapeSeed = i;
                 deposit.heading = i * 37 % 180; deposit.radius = 2.4f + i % 3 * 0.4f;
-                deposit.depth = deposit.form == MineDepositForm.Bowl ? 4f : 1f;
+                deposit.depth = deposit.form == MineDepositForm.Bowl ? 3f : 1f;
             }
             var carts = new MineCart[5];
             for (int i = 0; i < carts.Length; i++)
             {
-                GameObject cart = MineBlock("Mine cart " + i, new Vector3(i == 0 ? 2.5f : 0f, 0.55f, i == 0 ? -16f : -21f + i * 22f), new Vector3(1.4f, 1.1f, 2.2f));
+                GameObject cart = MineBlock("Mine cart " + i, new Vector3(0f, 0.55f, i == 0 ? -18f : -21f + i * 22f), new Vector3(1.4f, 1.1f, 2.2f));
                 cart.SetActive(false);
                 carts[i] = cart.AddComponent<MineCart>();
                 carts[i].stableId = "cart-" + i; carts[i].startsActive = i == 0;
                 cart.SetActive(true);
             }
-            // The player root is at the feet.
-            var player = new GameObject("Player", typeof(CharacterController)).AddComponent<FirstPersonController>();
-            player.transform.position = new Vector3(-2.5f, 0f, -18f);
-            player.GetComponent<CharacterController>().center = Vector3.up;
-            var view = new GameObject("Player camera", typeof(Camera), typeof(AudioListener)).GetComponent<Camera>();
-            view.transform.SetParent(player.transform, false);
-            view.transform.localPosition = Vector3.up * 1.6f;
+            FirstPersonController player = Walker(new Vector3(-2.5f, 0f, -18f), out Camera view);
             var mine = new GameObject("Mine");
             var field = mine.AddComponent<MineCoinField>();
             field.Configure(new Bounds(new Vector3(0f, 0f, 33f), new Vector3(86f, 0f, 114f)), Resources.Load<Material>("Mine/CoinSurface"));
@@ -44,6 +38,27 @@ namespace GoldDigger
             mine.AddComponent<MineBenchmark>();
             mine.AddComponent<MineLevelController>().Configure(mine.AddComponent<GameProgressManager>(), field, coins,
                 mine.AddComponent<MineSaveStore>(), player, view, carts, Resources.Load<Material>("Mine/CoinFlight"));
+        }
+
+        // A prototype level's scene with no builder of its own: the empty development level that LevelPrototypeController runs.
+        private static void EmptyLevel()
+        {
+            MineBlock("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
+            FirstPersonController player = Walker(Vector3.zero, out Camera view);
+            var level = new GameObject("Prototype level");
+            level.AddComponent<LevelPrototypeController>().Configure(level.AddComponent<GameProgressManager>(), level.AddComponent<SaveManager>(), player, view);
+        }
+
+        // A first-person player, its root at the feet, and its camera at eye height.
+        private static FirstPersonController Walker(Vector3 feet, out Camera view)
+        {
+            var player = new GameObject("Player", typeof(CharacterController)).AddComponent<FirstPersonController>();
+            player.transform.position = feet;
+            player.GetComponent<CharacterController>().center = Vector3.up;
+            view = new GameObject("Player camera", typeof(Camera), typeof(AudioListener)).GetComponent<Camera>();
+            view.transform.SetParent(player.transform, false);
+            view.transform.localPosition = Vector3.up * 1.6f;
+            return player;
         }
 
         private static GameObject MineBlock(string name, Vector3 position, Vector3 size)

@@ -15,11 +15,11 @@ namespace GoldDigger.Mine
         private readonly List<Vector3> _vertices = new List<Vector3>();
         private readonly List<int> _triangles = new List<int>();
         private readonly Dictionary<int, int> _vertexOf = new Dictionary<int, int>();
+        private bool _covered;
 
         public IReadOnlyList<int> Cells => _cells;
         public int Revision { get; private set; }
         public Bounds WorldBounds { get; private set; }
-        public bool CoinCoverage { get; private set; }
 
         public MineSurfaceChunk(Transform parent, List<int> cells, Material material)
         {
@@ -36,8 +36,8 @@ namespace GoldDigger.Mine
         /// <summary>True while detail coins are drawn over this chunk; the surface then shows its covered shade.</summary>
         public void SetCoinCoverage(bool covered)
         {
-            if (covered == CoinCoverage) return;
-            CoinCoverage = covered;
+            if (covered == _covered) return;
+            _covered = covered;
             _coverage.SetColor("_CoinCoverage", covered ? Color.white : Color.clear);
             _renderer.SetPropertyBlock(_coverage);
         }
