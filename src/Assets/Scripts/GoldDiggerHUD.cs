@@ -258,7 +258,7 @@ namespace GoldDigger
             if (_progress == null || BlocksGameplay && !_paused) return;
             _paused = false;
             _optionsOpen = false;
-            _terminalUsesFocus = false;
+            if (!BeginTerminalFocus(focus)) return;
             _upgradeTreeOpen = true;
             ResetSkillView();
             _skillOverview = true;
@@ -282,7 +282,7 @@ namespace GoldDigger
 
         void OpenInfrastructure(InfrastructureTerminal terminal, TerminalCameraFocus focus)
         {
-            OpenUpgradeTree();
+            OpenUpgradeTree(_upgradeTerminal, focus);
         }
 
         bool BeginTerminalFocus(TerminalCameraFocus focus)

@@ -6,7 +6,7 @@ namespace GoldDigger.Mine
     /// <summary>The Mine's million coins: the scene's deposits and a loose floor scatter on the sampled floor, flowing, dug by ray.</summary>
     public sealed class MineCoinField : MonoBehaviour
     {
-        public const int ChunkCells = 32;
+        private const int ChunkCells = 32;
         private const float ProbeHeight = 40f;
         private static readonly int[] QuadOwners = { 2, 3, 6 };
         [SerializeField, Min(0.02f)] private float pitch = 0.15f;

@@ -42,7 +42,9 @@ namespace UnityEngine
         public static void DeleteKey(string key) => Values.Remove(key);
         public static void Save()
         {
-            if (_values != null) File.WriteAllText(_file, JsonSerializer.Serialize(_values));
+            if (_values == null) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(_file));
+            File.WriteAllText(_file, JsonSerializer.Serialize(_values));
         }
         internal static void Forget() { _values = null; _file = null; }
     }
@@ -109,8 +111,15 @@ namespace UnityEngine
         }
 
         // A prefab placeholder carries a blank cube model (MeshFilter and MeshRenderer), as the game measures a model's renderers; it lives in no scene.
+        // A mesh placeholder is that unit cube, as the game scales models by their bounds.
         static Object Placeholder(Type type, string path)
         {
+            if (type == typeof(Mesh))
+            {
+                var cube = (Mesh)Object.Instantiate(((GameObject)Load(typeof(GameObject), "Cube")).GetComponent<MeshFilter>().sharedMesh);
+                cube.name = path;
+                return cube;
+            }
             if (type == typeof(GameObject))
             {
                 GameObject model = GameObject.CreatePrimitive(PrimitiveType.Cube);

@@ -1,11 +1,65 @@
-// Declared for the build with the members its callers use; the discovery's real work is written in a later issue.
-using System;
 using UnityEngine;
 
 namespace GoldDigger
 {
+    /// <summary>
+    /// Something buried in the pile (the shop's board, the power room). It watches the coin columns over and around
+    /// its bounds and is discovered once enough of them are dug down to its base.
+    /// </summary>
     public sealed class BuriedDiscovery : MonoBehaviour
     {
-        public void Initialize(CoinFieldManager coins, GameProgressManager progress) => throw new NotImplementedException();
+        public const int ProbesPerSide = 5;
+        public const float CheckInterval = .25f;
+        [SerializeField] private bool powerRoom;
+        [SerializeField, Min(0f)] private float clearance = .5f;
+        [SerializeField, Range(0f, 1f)] private float exposedShare = .8f;
+        private CoinFieldManager _coins;
+        private GameProgressManager _progress;
+        private float _nextCheck;
+
+        public bool PowerRoom => powerRoom;
+        public bool IsDiscovered => _progress != null && (powerRoom ? _progress.PowerRoomDiscovered : _progress.ShopDiscovered);
+
+        public void Configure(bool discoversPowerRoom, float margin = .5f, float share = .8f)
+        {
+            powerRoom = discoversPowerRoom; clearance = Mathf.Max(0f, margin); exposedShare = Mathf.Clamp01(share);
+        }
+
+        public void Initialize(CoinFieldManager coins, GameProgressManager progress)
+        {
+            _coins = coins; _progress = progress;
+            Check();
+        }
+
+        private void Update()
+        {
+            if (Time.time < _nextCheck) return;
+            _nextCheck = Time.time + CheckInterval;
+            Check();
+        }
+
+        public bool Check()
+        {
+            if (_coins == null || IsDiscovered || _progress == null || ExposedShare() < exposedShare) return false;
+            if (powerRoom) _progress.DiscoverPowerRoom(); else _progress.DiscoverShop();
+            return true;
+        }
+
+        // The share of probe columns over its bounds, grown by the clearance, whose coins lie no higher than its base.
+        public float ExposedShare()
+        {
+            var owned = GetComponentInChildren<Collider>();
+            Bounds area = owned != null ? owned.bounds : new Bounds(transform.position, Vector3.zero);
+            area.Expand(new Vector3(clearance * 2f, 0f, clearance * 2f));
+            int exposed = 0;
+            for (int i = 0; i < ProbesPerSide; i++)
+                for (int j = 0; j < ProbesPerSide; j++)
+                {
+                    var probe = new Vector3(Mathf.Lerp(area.min.x, area.max.x, i / (ProbesPerSide - 1f)), area.min.y,
+                        Mathf.Lerp(area.min.z, area.max.z, j / (ProbesPerSide - 1f)));
+                    if (!_coins.TryGetColumn(probe, out int x, out int z) || _coins.GetColumnSurfacePosition(x, z).y <= area.min.y) exposed++;
+                }
+            return exposed / (float)(ProbesPerSide * ProbesPerSide);
+        }
     }
 }

@@ -85,12 +85,39 @@ namespace GoldDigger
 
             for (int rank = 0; rank < floors.Length; rank++)
                 DepositStation(rank, new Vector3(-2.6f, floors[floors.Length - 1 - rank], front + 1.5f), coin);
-            Block("Upgrade terminal", null, new Vector3(0f, topFloor + .8f, front + .4f), new Vector3(1.4f, 1.6f, .6f)).AddComponent<UpgradeTerminal>();
-            Block("Infrastructure terminal", null, new Vector3(2.6f, topFloor + .8f, front + .4f), new Vector3(1.4f, 1.6f, .6f)).AddComponent<InfrastructureTerminal>();
-            var shop = Block("Shop board", null, new Vector3(2.6f, floors[floors.Length - 2] + 1f, front + .2f), new Vector3(1.8f, 2f, .2f)).AddComponent<ShopTerminal>();
+            // The terminals face the pile; the upgrade terminal's camera focus looks at its screen from the landing.
+            var upgrades = Block("Upgrade terminal", null, new Vector3(-.9f, topFloor + 1f, front + .4f), new Vector3(1.4f, 2f, .6f));
+            upgrades.AddComponent<UpgradeTerminal>();
+            var upgradeView = new GameObject("Upgrade terminal view").transform;
+            upgradeView.SetPositionAndRotation(new Vector3(-.9f, topFloor + 1.5f, front + 1.8f), Quaternion.Euler(10f, 180f, 0f));
+            upgrades.AddComponent<TerminalCameraFocus>().Configure(upgradeView);
+            Block("Infrastructure terminal", null, new Vector3(.9f, topFloor + 1f, front + .4f), new Vector3(1.4f, 2f, .6f)).AddComponent<InfrastructureTerminal>();
+            foreach (float x in new[] { -2f, 2f })
+            {
+                var lamp = new GameObject("Warm pool of light").AddComponent<Light>();
+                lamp.transform.position = new Vector3(x, topFloor + 3f, front + 2f);
+            }
+            Block("Gravity vein pipe", null, new Vector3(-width * .5f + .3f, height * .5f, front + .3f), new Vector3(.3f, height, .3f), PrimitiveType.Cylinder, false)
+                .AddComponent<InfrastructureFeatureVisual>().Configure(InfrastructureUpgradeId.CoinChutes, 1);
+            CargoLift(floors, new Vector3(width * .5f - 1.3f, topFloor, -depth * .5f));
+
+            // The shop board on floor 01 with a board item per offer; the coins in front of its landing bury its discovery.
+            var shop = new GameObject("Shop board").AddComponent<ShopTerminal>();
+            shop.transform.position = new Vector3(0f, floors[floors.Length - 2], front + .2f);
             shop.ConfigureFloor(1);
-            var discovery = Block("Buried discovery", null, new Vector3(2.6f, floors[floors.Length - 2] + 1f, -depth * .5f + .6f), Vector3.one * .5f)
+            Block("Board", shop.transform, Vector3.up * 1.2f, new Vector3(1.8f, 1.6f, .2f));
+            for (int i = 0; i < shop.AvailableItems.Count; i++)
+            {
+                var item = new GameObject("Board item", typeof(BoxCollider)).AddComponent<ShopDisplayItem>();
+                item.transform.SetParent(shop.transform, false);
+                item.transform.localPosition = new Vector3(-.55f + .55f * i, 1.2f, .2f);
+                item.GetComponent<BoxCollider>().size = Vector3.one * .3f;
+                item.Configure(shop, shop.AvailableItems[i].Item, Block("Tool", item.transform, Vector3.zero, Vector3.one * .3f, PrimitiveType.Cube, false),
+                    item.GetComponent<Collider>());
+            }
+            var discovery = Block("Buried discovery", null, new Vector3(0f, floors[floors.Length - 2] + 1f, -depth * .5f + .6f), Vector3.one * .5f)
                 .AddComponent<BuriedDiscovery>();
+            Block("Power room door", null, new Vector3(0f, floors[0] + 1f, 0f), new Vector3(1f, 2f, .2f)).AddComponent<BuriedDiscovery>().Configure(true);
             var bars = new ThrowableObject[3];
             for (int i = 0; i < bars.Length; i++)
                 bars[i] = Block("Gold bar", null, new Vector3(-.6f + .6f * i, topFloor + .04f, front + 3f), new Vector3(.25f, .07f, .12f)).AddComponent<ThrowableObject>();
@@ -125,6 +152,44 @@ namespace GoldDigger
             var lamp = Block("Activity lamp", machine.transform, new Vector3(.35f, .42f, .51f), Vector3.one * .06f, PrimitiveType.Sphere, false);
             machine.AddComponent<DepositMachineVisual>().Configure(deposit, machine, Resources.Load<AnimationClip>("Animations/DepositLoop"), segments,
                 Resources.Load<Material>("Materials/CounterSegmentOn"), Resources.Load<Material>("Materials/CounterSegmentOff"), lamp.GetComponent<Renderer>(), coin, path);
+        }
+
+        // The cargo lift's cab, its door on the pile's face at the top stop (door: the door sill's centre), with the in-cab
+        // floor buttons and readout; on every stop a landing gate across the door and a call button beside it.
+        private static void CargoLift(float[] floors, Vector3 door)
+        {
+            var cab = new GameObject("Atlas cargo lift", typeof(BoxCollider));
+            cab.transform.position = door - Vector3.forward * 1.1f;
+            var backWall = cab.GetComponent<BoxCollider>();
+            (backWall.center, backWall.size) = (new Vector3(0f, 1.35f, -1.05f), new Vector3(2.2f, 2.7f, .1f));
+            var lift = cab.AddComponent<CargoElevator>();
+            lift.Configure(floors, Vector3.forward * 1.6f);
+            Block("Back wall", cab.transform, backWall.center, backWall.size, PrimitiveType.Cube, false);
+            Block("Cab floor", cab.transform, Vector3.down * .1f, new Vector3(2.2f, .2f, 2.2f));
+            Block("Cab roof", cab.transform, Vector3.up * 2.8f, new Vector3(2.2f, .2f, 2.2f));
+            foreach (int side in new[] { -1, 1 })
+                Block("Cab wall", cab.transform, new Vector3(side * 1.05f, 1.35f, 0f), new Vector3(.1f, 2.7f, 2.2f));
+            cab.AddComponent<ElevatorFloorIndicator>().Configure(lift, Label("Floor readout", cab.transform, new Vector3(0f, 2.4f, -.98f)));
+            for (int floor = 0; floor < floors.Length; floor++)
+            {
+                var button = Block("Floor button", cab.transform, new Vector3(-.98f, .9f + .15f * floor, -.5f), new Vector3(.06f, .1f, .1f));
+                button.AddComponent<ElevatorControl>().Configure(lift, floor, false, Label("Label", cab.transform, button.transform.localPosition + Vector3.forward * .12f),
+                    button.GetComponent<Renderer>());
+                var stop = new GameObject("Lift landing " + floor).transform;
+                stop.position = new Vector3(door.x, floors[floor], door.z);
+                var gate = Block("Gate", stop, new Vector3(0f, 1f, -.05f), new Vector3(2.2f, 2f, .1f));
+                stop.gameObject.AddComponent<ElevatorLandingGate>().Configure(lift, floor, gate.transform, Vector3.right * 2.3f);
+                var call = Block("Call button", stop, new Vector3(-1.35f, 1.2f, -.15f), new Vector3(.15f, .15f, .1f));
+                call.AddComponent<ElevatorControl>().Configure(lift, floor, true, Label("Label", stop, new Vector3(-1.35f, 1.45f, -.15f)), call.GetComponent<Renderer>());
+            }
+        }
+
+        private static TextMesh Label(string name, Transform parent, Vector3 position)
+        {
+            var label = new GameObject(name).AddComponent<TextMesh>();
+            label.transform.SetParent(parent, false);
+            label.transform.localPosition = position;
+            return label;
         }
 
         // A plain primitive at a local position and size; drawn-only parts lose their collider.

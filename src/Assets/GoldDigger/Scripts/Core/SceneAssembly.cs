@@ -31,6 +31,11 @@ namespace GoldDigger
             var carpet = new GameObject("Menu coin carpet").AddComponent<MenuCoinCarpet>();
             carpet.Configure(Resources.Load<MenuCoinLayout>("UI/MenuCoinLayout"));
             new GameObject("Menu backdrop").AddComponent<MainMenuBackdrop>().Configure(view.GetComponent<Camera>(), carpet);
+            var number = new GameObject("Coin number");
+            number.SetActive(false);
+            number.transform.position = new Vector3(0f, 0f, 1.5f);
+            number.AddComponent<CoinNumberFormation>().Configure(Resources.Load<Mesh>("Meshes/Coin"), Resources.Load<Material>("Materials/Coin"), "20.000");
+            number.SetActive(true);
             new GameObject("Main menu").AddComponent<MainMenuUI>().ConfigureLogo(Resources.Load<Texture2D>("UI/Logo"));
         }
     }
