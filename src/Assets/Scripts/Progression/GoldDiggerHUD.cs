@@ -146,6 +146,7 @@ namespace GoldDigger
             if (_browserFocus == id) _browserFocus = null;
             _animatedSkill = id;
             _skillLearnedAt = Time.realtimeSinceStartup;
+            if (SignatureAbilityHint(id) is string hint) _pendingAbilityHints.Enqueue(hint);
         }
 
         public static string SignatureAbilityHint(SkillId id) => id switch

@@ -9,9 +9,9 @@ namespace GoldDigger
         // run across it, a cart beside each gallery and one at the entrance, where the player starts.
         private static void Mine()
         {
-            MineBlock("Mine floor", new Vector3(0f, -0.5f, 33f), new Vector3(88f, 1f, 116f));
-            foreach (float x in new[] { -44.5f, 44.5f }) MineBlock("Mine wall", new Vector3(x, 3f, 33f), new Vector3(1f, 6f, 116f));
-            foreach (float z in new[] { -25.5f, 91.5f }) MineBlock("Mine wall", new Vector3(0f, 3f, z), new Vector3(90f, 6f, 1f));
+            Block("Mine floor", null, new Vector3(0f, -0.5f, 33f), new Vector3(88f, 1f, 116f));
+            foreach (float x in new[] { -44.5f, 44.5f }) Block("Mine wall", null, new Vector3(x, 3f, 33f), new Vector3(1f, 6f, 116f));
+            foreach (float z in new[] { -25.5f, 91.5f }) Block("Mine wall", null, new Vector3(0f, 3f, z), new Vector3(90f, 6f, 1f));
             for (int i = 0; i < 50; i++)
             {
                 var deposit = new GameObject("Coin deposit " + i).AddComponent<MineCoinDeposit>();
@@ -23,13 +23,14 @@ namespace GoldDigger
             var carts = new MineCart[5];
             for (int i = 0; i < carts.Length; i++)
             {
-                GameObject cart = MineBlock("Mine cart " + i, new Vector3(0f, 0.55f, i == 0 ? -18f : -21f + i * 22f), new Vector3(1.4f, 1.1f, 2.2f));
+                GameObject cart = Block("Mine cart " + i, null, new Vector3(0f, 0.55f, i == 0 ? -18f : -21f + i * 22f), new Vector3(1.4f, 1.1f, 2.2f));
                 cart.SetActive(false);
                 carts[i] = cart.AddComponent<MineCart>();
                 carts[i].stableId = "cart-" + i; carts[i].startsActive = i == 0;
                 cart.SetActive(true);
             }
             FirstPersonController player = Walker(new Vector3(-2.5f, 0f, -18f), out Camera view);
+            new GameObject("Screenshots").AddComponent<GameplayScreenshots>();
             var mine = new GameObject("Mine");
             var field = mine.AddComponent<MineCoinField>();
             field.Configure(new Bounds(new Vector3(0f, 0f, 33f), new Vector3(86f, 0f, 114f)), Resources.Load<Material>("Mine/CoinSurface"));
@@ -43,7 +44,7 @@ namespace GoldDigger
         // A prototype level's scene with no builder of its own: the empty development level that LevelPrototypeController runs.
         private static void EmptyLevel()
         {
-            MineBlock("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
+            Block("Floor", null, new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
             FirstPersonController player = Walker(Vector3.zero, out Camera view);
             var level = new GameObject("Prototype level");
             level.AddComponent<LevelPrototypeController>().Configure(level.AddComponent<GameProgressManager>(), level.AddComponent<SaveManager>(), player, view);
@@ -59,15 +60,6 @@ namespace GoldDigger
             view.transform.SetParent(player.transform, false);
             view.transform.localPosition = Vector3.up * 1.6f;
             return player;
-        }
-
-        private static GameObject MineBlock(string name, Vector3 position, Vector3 size)
-        {
-            GameObject block = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            block.name = name;
-            block.transform.position = position;
-            block.transform.localScale = size;
-            return block;
         }
     }
 }

@@ -41,14 +41,7 @@ namespace GoldDigger
             }
             pileObject.SetActive(true);
 
-            var prefabs = new GameObject("Prefabs").transform;
-            prefabs.gameObject.SetActive(false);
-            var coin = new GameObject("Coin", typeof(MeshFilter), typeof(MeshRenderer));
-            coin.GetComponent<MeshFilter>().sharedMesh = mesh;
-            coin.GetComponent<MeshRenderer>().sharedMaterial = material;
-            coin.transform.SetParent(prefabs, false);
-            coin.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.Euler(270f, 0f, 0f));
-            coin.transform.localScale = Vector3.one * .7f;
+            GameObject coin = CoinPrefab(mesh, material, out _);
             var flights = new GameObject("Flying coins").AddComponent<CosmeticCoinPool>();
             flights.Configure(coin.AddComponent<CosmeticCoin>(), 96);
 

@@ -40,15 +40,7 @@ namespace GoldDigger
             field.ConfigureGranular(pile);
             pileObject.SetActive(true);
 
-            // Prefabs: active objects under an inactive holder, as a prefab asset is active but never awake until copied.
-            var prefabs = new GameObject("Prefabs").transform;
-            prefabs.gameObject.SetActive(false);
-            var coin = new GameObject("Coin", typeof(MeshFilter), typeof(MeshRenderer));
-            coin.GetComponent<MeshFilter>().sharedMesh = mesh;
-            coin.GetComponent<MeshRenderer>().sharedMaterial = material;
-            coin.transform.SetParent(prefabs, false);
-            coin.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.Euler(270f, 0f, 0f));
-            coin.transform.localScale = Vector3.one * .7f;
+            GameObject coin = CoinPrefab(mesh, material, out Transform prefabs);
             var burstCoin = Block("Physics burst coin", prefabs, Vector3.zero, new Vector3(.2f, .02f, .2f));
             burstCoin.AddComponent<Rigidbody>();
 
@@ -122,6 +114,7 @@ namespace GoldDigger
             for (int i = 0; i < bars.Length; i++)
                 bars[i] = Block("Gold bar", null, new Vector3(-.6f + .6f * i, topFloor + .04f, front + 3f), new Vector3(.25f, .07f, .12f)).AddComponent<ThrowableObject>();
 
+            new GameObject("Screenshots").AddComponent<GameplayScreenshots>();
             var root = new GameObject("Vault");
             root.SetActive(false);
             root.AddComponent<GameSceneController>().Configure(progress, field, surfaceCoins, flights, bursts, audio, saves, hud, player.transform,
@@ -202,6 +195,20 @@ namespace GoldDigger
             block.transform.localScale = size;
             if (!solid) Object.DestroyImmediate(block.GetComponent<Collider>());
             return block;
+        }
+
+        // Prefabs: active objects under an inactive holder, as a prefab asset is active but never awake until copied.
+        private static GameObject CoinPrefab(Mesh mesh, Material material, out Transform prefabs)
+        {
+            prefabs = new GameObject("Prefabs").transform;
+            prefabs.gameObject.SetActive(false);
+            var coin = new GameObject("Coin", typeof(MeshFilter), typeof(MeshRenderer));
+            coin.GetComponent<MeshFilter>().sharedMesh = mesh;
+            coin.GetComponent<MeshRenderer>().sharedMaterial = material;
+            coin.transform.SetParent(prefabs, false);
+            coin.transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.Euler(270f, 0f, 0f));
+            coin.transform.localScale = Vector3.one * .7f;
+            return coin;
         }
 
         private static AudioClip Sound(string name) => Resources.Load<AudioClip>("Sounds/" + name);
