@@ -200,7 +200,7 @@ namespace GoldDigger
             }
         }
 
-        public bool CheckingBankingHistory => !Application.isEditor && Initialized && Online &&
+        public bool CheckingBankingHistory => _bankingIssue == null && !Application.isEditor && Initialized && Online &&
             (!_bankingHistoryReady || !_bankingRemoteChecked);
         public bool BankingRecoveryPending => _bankingRecoveryScore >= 0;
         string BankingRecoveryKey => $"Steam.{AppId}.{UserId}.BankingRecovery";

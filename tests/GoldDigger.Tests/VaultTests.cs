@@ -292,6 +292,9 @@ namespace GoldDigger.Tests
             Load(data => (data.money, data.carriedCoins) = (carried, 0));
             Assert.Equal((carried, 0), (Progress.Money, Progress.CarriedCoins));
             Assert.Equal((0L, "Banking history needs recovery"), (BankingProfiles.OpenDefault().TotalBanked, SteamService.Instance.BankingSyncStatus));
+            game.Restart();
+            game.Run("frames 5");
+            Assert.True(game.Shows("Banking history needs recovery"), game.Screen);
             Assert.Empty(Engine.Errors);
         }
 
