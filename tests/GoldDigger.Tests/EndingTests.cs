@@ -17,16 +17,6 @@ namespace GoldDigger.Tests
         const int RunBits = 0x807F;
         static GameProgressManager Progress => GameProgressManager.Instance;
         static T Find<T>() where T : Object => Object.FindAnyObjectByType<T>();
-        static string[] Screen => GuiScreen.Last.Split('\n');
-        static bool Shows(string text) => Screen.Any(line => line.Split(' ', 3) is [_, _, var shown] && shown == text);
-
-        static void Click(Game game, string button)
-        {
-            string line = Screen.First(l => l.StartsWith("button ", StringComparison.Ordinal) && l.EndsWith(" " + button, StringComparison.Ordinal));
-            int[] rect = line.Split(' ')[1].Split(',').Select(int.Parse).ToArray();
-            game.Run($"click {rect[0] + rect[2] / 2} {rect[1] + rect[3] / 2}");
-        }
-
         // Brings the vault run to its last coin by the game's own calls: the pile gives all but one coin to an intake and the bank
         // takes them, as a deposit machine's gold rush does (CoinFieldManager.ExtractGranular, GameProgressManager.BankWorldCoins).
         // The player then falls onto the vault floor, where the hatch is.
@@ -88,7 +78,7 @@ namespace GoldDigger.Tests
             game.Run("frames 2");
             Walk(game, "w", () => Flat(Player.position, machine.transform.position) < 1.9f, machine.transform.position);
             Face(game, machine.transform.position);
-            Assert.True(Shows("UI/InputPrompts/Keyboard & Mouse/Default/keyboard_e"));  // the deposit prompt is the E key alone
+            Assert.True(game.Shows("UI/InputPrompts/Keyboard & Mouse/Default/keyboard_e"));  // the deposit prompt is the E key alone
             game.Run("key down e", "seconds 1", "key up e", "frames 5");
         }
 
@@ -122,20 +112,20 @@ namespace GoldDigger.Tests
             Assert.True(podium.PresentationReady);
             Assert.True(podium.CoinDisplayPosition.y > 2f);
             Face(game, podium.CoinDisplayPosition);
-            Assert.True(Shows("Open the final coin lid"));
+            Assert.True(game.Shows("Open the final coin lid"));
             game.Run("key tap e", "frames 10");
             Assert.Equal(FinalCoinStage.Open, Progress.FinalCoinStage);
             Assert.Equal("Opening lid…", podium.Prompt);
             game.Run("seconds 1.5");
-            Assert.True(Shows("Take the final coin"));
+            Assert.True(game.Shows("Take the final coin"));
             game.Run("key tap e", "frames 2");
             Assert.Equal(FinalCoinStage.Carried, Progress.FinalCoinStage);
-            Assert.True(Shows("1 / 25"));
+            Assert.True(game.Shows("1 / 25"));
             Assert.False(Progress.IsComplete);
             BankFinalCoin(game);
             Assert.Equal(FinalCoinStage.Delivered, Progress.FinalCoinStage);
             Assert.Equal(GameProgressManager.TotalCoinGoal, Progress.TotalDepositedCoins);
-            foreach (string text in new[] { "Every last coin.", "Keep Playing", "Main menu", "View final build" }) Assert.True(Shows(text), text);
+            foreach (string text in new[] { "Every last coin.", "Keep Playing", "Main menu", "View final build" }) Assert.True(game.Shows(text), text);
             var saved = JsonUtility.FromJson<GameSaveData>(File.ReadAllText(SaveManager.DefaultSavePath));
             Assert.Equal(FinalCoinStage.Delivered, saved.finalCoinStage);
             Assert.Empty(Engine.Errors);
@@ -147,7 +137,7 @@ namespace GoldDigger.Tests
             using var game = new Game(GameNavigation.GameScene);
             Complete(game);
             double time = Progress.ExactPlayTimeSeconds;
-            Click(game, "Keep Playing");
+            game.Click("Keep Playing");
             var ending = Find<VaultCurseEnding>();
             Assert.True(ending.IsPlaying && ending.OwnsView);
             Assert.False(Find<FirstPersonController>().enabled);
@@ -156,7 +146,7 @@ namespace GoldDigger.Tests
             Assert.Equal(27, sigil.Length);
             Assert.True(sigil[0].transform.parent.GetComponent<Light>().intensity > 3f);
             Assert.Contains(ending.GetComponents<AudioSource>(), voice => voice.isPlaying && voice.clip.name == "Vault curse — rising rumble");
-            Assert.Contains(Screen, line => line.StartsWith("texture 0,0,1920,", StringComparison.Ordinal));
+            Assert.Contains(GuiScreen.Lines, line => line.StartsWith("texture 0,0,1920,", StringComparison.Ordinal));
             game.Run("seconds 3");
             Assert.True(ending.RefillPile.gameObject.activeInHierarchy);
             Assert.InRange(ending.RefillFraction, .1f, .9f);
@@ -180,17 +170,17 @@ namespace GoldDigger.Tests
             game.Run("seconds 3");
             Assert.Equal("Personal best uploaded to Steam.", SteamService.Instance.UploadStatus);
             Assert.Equal(RunBits, Progress.EarnedAchievementMask);
-            Click(game, "View final build");
-            Assert.True(Shows("Your final build"));
-            Click(game, "Back to results");
-            Click(game, "Main menu");
+            game.Click("View final build");
+            Assert.True(game.Shows("Your final build"));
+            game.Click("Back to results");
+            game.Click("Main menu");
             game.Run("seconds 3");
             Assert.Equal(GameNavigation.MenuScene, SceneManager.GetActiveScene().path);
             Assert.True(File.Exists(SaveManager.DefaultSavePath + ".completed"));
-            Assert.True(Shows(CollectorsRanking.FormatCoins(1000)));
-            Click(game, "Fastest runs");
+            Assert.True(game.Shows(CollectorsRanking.FormatCoins(1000)));
+            game.Click("Fastest runs");
             game.Run("seconds 3");
-            Assert.True(Shows(SpeedrunRanking.FormatTime(milliseconds)));
+            Assert.True(game.Shows(SpeedrunRanking.FormatTime(milliseconds)));
             // Steam takes achievements at most once every 65 s: the first coins' bits went at the start, the rest go now.
             game.Run("seconds 45");
             AssertAchieved(RunBits);
@@ -210,7 +200,7 @@ namespace GoldDigger.Tests
             game.Restart(GameNavigation.GameScene);
             game.Run("seconds 3");
             Assert.True(Progress.IsComplete);
-            Assert.True(Shows("Every last coin."));
+            Assert.True(game.Shows("Every last coin."));
             Assert.Equal("Personal best uploaded to Steam.", SteamService.Instance.UploadStatus);
             AssertAchieved(RunBits);
             Assert.Empty(Engine.Errors);

@@ -48,6 +48,15 @@ namespace GoldDigger.Tests
             Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", r[0] + r[2] * across, r[1] + r[3] / 2f));
         }
 
+        // Learns skills with every step before them, on the points of the testing loadout the proficiency browser offers.
+        public static void Learn(params SkillId[] skills)
+        {
+            GameProgressManager progress = GameProgressManager.Instance;
+            progress.SetTestingLoadout(true);
+            foreach (SkillId skill in skills)
+                foreach (SkillId step in progress.SkillLearningQueue(skill)) Assert.True(progress.TryLearnSkill(step), step.ToString());
+        }
+
         public void Dispose()
         {
             Engine.Shutdown();

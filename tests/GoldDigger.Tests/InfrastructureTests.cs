@@ -18,14 +18,6 @@ namespace GoldDigger.Tests
         static GameProgressManager Progress => GameProgressManager.Instance;
         static T One<T>() where T : Object => Object.FindAnyObjectByType<T>();
 
-        // Learns a skill with everything it needs, on the 1,000 points of the testing loadout.
-        static void Learn(params SkillId[] skills)
-        {
-            Progress.SetTestingLoadout(true);
-            foreach (SkillId skill in skills)
-                foreach (SkillId id in Progress.SkillLearningQueue(skill)) Assert.True(Progress.TryLearnSkill(id), id.ToString());
-        }
-
         static float Surface(Vector3 at) => One<CoinFieldManager>().TryGetColumn(at, out int x, out int z)
             ? One<CoinFieldManager>().GetColumnSurfacePosition(x, z).y : float.NegativeInfinity;
 
@@ -76,7 +68,7 @@ namespace GoldDigger.Tests
             game.Run("frames 30");
             Assert.Equal(GameNavigation.GameScene, SceneManager.GetActiveScene().path);
             var lift = One<CargoElevator>();
-            Learn(CargoElevator.ActivationSkill);
+            Game.Learn(CargoElevator.ActivationSkill);
             var player = Place(game, lift.transform.position + Vector3.up * .1f, 180f);
             var body = player.GetComponent<CharacterController>();
             game.Run("key tap e", "frames 2");
@@ -135,7 +127,7 @@ namespace GoldDigger.Tests
             Assert.False(game.Shows("Atlas cargo lift"));
             Assert.Equal(closed, topGate.localPosition);
 
-            Learn(CargoElevator.ActivationSkill);
+            Game.Learn(CargoElevator.ActivationSkill);
             game.Run("frames 30");
             Assert.Equal(LiftFloorState.Current, lift.GetFloorState(5));
             Assert.All(Enumerable.Range(0, 5), f => Assert.Equal(LiftFloorState.GoldBlocked, lift.GetFloorState(f)));
@@ -253,7 +245,7 @@ namespace GoldDigger.Tests
             Assert.Equal(0f, GameProgressManager.ChuteRateForRank(0));
             Assert.Equal(GameProgressManager.BaseChuteRate, GameProgressManager.ChuteRateForRank(1));
 
-            Learn(SkillCatalog.RootId(6));
+            Game.Learn(SkillCatalog.RootId(6));
             Assert.True(pipe.enabled);
             Assert.Equal(1, Progress.CoinChuteRank);
             Assert.Equal(GameProgressManager.BaseChuteRate, Progress.CurrentChuteRate);
@@ -265,7 +257,7 @@ namespace GoldDigger.Tests
             Assert.Equal(5, remaining - model.Remaining);
 
             Assert.False(Progress.TryActivateChuteOverdrive());
-            Learn(SkillCatalog.NodeId(6, 2, 1));
+            Game.Learn(SkillCatalog.NodeId(6, 2, 1));
             float rate = Progress.PassiveChuteRate;
             game.Run("key tap r");
             Assert.True(Progress.ChuteOverdriveActive);
@@ -289,13 +281,13 @@ namespace GoldDigger.Tests
             int remaining = One<CoinFieldManager>().Granular.Model.Remaining;
             game.Run("key down a", "seconds .6", "key up a", "key down d", "seconds .6", "key up d");
             Assert.Equal(0, Progress.CarriedCoins);
-            Learn(SkillCatalog.NodeId(3, 0, 8));
+            Game.Learn(SkillCatalog.NodeId(3, 0, 8));
             Assert.True(Progress.MagneticShoesUnlocked);
             game.Run("key down a", "seconds .6", "key up a", "key down d", "seconds .6", "key up d");
             Assert.True(Progress.CarriedCoins > 0);
             Assert.Equal(remaining - Progress.CarriedCoins, One<CoinFieldManager>().Granular.Model.Remaining);
 
-            Learn(SkillCatalog.NodeId(3, 2, 1));
+            Game.Learn(SkillCatalog.NodeId(3, 2, 1));
             Progress.CollectCoinsImmediately(Progress.CarryCapacity);
             int carried = Progress.CarriedCoins, money = Progress.Money;
             game.Run("seconds " + (salvage.PumpNextCycleSeconds + 1.1f).ToString(CultureInfo.InvariantCulture));
@@ -315,7 +307,7 @@ namespace GoldDigger.Tests
             Progress.CollectCoinsImmediately(Progress.CarryCapacity);
             salvage.Tick(60f, false, true);
             Assert.False(salvage.PumpCycleActive);
-            Learn(SkillCatalog.NodeId(3, 2, 1));
+            Game.Learn(SkillCatalog.NodeId(3, 2, 1));
             Assert.Equal(20f, Progress.BagPumpInterval);
             int batch = Progress.BagPumpBatch, money = Progress.Money;
             Assert.Equal(Mathf.Max(1, Mathf.FloorToInt(Progress.CarryCapacity * Progress.BagPumpFraction + .0001f)), batch);

@@ -25,14 +25,6 @@ namespace GoldDigger.Tests
         static int Click(GameProgressManager progress, Game game, string button = "left", int frames = 1)
             => Gain(progress, game, "mouse down " + button, "frames 1", "mouse up " + button, $"frames {frames}");
 
-        // The proficiency browser in testing mode: its points, each skill with the steps before it.
-        static void Learn(GameProgressManager progress, params SkillId[] skills)
-        {
-            progress.SetTestingLoadout(true);
-            foreach (SkillId skill in skills)
-                foreach (SkillId step in progress.SkillLearningQueue(skill)) Assert.True(progress.TryLearnSkill(step), step.ToString());
-        }
-
         [Fact]
         public void SkillTreeToolsScoopWithinReachUntilTheBagIsFullAndTheShovelPowerScoops()
         {
@@ -68,7 +60,7 @@ namespace GoldDigger.Tests
         {
             using var game = new Game(GameNavigation.GameScene);
             var (progress, tools) = Vault(game);
-            Learn(progress, SkillCatalog.NodeId(1, 0, 8), SkillId.GhostHands, SkillId.TwoHandedTechnique, SkillId.JackhammerPass,
+            Game.Learn(SkillCatalog.NodeId(1, 0, 8), SkillId.GhostHands, SkillId.TwoHandedTechnique, SkillId.JackhammerPass,
                 SkillId.ElectromagnetModule, SkillId.PocketBank);
             ToolDefinition hands = tools.GetEffectiveTool(ToolId.Hands);
             Assert.Equal(2 * hands.strength + 2 * progress.GhostCoinsPerGrab(hands), Gain(progress, game, "mouse down left", "seconds 1", "mouse up left"));

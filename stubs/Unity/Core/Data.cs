@@ -23,7 +23,7 @@ namespace UnityEngine
         {
             get
             {
-                string file = Path.Combine(UnityStandIn.Engine.PersistentDataPath, "PlayerPrefs.json");
+                string file = Path.Combine(UnityStandIn.Engine.DataFolder, "PlayerPrefs.json");
                 if (_values != null && _file == file) return _values;
                 _file = file;
                 _values = File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : new Dictionary<string, string>();

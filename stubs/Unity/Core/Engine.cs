@@ -33,22 +33,20 @@ namespace UnityStandIn
         public static int ExitCode { get; private set; }
         public static event Action FrameStarted;
 
-        public static string[] BuildScenes
-        {
-            get
-            {
-                string file = Path.Combine(AppContext.BaseDirectory, "BuildScenes.txt");
-                return File.Exists(file) ? File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray() : Array.Empty<string>();
-            }
-        }
+        static string[] _buildScenes;
+        public static string[] BuildScenes => _buildScenes ??= ReadBuildScenes(Path.Combine(AppContext.BaseDirectory, "BuildScenes.txt"));
+        static string[] ReadBuildScenes(string file)
+            => File.Exists(file) ? File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray() : Array.Empty<string>();
+
+        // Read anew each time: tests give each run its own folder.
+        internal static string DataFolder => Environment.GetEnvironmentVariable("GOLDDIGGER_DATA") is { Length: > 0 } folder ? folder
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "GoldDigger");
 
         public static string PersistentDataPath
         {
             get
             {
-                string folder = Environment.GetEnvironmentVariable("GOLDDIGGER_DATA");
-                if (string.IsNullOrEmpty(folder))
-                    folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "GoldDigger");
+                string folder = DataFolder;
                 Directory.CreateDirectory(folder);
                 return folder;
             }
@@ -63,10 +61,11 @@ namespace UnityStandIn
             UnityEngine.InputSystem.InputSystem.EngineReset(); GUIUtility.EngineReset(); Physics.EngineReset();
         }
 
-        // Unity's start: the load-type phases around the first scene, which is scene 0 of the build list unless one is named.
+        // Unity's start: the data folder exists, then the load-type phases around the first scene (scene 0 of the build list unless one is named).
         public static void Boot(Assembly game, string scenePath = null)
         {
             Reset();
+            Directory.CreateDirectory(DataFolder);
             var methods = game.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
                 .Where(m => m.attribute != null).ToList();
