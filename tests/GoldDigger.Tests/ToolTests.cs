@@ -44,14 +44,33 @@ namespace GoldDigger.Tests
             Assert.Equal(ToolId.Shovel, progress.EquippedTool);
             ToolDefinition shovel = tools.GetEffectiveTool(ToolId.Shovel);
             Assert.Equal(shovel.strength, Click(progress, game));
+            // Charging pauses normal scooping, and so does one pickup interval after the release.
             int power = Mathf.RoundToInt(shovel.strength * progress.PowerScoopCoins);
-            Assert.Equal(power, Gain(progress, game, "mouse down right", "seconds 0.7", "mouse up right", "frames 1"));
+            Assert.Equal(power, Gain(progress, game, "seconds 1.2", "mouse down right", "frames 1", "mouse down left", "seconds 0.7", "mouse up right", "frames 1"));
+            Assert.Equal(0, Gain(progress, game, $"seconds {shovel.interval - .1f}"));
+            Assert.True(Gain(progress, game, "seconds 0.2", "mouse up left") > 0);
             Assert.Equal(0, Gain(progress, game, "mouse down right", "seconds 0.7", "mouse up right", "frames 1"));
-            Assert.True(game.Shows("Power scoop · 5s"));
+            Assert.True(game.Shows("Power scoop · 4s"));
 
             progress.CollectCoinsImmediately(progress.AvailableCarrySpace);
             Assert.Equal(0, Gain(progress, game, "seconds 1", "mouse down left", "seconds 1.5", "mouse up left"));
             Assert.True(game.Shows("Bag full · Deposit at a hopper"));
+            Assert.Empty(Engine.Errors);
+        }
+
+        // Heavy Strike (branch 4) and Static Discharge (branch 5) fire within their guarantee of ready collections while Hands collect.
+        [Theory]
+        [InlineData(4, "HEAVY STRIKE\n+")]
+        [InlineData(5, "CHAIN\n+")]
+        public void LearnedPassivesStrikeWithinTheirGuaranteeWhileCollecting(int branch, string label)
+        {
+            using var game = new Game(GameNavigation.GameScene);
+            var (progress, tools) = Vault(game);
+            Game.Learn(SkillCatalog.NodeId(branch, 0, 2));
+            ToolDefinition hands = tools.GetEffectiveTool(ToolId.Hands);
+            int plain = Mathf.CeilToInt(8.5f / hands.interval) * hands.strength;
+            Assert.True(Gain(progress, game, "mouse down left", "seconds 8.5", "mouse up left") > plain);
+            Assert.Contains(tools.ProcWidgets, w => w.Text.StartsWith(label));
             Assert.Empty(Engine.Errors);
         }
 

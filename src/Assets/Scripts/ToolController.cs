@@ -50,8 +50,8 @@ namespace GoldDigger
         };
         private static readonly Color ProcGold = new Color(1f, .82f, .3f), ProcBlue = new Color(.45f, .9f, 1f);
 
-        // Item texts: DrillVac overheats past 2 s of heat for 3 s; the vacuum's repair takes 8 s; the thumper's harvest tops out at 82,000;
-        // the prism's direct hit is half its four-bounce blast and it explodes on contact five; the grenade stores its capacity in about 6 s.
+        // From the item texts: DrillVac overheats past 2 s of heat for 3 s; the vacuum's repair takes 8 s; the thumper's harvest tops out
+        // at 82,000; the prism's direct hit is half its four-bounce blast. The other numbers are this class's own choices.
         private const float DrillHeatLimit = 2f, DrillOverheat = 3f, VacuumRepair = 8f, VacuumZoneWidth = .24f;
         private const int ThumperMaximum = 82000, PrismMaximumContacts = 5, FanPellets = 5;
         private const float OrbSpeed = 30f, OrbGrowth = .6f, OrbMaximumRadius = .9f, TrapFillSeconds = 6f, TrapPickupRange = 1.6f, TrapReturnSpeed = 18f;
@@ -79,9 +79,9 @@ namespace GoldDigger
         private Vector3? _tether;
         private ToolId _beforeStation = ToolId.Hands, _equipped = ToolId.Hands;
         private float _nextUse, _useInterval = 1f, _nextGhost, _gripStart = -1f, _gripReady, _lastGrip, _chargeStart = -1f, _shovelReady, _pulseReady;
-        private float _heat, _overheatUntil, _pressure, _suctionSince, _stationTick, _trapTick, _trapSince, _relocateHeld, _unloadCredit;
-        private int _sequence, _gripStreak, _gloveIndex;
-        private bool _suction, _placing, _placeValid, _trapReturning, _slamPending, _unloading;
+        private float _heavyReady, _chainReady, _heat, _overheatUntil, _pressure, _suctionSince, _stationTick, _trapTick, _trapSince, _relocateHeld, _unloadCredit;
+        private int _sequence, _gripStreak, _gloveIndex, _heavyCollections, _chainCollections;
+        private bool _striking, _suction, _placing, _placeValid, _trapReturning, _slamPending, _unloading;
 
         public IReadOnlyList<ProcWidget> ProcWidgets => _procWidgets;
         public EquipmentReadout Readout { get; private set; } = new EquipmentReadout { Progress = -1f };
@@ -135,6 +135,7 @@ namespace GoldDigger
             ToolDefinition effective = _progress.ApplyToolSkills(Array.Find(_tuning, t => t.id == tool));
             effective.reach *= _progress.ToolRangeMultiplier;
             effective.radius *= _progress.PickupRadiusMultiplier;
+            if (tool == ToolId.Shovel) effective.radius = Mathf.Min(effective.radius, _progress.ShovelScoopRadiusCap);
             return effective;
         }
 
@@ -281,7 +282,7 @@ namespace GoldDigger
                 case CollectorPattern.PocketBank: PlaceStation(held, hit); break;
                 case CollectorPattern.DownwardDrill: Drill(tool, held, now, dt); break;
                 default:
-                    if (!want || now < _nextUse) break;
+                    if (!want || now < _nextUse || _chargeStart >= 0f) break;
                     _useInterval = tool.interval;
                     _nextUse = now + tool.interval;
                     if (!_progress.IsCarryFull || pattern is CollectorPattern.GroundPulse or CollectorPattern.Grenade) Use(tool, pattern);
@@ -348,7 +349,7 @@ namespace GoldDigger
                     : collider.TryGetComponent(out PhysicsBurstCoin burst) &&
                       burst.BeginPickup(Intake, _coins, _progress, _audio, _hud, tool.id, tool.flightDuration))
             {
-                Collected(tool, 1);
+                Collected(tool, 1, _target.point);
                 return 1;
             }
             if (!OnPile(collider)) return 0;
@@ -640,6 +641,7 @@ namespace GoldDigger
             if (held && !(jackhammer && PowerScoopCharge >= 1f)) return;
             bool charged = PowerScoopCharge >= 1f;
             _chargeStart = -1f;
+            _nextUse = Mathf.Max(_nextUse, now + shovel.interval * _progress.PowerScoopRecovery);
             PowerScoopCharge = 0f;
             if (!charged) return;
             if (jackhammer) { Leap(); return; }
@@ -663,19 +665,68 @@ namespace GoldDigger
             _sequence++;
         }
 
-        // Magnetic pulse: chains fan out from the aimed point, sharing the pulse's coins per bounce.
+        // Magnetic pulse: a lightning storm from the aimed point.
         private void Pulse(ToolDefinition magnet, float now)
         {
             if (!CoinTargetInRange) return;
             PickupEffectStats stats = _progress.MagnetPulseEffects(magnet);
+            Particles.Magnetic(Intake.position, _target.point, stats.ChainRadius, true);
+            Lightning(magnet, _target.point, stats, true);
+            _pulseReady = now + _progress.MagnetPulseCooldown;
+        }
+
+        // Chains fan out from the point, sharing the coins of each bounce; each keeps jumping while the continue chance rolls.
+        private void Lightning(ToolDefinition tool, Vector3 start, PickupEffectStats stats, bool pulse)
+        {
             int forks = Mathf.Max(1, stats.ChainForks), bounces = stats.ChainJumps;
             while (bounces < 32 && UnityEngine.Random.value < _progress.ChainContinueChance) bounces++;
             int share = Mathf.CeilToInt(stats.ChainCoins / (float)forks);
-            Vector3 start = _target.point;
-            Particles.Magnetic(Intake.position, start, stats.ChainRadius, true);
+            _striking = true;
             for (int fork = 0; fork < forks; fork++)
-                Chain(magnet, start, Quaternion.AngleAxis(360f * fork / forks, Vector3.up) * FlatForward, bounces, stats.ChainRadius, stats.ChainRange, share, true);
-            _pulseReady = now + _progress.MagnetPulseCooldown;
+                Chain(tool, start, Quaternion.AngleAxis(360f * fork / forks, Vector3.up) * FlatForward, bounces, stats.ChainRadius, stats.ChainRange, share, pulse);
+            _striking = false;
+        }
+
+        // Heavy Strike and Static Discharge: while ready, each successful collection rolls them; a strike starts its recovery.
+        private void Passives(ToolDefinition tool, Vector3 point)
+        {
+            float now = Time.time;
+            bool heavy = _progress.HeavyStrikeUnlocked && now >= _heavyReady
+                && Roll(ref _heavyCollections, _progress.HeavyStrikeReadyCollections(tool), _progress.HeavyStrikeRollChance(tool));
+            bool lightning = _progress.StaticDischargeUnlocked && now >= _chainReady
+                && Roll(ref _chainCollections, ChainGuarantee(tool), GameProgressManager.EffectRollChance(_progress.LightningChance, tool, true));
+            if (!heavy && !lightning) return;
+            PickupEffectStats stats = _progress.PickupEffectsForStats(tool);
+            float power = _progress.ToolProcPower(tool.id), recovery = _progress.ToolProcRecovery(tool.id);
+            if (heavy)
+            {
+                _heavyReady = now + stats.HeavyRecovery * recovery;
+                int coins = Mathf.RoundToInt(stats.HeavyCoins * power);
+                Vector3 at = point, heading = FlatForward;
+                Strike(tool, at, stats.HeavyRadius, coins, "HEAVY STRIKE");
+                if (_progress.AftershockUnlocked && NextPatch(ref at, ref heading, stats.HeavyRadius)) Strike(tool, at, stats.HeavyRadius, coins, "AFTERSHOCK");
+            }
+            if (!lightning) return;
+            _chainReady = now + stats.ChainRecovery * recovery;
+            stats.ChainCoins = Mathf.RoundToInt(stats.ChainCoins * power);
+            Lightning(tool, point, stats, false);
+        }
+
+        // The collection counts toward the guarantee; the effect fires on its chance, or surely once the guarantee is reached.
+        private static bool Roll(ref int collections, int guarantee, float chance)
+        {
+            if (++collections < guarantee && UnityEngine.Random.value >= chance) return false;
+            collections = 0;
+            return true;
+        }
+
+        private int ChainGuarantee(ToolDefinition tool) => GameProgressManager.EffectGuarantee(_progress.ChainGuarantee, tool, true);
+
+        private void Strike(ToolDefinition tool, Vector3 point, float radius, int coins, string label)
+        {
+            _striking = true;
+            Impact(point, radius, label, Harvest(tool, coins, r => Fly(_coins.ExtractGranular(point, radius, r, _feedback), tool)));
+            _striking = false;
         }
 
         // The Pocket Bank: hold to preview, release on open ground within reach to place it; then the previous tool comes back.
@@ -780,9 +831,10 @@ namespace GoldDigger
         {
             int actual = _progress.CommitCarryReservation(reservation, removed);
             if (actual <= 0) return 0;
-            Collected(tool, actual);
+            Vector3 point = _feedback.Count > 0 ? _feedback[0].Position : _aimPoint;
             _audio?.PlayCollection(actual, tool.id);
             _hud?.ShowPickup(actual);
+            if (!_striking) Collected(tool, actual, point);
             return actual;
         }
 
@@ -797,11 +849,13 @@ namespace GoldDigger
 
         private bool OnPile(Collider collider) => _pile != null && collider.GetComponentInParent<GranularCoinPile>() == _pile;
 
-        private void Collected(ToolDefinition tool, int amount)
+        // A successful collection: it animates the tool, builds Flow and rolls the learned passives.
+        private void Collected(ToolDefinition tool, int amount, Vector3 point)
         {
             _sequence++;
             _progress.RecordHandPickup(amount, Time.time, tool.interval);
             if (_held != null) _held.PlayScoop();
+            Passives(tool, point);
         }
 
         private void Impact(Vector3 point, float radius, string label, int coins)
@@ -878,6 +932,13 @@ namespace GoldDigger
                     break;
             }
             if (_chargeStart >= 0f) readout.Progress = PowerScoopCharge;
+            else if (readout.Progress < 0f && pattern != CollectorPattern.PocketBank && (_progress.HeavyStrikeUnlocked || _progress.StaticDischargeUnlocked))
+            {
+                // Segments: the ready collections toward Heavy Strike's guarantee (Static Discharge's when only it is learned).
+                bool heavy = _progress.HeavyStrikeUnlocked;
+                readout.Segments = heavy ? _progress.HeavyStrikeReadyCollections(tool) : ChainGuarantee(tool);
+                readout.Progress = (heavy ? _heavyCollections : _chainCollections) / (float)readout.Segments;
+            }
             string secondary = SecondaryLabel(tool.id, now);
             if (secondary != null && (CoinTargetInRange || _chargeStart >= 0f))
             {
