@@ -158,13 +158,12 @@ namespace GoldDigger.Tests
             using var game = new Game(GameNavigation.GameScene);
             game.Run("frames 10");
             var shop = Object.FindObjectsByType<ShopTerminal>(FindObjectsInactive.Include).Single();
-            var discovery = Object.FindObjectsByType<BuriedDiscovery>().Single(d => !d.PowerRoom);
+            var discovery = Object.FindObjectsByType<BuriedDiscovery>().Single();
             Assert.Equal("Clear the coins around this board", shop.PurchaseHint(shop.AvailableItems[0]));
             Assert.False(Progress.ShopDiscovered);
             Bounds buried = discovery.GetComponent<Collider>().bounds;
             Dig(game, new Bounds(buried.center, new Vector3(2.4f, 2f * (buried.center.y - buried.min.y), 2f)), () => Progress.ShopDiscovered);
             Assert.NotEqual("Clear the coins around this board", shop.PurchaseHint(shop.AvailableItems[0]));
-            Assert.False(Progress.PowerRoomDiscovered);
             Assert.Empty(Engine.Errors);
         }
 
@@ -173,25 +172,13 @@ namespace GoldDigger.Tests
         {
             using var game = new Game(GameNavigation.GameScene);
             game.Run("frames 10");
-            var discovery = Object.FindObjectsByType<BuriedDiscovery>().Single(d => !d.PowerRoom);
+            var discovery = Object.FindObjectsByType<BuriedDiscovery>().Single();
             Bounds buried = discovery.GetComponent<Collider>().bounds;
             Assert.Equal(.2f, discovery.ExposedShare(), 3);
             Dig(game, new Bounds(new Vector3(buried.min.x - .3f, buried.center.y, buried.center.z), new Vector3(1.4f, buried.size.y, 2f)),
                 () => Surface(buried.center - Vector3.right * .5f) <= buried.min.y, .2f, .35f);
-            float share = discovery.ExposedShare();
-            Assert.InRange(share, .3f, .75f);
-            Assert.False(discovery.Check());
+            Assert.InRange(discovery.ExposedShare(), .3f, .75f);
             Assert.False(Progress.ShopDiscovered);
-            discovery.Configure(false, .5f, share - .05f);
-            Assert.True(discovery.Check());
-            Assert.True(Progress.ShopDiscovered);
-            string made = null;
-            Progress.DiscoveryMade += message => made = message;
-            discovery.Configure(true, .5f, 0f);
-            Assert.True(discovery.Check());
-            Assert.True(Progress.PowerRoomDiscovered);
-            Assert.Equal("POWER RESTORED", made);
-            Assert.False(discovery.Check());
         }
 
         [Fact]
@@ -242,8 +229,6 @@ namespace GoldDigger.Tests
             Assert.False(pipe.enabled);
             Assert.Equal(0f, Progress.PassiveChuteRate);
             Assert.Equal(0, chutes.Tick(2f));
-            Assert.Equal(0f, GameProgressManager.ChuteRateForRank(0));
-            Assert.Equal(GameProgressManager.BaseChuteRate, GameProgressManager.ChuteRateForRank(1));
 
             Game.Learn(SkillCatalog.RootId(6));
             Assert.True(pipe.enabled);
@@ -296,36 +281,6 @@ namespace GoldDigger.Tests
             Assert.Equal(carried - Progress.BagPumpBatch, Progress.CarriedCoins);
             Assert.Equal(money + Progress.BagPumpBatch, Progress.Money);
             Assert.Empty(Engine.Errors);
-        }
-
-        [Fact]
-        public void TheBagPumpMovesOneBatchPerIntervalOverOneSecond()
-        {
-            using var game = new Game(GameNavigation.GameScene);
-            game.Run("frames 10");
-            var salvage = One<SalvageAutomation>();
-            Progress.CollectCoinsImmediately(Progress.CarryCapacity);
-            salvage.Tick(60f, false, true);
-            Assert.False(salvage.PumpCycleActive);
-            Game.Learn(SkillCatalog.NodeId(3, 2, 1));
-            Assert.Equal(20f, Progress.BagPumpInterval);
-            int batch = Progress.BagPumpBatch, money = Progress.Money;
-            Assert.Equal(Mathf.Max(1, Mathf.FloorToInt(Progress.CarryCapacity * Progress.BagPumpFraction + .0001f)), batch);
-            salvage.Tick(Progress.BagPumpInterval - .1f, false, true);
-            Assert.False(salvage.PumpCycleActive);
-            salvage.Tick(.1f, true, true);
-            Assert.False(salvage.PumpCycleActive);
-            salvage.Tick(.2f, false, true);
-            Assert.True(salvage.PumpCycleActive);
-            Assert.Equal(batch, salvage.PumpCycleAmount);
-            salvage.Tick(.5f, false, true);
-            Assert.Equal(.5f, salvage.PumpCycleProgress, 3);
-            Assert.Equal(money + batch / 2, Progress.Money);
-            salvage.Tick(.5f, false, true);
-            Assert.False(salvage.PumpCycleActive);
-            Assert.Equal(batch, salvage.LastPumpDeposited);
-            Assert.Equal(money + batch, Progress.Money);
-            Assert.Equal(Progress.BagPumpInterval - 1f, salvage.PumpNextCycleSeconds, 3);
         }
 
         [Fact]

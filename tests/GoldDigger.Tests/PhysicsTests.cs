@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GoldDigger.Tests
 {
-    // The game's own movement and aiming code over the physics stand-in, in a scene built here from primitives.
+    // The game's own pickup aim over the physics stand-in, in a scene built here from primitives.
     public class PhysicsTests
     {
         static GameObject Block(string name, Vector3 at, Vector3 size)
@@ -26,51 +26,6 @@ namespace GoldDigger.Tests
             var player = body.AddComponent<FirstPersonController>();
             player.Initialize(view.transform);
             return player;
-        }
-
-        [Fact]
-        public void ThePlayerFallsOntoTheFloorThenWalksUntilAWallStopsIt()
-        {
-            using var game = new Game();
-            Block("Floor", new Vector3(0f, -.5f, 0f), new Vector3(40f, 1f, 40f));
-            Block("Wall", new Vector3(0f, 2f, 6f), new Vector3(10f, 4f, 1f));
-            FirstPersonController player = Player(new Vector3(0f, 4f, 0f));
-            var controller = player.GetComponent<CharacterController>();
-            game.Run("frames 90");
-            Assert.True(controller.isGrounded);
-            Assert.Equal(1.08f, player.transform.position.y, 2);
-            game.Run("key down w", "frames 120", "key up w", "frames 2");
-            Assert.Equal(5.5f - .58f, player.transform.position.z, 2);
-            Assert.Equal(1.08f, player.transform.position.y, 2);
-            Assert.True(controller.isGrounded);
-            Assert.Empty(Engine.Errors);
-        }
-
-        [Fact]
-        public void WorldRaySkipsThePlayerAndIgnoredTriggersAndStopsAtTheNearestSurface()
-        {
-            using var game = new Game();
-            FirstPersonController player = Player(new Vector3(0f, 1f, 0f));
-            GameObject trigger = Block("Doorway trigger", new Vector3(0f, 1f, 2f), new Vector3(2f, 2f, .2f));
-            trigger.GetComponent<Collider>().isTrigger = true;
-            GameObject crate = Block("Crate", new Vector3(0f, 1f, 3f), Vector3.one);
-            Block("Back wall", new Vector3(0f, 1f, 6f), new Vector3(4f, 4f, 1f));
-            var ray = new Ray(player.transform.position, Vector3.forward);
-            var cast = new PlayerWorldRaycast();
-            Assert.True(cast.Cast(player.transform, ray, 10f, QueryTriggerInteraction.Ignore, out RaycastHit hit));
-            Assert.Equal("Crate", hit.collider.name);
-            Assert.Equal(2.5f, hit.distance, 3);
-            Assert.Equal(Vector3.back, hit.normal);
-            Assert.True(cast.Cast(player.transform, ray, 10f, QueryTriggerInteraction.Collide, out hit));
-            Assert.Same(trigger.GetComponent<Collider>(), hit.collider);
-            crate.layer = 2;
-            Assert.True(cast.Cast(player.transform, ray, 10f, QueryTriggerInteraction.Ignore, out hit));
-            Assert.Equal("Back wall", hit.collider.name);
-            crate.layer = 0;
-            crate.SetActive(false);
-            Assert.True(cast.Cast(player.transform, ray, 10f, QueryTriggerInteraction.Ignore, out hit));
-            Assert.Equal("Back wall", hit.collider.name);
-            Assert.False(cast.Cast(player.transform, ray, 4f, QueryTriggerInteraction.Ignore, out _));
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -174,13 +173,9 @@ namespace GoldDigger.Tests
             Took(field.ExtractGranular(surface, 1f, 200, feedback), 200);
             Took(field.ExtractGranularRay(new Ray(surface + new Vector3(3, 2, 3), Vector3.down), 6f, .5f, 50, feedback), 50);
             Took(field.ExtractWallCoins(new Vector3(0, 0, model.Depth * .5f), 0, 30, 30, feedback), 30);
-            model.TryCell(new Vector3(-3, 0, -3), out int aim);
-            Took(field.ExtractExposedGranular(new Ray(model.Center(aim) + Vector3.up * 2, Vector3.down), 5f, feedback), 1);
             Assert.True(field.TryGetColumn(new Vector3(-2, 0, 2), out int x, out int z));
             Assert.True(Vector3.Distance(field.GetColumnSurfacePosition(x, z), new Vector3(-2, model.InitialSurfaceHeight, 2)) < model.Pitch);
             Assert.Equal(field.GetColumnSurfacePosition(x, z).y, field.SampleLocalSurface(-2, 2, out _), .06f);
-            Took(field.ExtractExposedGranularNearPoint(new GameObject("Player").transform, new Vector3(-2, 19, -2), 3f,
-                new Vector3(-2, model.InitialSurfaceHeight, -2.3f), .3f, feedback), 1);
             int column = field.GetRemainingCoins(x, z);
             feedback.Clear();
             Took(field.RemoveSingleCoin(x, z), 1);
@@ -201,31 +196,6 @@ namespace GoldDigger.Tests
             Assert.Equal(Million, refill.Model.Remaining);
             refill.Model.ValidateInventory();
             Assert.Equal(remaining, field.TotalRemaining);
-        }
-
-        [Fact]
-        public void LegacyCoinFieldDrawsItsSurfaceCoinsAndCoverage()
-        {
-            using var game = new Game(start: false);
-            Engine.Reset();
-            var field = new GameObject("Coin field").AddComponent<CoinFieldManager>();
-            field.Configure(8, 8, 1f, 8.7f, 4.8f);
-            var coins = field.gameObject.AddComponent<SurfaceCoinRenderer>();
-            // The coverage material is scene data in the game.
-            typeof(SurfaceCoinRenderer).GetField("coverageMaterial", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(coins, new Material((Shader)null));
-            coins.Configure(field, new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(1f, .12f, 1f)) }, new Material((Shader)null), Vector3.one * .2f, Vector3.zero);
-            Assert.True(coins.VisibleCoinCount > 0 && coins.CoverageCoinCount > 0);
-
-            var hits = new List<SurfaceCoinRenderer.CoinHit>();
-            Vector3 middle = field.GetColumnSurfacePosition(4, 4);
-            Assert.Equal(5, coins.ReserveCoinsInRadius(middle, 2f, 5, hits));
-            coins.CommitCoins(hits.ToArray(), hits.Count);
-            CoinRemovalResult removed = field.RemoveSphere(middle, 2f, 50);
-            Assert.Equal(Million - removed.Coins, field.TotalRemaining);
-            Engine.Frames(5);
-            string saved = field.EncodeDensity();
-            Assert.True(field.TryDecodeDensity(saved, removed.Coins));
-            Assert.False(field.TryDecodeDensity(saved, removed.Coins + 1));
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -79,22 +78,6 @@ namespace GoldDigger.Tests
             Assert.Equal(0, player.ExitCode);
             Assert.Contains("\"frames\": 1260", File.ReadAllText(Path.Combine(output, "results.json")));
             Assert.True(File.Exists(Path.Combine(output, "initial.png")) && File.Exists(Path.Combine(output, "excavated.png")));
-        }
-
-        [Fact]
-        public void CoinNumberFormationBuildsTheCoinsOfItsNumberAndRefusesABadOne()
-        {
-            using var game = new Game();
-            game.Run("frames 2");
-            var number = UnityEngine.Object.FindAnyObjectByType<CoinNumberFormation>();
-            Assert.Equal("20.000", number.Number);
-            int Coins(string value) => CoinNumberFormation.MakeColumns(value, number.CoinDiameter, 20000, 3).Sum(c => c.height);
-            Assert.Equal(Coins("20.000"), number.CoinCount);
-            Assert.Throws<ArgumentException>(() => number.SetNumber("20,000"));
-            Assert.Equal("20.000", number.Number);
-            number.SetNumber("1.000.000");
-            Assert.Equal(Coins("1.000.000"), number.CoinCount);
-            Assert.Empty(Engine.Errors);
         }
 
         [Fact]

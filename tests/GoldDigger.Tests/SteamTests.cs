@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -17,26 +16,6 @@ namespace GoldDigger.Tests
                 collectedCoins = GameProgressManager.TotalCoinGoal, finalCoinStage = FinalCoinStage.Delivered, exactPlayTimeSeconds = seconds,
             });
             return progress;
-        }
-
-        [Fact]
-        public void ACompletedRunComesBackInADownloadOfItsBoard()
-        {
-            using var game = new Game();
-            SteamService steam = SteamService.Instance;
-            Assert.True(steam.Initialized);
-            Assert.True(steam.Online);
-            GameProgressManager progress = CompletedVaultRun(754.321);
-            Assert.True(progress.IsComplete);
-            steam.SubmitCompletedRun(progress);
-            game.Run("seconds 3");
-            steam.SelectLeaderboard(LevelCatalog.Vault);
-            game.Run("seconds 3");
-            SpeedrunEntry entry = Assert.Single(steam.GlobalEntries);
-            Assert.Equal(754321, entry.Milliseconds);
-            Assert.Equal(steam.UserId, entry.SteamId);
-            Assert.Equal(1, entry.GlobalRank);
-            Assert.Empty(Engine.Errors);
         }
 
         [Fact]

@@ -16,7 +16,6 @@ namespace GoldDigger
     {
         const int Magic = 0x4C495047, Version = 1, SettleSteps = 1000;
         readonly World _world;
-        readonly bool _ownsWorld;
         readonly GranularFlowSystem _flow;
         readonly int[] _initialLayerCounts;
         NativeArray<Entity> _cells;
@@ -30,6 +29,7 @@ namespace GoldDigger
         int _phase;
         bool _atRest;
 
+        // The pile makes and owns its World: every caller passes none.
         public GranularPileModel(int size, float pitch, float rise, int initialCoins, int firstId,
             World world = null, PileSupportGeometry geometry = null)
         {
@@ -59,8 +59,7 @@ namespace GoldDigger
             PackedRise = PackRise();
             _initialLayerCounts = InitialLayers();
 
-            _world = world ?? new World("Granular pile");
-            _ownsWorld = world == null;
+            _world = new World("Granular pile");
             _flow = _world.CreateSystemManaged<GranularFlowSystem>();
             _cells = new NativeArray<Entity>(columns, Allocator.Persistent);
             for (int column = 0; column < columns; column++)
@@ -554,12 +553,7 @@ namespace GoldDigger
         {
             if (!IsCreated) return;
             IsCreated = false;
-            if (_ownsWorld) _world.Dispose();
-            else
-            {
-                for (int column = 0; column < _cells.Length; column++) _world.EntityManager.DestroyEntity(_cells[column]);
-                _world.DestroySystemManaged(_flow);
-            }
+            _world.Dispose();
             _cells.Dispose(); _counts.Dispose(); _layerCounts.Dispose(); _layerColumns.Dispose(); _starts.Dispose(); _sideStarts.Dispose();
             _moved.Dispose(); _bases.Dispose(); _ceilings.Dispose(); _poses.Dispose(); _sides.Dispose();
             if (_positions.IsCreated) { _positions.Dispose(); _valid.Dispose(); }

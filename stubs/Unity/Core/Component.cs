@@ -16,7 +16,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string value) => gameObject.CompareTag(value);
     }
 
     public class Behaviour : Component
@@ -39,13 +38,9 @@ namespace UnityEngine
     {
         internal bool Awoken, Started, Enabled;
         internal int Order, Serial;
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => UnityStandIn.Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => UnityStandIn.Engine.StopCoroutine(routine);
-        public void StopAllCoroutines() => UnityStandIn.Engine.StopCoroutines(this);
         public void Invoke(string methodName, float time) => UnityStandIn.Engine.Invoke(this, methodName, time);
-        public void CancelInvoke() => UnityStandIn.Engine.CancelInvoke(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -59,9 +54,6 @@ namespace UnityEngine
         internal bool Done;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; Stack.Push(routine); }
     }
-    public sealed class WaitForSeconds : YieldInstruction { public readonly float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public class WaitForSecondsRealtime : YieldInstruction
     {
         public float waitTime { get; set; }

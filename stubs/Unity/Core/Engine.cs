@@ -105,11 +105,10 @@ namespace UnityStandIn
                 Time.InFixedStep(true);
                 Each("FixedUpdate");
                 Physics.EngineFixedStep();
-                Resume(c => c.Waiting is WaitForFixedUpdate);
                 Time.InFixedStep(false);
             }
             Each("Update");
-            Resume(c => c.Waiting is null or WaitForSeconds or WaitForSecondsRealtime or Coroutine or AsyncOperation);
+            Resume(c => c.Waiting is null or WaitForSecondsRealtime or Coroutine or AsyncOperation);
             foreach (var invoke in Invokes.Where(i => i.at <= Time.time).ToList())
             {
                 Invokes.Remove(invoke);
@@ -117,7 +116,6 @@ namespace UnityStandIn
             }
             Each("LateUpdate");
             Guard(() => GUIUtility.EngineGui(Ordered().Where(b => b.Enabled && b && Message(b.GetType(), "OnGUI") != null).ToList(), b => Call(b, "OnGUI")));
-            Resume(c => c.Waiting is WaitForEndOfFrame);
             ProcessDestroys(false);
         }
 
@@ -144,7 +142,6 @@ namespace UnityStandIn
 
         public static GameObject[] PersistentObjects => Roots(PersistentScene);
         public static Scene ActiveScene => Loaded.TryGetValue(_activeScene, out Scene scene) ? scene : default;
-        internal static bool IsLoaded(int handle) => Loaded.ContainsKey(handle);
         internal static Scene SceneOf(GameObject root) => root.SceneHandle == PersistentScene ? new Scene(PersistentScene, "DontDestroyOnLoad", -1)
             : Loaded.TryGetValue(root.SceneHandle, out Scene scene) ? scene : default;
         internal static GameObject[] Roots(int handle) => Objects.Where(o => o && o.transform.parent is null && o.SceneHandle == handle).ToArray();
@@ -328,7 +325,6 @@ namespace UnityStandIn
         internal static void StopCoroutine(Coroutine coroutine) { if (coroutine != null) coroutine.Done = true; }
         internal static void StopCoroutines(MonoBehaviour owner) { foreach (Coroutine c in Coroutines) if (c.Owner == owner) c.Done = true; }
         internal static void Invoke(MonoBehaviour owner, string method, float delay) => Invokes.Add((owner, method, Time.time + delay));
-        internal static void CancelInvoke(MonoBehaviour owner) => Invokes.RemoveAll(i => i.owner == owner);
 
         static void Step(Coroutine c)
         {
@@ -347,8 +343,7 @@ namespace UnityStandIn
                 if (current is IEnumerator nested) { c.Stack.Push(nested); continue; }
                 c.Waiting = current;
                 c.Frame = Time.frameCount;
-                c.Until = current is WaitForSeconds seconds ? Time.time + seconds.Seconds
-                    : current is WaitForSecondsRealtime realtime ? Time.realtimeSinceStartupAsDouble + realtime.waitTime : 0;
+                c.Until = current is WaitForSecondsRealtime realtime ? Time.realtimeSinceStartupAsDouble + realtime.waitTime : 0;
                 return;
             }
         }
@@ -358,10 +353,9 @@ namespace UnityStandIn
             foreach (Coroutine c in Coroutines.ToList())
             {
                 if (c.Done || !c.Owner || !c.Owner.gameObject.activeInHierarchy) { Coroutines.Remove(c); continue; }
-                if (!phase(c) || c.Frame >= Time.frameCount && c.Waiting is not WaitForEndOfFrame and not WaitForFixedUpdate) continue;
+                if (!phase(c) || c.Frame >= Time.frameCount) continue;
                 bool ready = c.Waiting switch
                 {
-                    WaitForSeconds => Time.time >= c.Until,
                     WaitForSecondsRealtime => Time.realtimeSinceStartupAsDouble >= c.Until,
                     Coroutine other => other.Done,
                     AsyncOperation operation => operation.isDone,

@@ -40,7 +40,6 @@ namespace UnityEngine
             _activeSelf = value;
             if (was != activeInHierarchy) UnityStandIn.Engine.ActiveChanged(this);
         }
-        public bool CompareTag(string value) => tag == value;
         internal void SetActiveQuietly(bool value) => _activeSelf = value;
 
         void Attach(Component component)

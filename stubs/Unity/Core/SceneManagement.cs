@@ -16,8 +16,6 @@ namespace UnityEngine.SceneManagement
         public string path { get; }
         public string name { get; }
         public int buildIndex { get; }
-        public bool isLoaded => UnityStandIn.Engine.IsLoaded(handle);
-        public bool IsValid() => handle != 0;
         public static bool operator ==(Scene lhs, Scene rhs) => lhs.handle == rhs.handle;
         public static bool operator !=(Scene lhs, Scene rhs) => lhs.handle != rhs.handle;
         public override bool Equals(object other) => other is Scene scene && scene.handle == handle;
@@ -30,7 +28,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static Scene GetActiveScene() => UnityStandIn.Engine.ActiveScene;
         public static AsyncOperation LoadSceneAsync(string sceneName) => UnityStandIn.Engine.RequestScene(sceneName);
-        public static void LoadScene(string sceneName) => UnityStandIn.Engine.RequestScene(sceneName);
         internal static void RaiseLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
         internal static void ClearHandlers() => sceneLoaded = null;
     }

@@ -30,24 +30,16 @@ namespace Unity.Entities
             return system;
         }
 
-        public void DestroySystemManaged(SystemBase system) { _systems.Remove(system); system.World = null; }
         public void Dispose() { foreach (SystemBase system in _systems) system.World = null; _systems.Clear(); EntityManager.Clear(); }
     }
 
     public sealed class EntityManager
     {
-        readonly Dictionary<Type, IStore> _stores = new Dictionary<Type, IStore>();
+        readonly Dictionary<Type, object> _stores = new Dictionary<Type, object>();
         readonly List<int> _versions = new List<int>();
 
         public Entity CreateEntity() { _versions.Add(1); return new Entity { Index = _versions.Count - 1, Version = 1 }; }
         bool Exists(Entity entity) => (uint)entity.Index < (uint)_versions.Count && _versions[entity.Index] == entity.Version;
-
-        public void DestroyEntity(Entity entity)
-        {
-            Check(entity);
-            _versions[entity.Index]++;
-            foreach (IStore store in _stores.Values) store.Remove(entity.Index);
-        }
 
         public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : unmanaged, IBufferElementData
         {
@@ -69,15 +61,12 @@ namespace Unity.Entities
 
         internal List<List<T>> Store<T>() where T : unmanaged
         {
-            if (!_stores.TryGetValue(typeof(T), out IStore store)) _stores[typeof(T)] = store = new BufferStore<T>();
-            return (BufferStore<T>)store;
+            if (!_stores.TryGetValue(typeof(T), out object store)) _stores[typeof(T)] = store = new List<List<T>>();
+            return (List<List<T>>)store;
         }
 
         internal void Clear() { _stores.Clear(); _versions.Clear(); }
         void Check(Entity entity) { if (!Exists(entity)) throw new ArgumentException("The entity does not exist."); }
-
-        interface IStore { void Remove(int index); }
-        sealed class BufferStore<T> : List<List<T>>, IStore { void IStore.Remove(int index) { if (index < Count) this[index] = null; } }
     }
 
     public abstract class SystemBase

@@ -11,7 +11,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] _vertices = Array.Empty<Vector3>(), _normals = Array.Empty<Vector3>();
-        Color[] _colors = Array.Empty<Color>();
         readonly Vector2[][] _uvs = new Vector2[8][];
         readonly List<(int[] indices, MeshTopology topology)> _subMeshes = new List<(int[], MeshTopology)> { (Array.Empty<int>(), MeshTopology.Triangles) };
 
@@ -21,7 +20,6 @@ namespace UnityEngine
         public int blendShapeCount => 0;
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value.Clone(); }
-        public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = (Color[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])(_uvs[0] ?? Array.Empty<Vector2>()).Clone(); set => _uvs[0] = (Vector2[])value.Clone(); }
         public int[] triangles
         {
@@ -37,14 +35,14 @@ namespace UnityEngine
         public void MarkDynamic() { }
         public void Clear()
         {
-            _vertices = Array.Empty<Vector3>(); _normals = Array.Empty<Vector3>(); _colors = Array.Empty<Color>(); Array.Clear(_uvs);
+            _vertices = Array.Empty<Vector3>(); _normals = Array.Empty<Vector3>(); Array.Clear(_uvs);
             _subMeshes.Clear(); _subMeshes.Add((Array.Empty<int>(), MeshTopology.Triangles));
         }
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
         public void SetVertices(NativeArray<Vector3> inVertices) => _vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
-        public void SetColors(List<Color> inColors) => _colors = inColors.ToArray();
+        public void SetColors(List<Color> inColors) { }
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.ToArray();
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);

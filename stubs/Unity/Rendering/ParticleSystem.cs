@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.ParticleSystem, its modules and ParticleSystemRenderer: settings and play state kept as state (nothing is simulated).
+// Stand-in for UnityEngine.ParticleSystem, its modules and ParticleSystemRenderer: settings, play state and particle count kept as state (nothing is simulated).
 using System;
 
 namespace UnityEngine
@@ -30,7 +30,7 @@ namespace UnityEngine
         public uint randomSeed { get; set; }
         public bool isPlaying => _state == State.Playing;
         public bool isStopped => _state == State.Stopped;
-        public int particleCount => throw new NotImplementedException();
+        public int particleCount { get; private set; }
 
         void Set(State state, bool withChildren)
         {
@@ -39,12 +39,19 @@ namespace UnityEngine
         }
         public void Play(bool withChildren = true) => Set(State.Playing, withChildren);
         public void Pause(bool withChildren = true) => Set(State.Paused, withChildren);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => Set(State.Stopped, withChildren);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            Set(State.Stopped, withChildren);
+            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear(withChildren);
+        }
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep) => Set(State.Paused, withChildren);
-        public void Clear(bool withChildren = true) { }
-        public void Emit(int count) { }
-        public void Emit(EmitParams emitParams, int count) { }
-        public void SetParticles(Particle[] particles, int size) { }
+        public void Clear(bool withChildren = true)
+        {
+            foreach (ParticleSystem system in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }) system.particleCount = 0;
+        }
+        public void Emit(int count) => particleCount = Math.Min(main.maxParticles, particleCount + count);
+        public void Emit(EmitParams emitParams, int count) => Emit(count);
+        public void SetParticles(Particle[] particles, int size) => particleCount = size;
 
         public struct MinMaxCurve
         {

@@ -3,27 +3,20 @@ using UnityEngine;
 namespace GoldDigger
 {
     /// <summary>
-    /// Something buried in the pile (the shop's board, the power room). It watches the coin columns over and around
+    /// Something buried in the pile (the shop's board). It watches the coin columns over and around
     /// its bounds and is discovered once enough of them are dug down to its base.
     /// </summary>
     public sealed class BuriedDiscovery : MonoBehaviour
     {
         public const int ProbesPerSide = 5;
         public const float CheckInterval = .25f;
-        [SerializeField] private bool powerRoom;
         [SerializeField, Min(0f)] private float clearance = .5f;
         [SerializeField, Range(0f, 1f)] private float exposedShare = .8f;
         private CoinFieldManager _coins;
         private GameProgressManager _progress;
         private float _nextCheck;
 
-        public bool PowerRoom => powerRoom;
-        public bool IsDiscovered => _progress != null && (powerRoom ? _progress.PowerRoomDiscovered : _progress.ShopDiscovered);
-
-        public void Configure(bool discoversPowerRoom, float margin = .5f, float share = .8f)
-        {
-            powerRoom = discoversPowerRoom; clearance = Mathf.Max(0f, margin); exposedShare = Mathf.Clamp01(share);
-        }
+        public bool IsDiscovered => _progress != null && _progress.ShopDiscovered;
 
         public void Initialize(CoinFieldManager coins, GameProgressManager progress)
         {
@@ -38,11 +31,10 @@ namespace GoldDigger
             Check();
         }
 
-        public bool Check()
+        private void Check()
         {
-            if (_coins == null || IsDiscovered || _progress == null || ExposedShare() < exposedShare) return false;
-            if (powerRoom) _progress.DiscoverPowerRoom(); else _progress.DiscoverShop();
-            return true;
+            if (_coins == null || IsDiscovered || _progress == null || ExposedShare() < exposedShare) return;
+            _progress.DiscoverShop();
         }
 
         // The share of probe columns over its bounds, grown by the clearance, whose coins lie no higher than its base.

@@ -41,15 +41,6 @@ namespace GoldDigger
                 mine.AddComponent<MineSaveStore>(), player, view, carts, Resources.Load<Material>("Mine/CoinFlight"));
         }
 
-        // A prototype level's scene with no builder of its own: the empty development level that LevelPrototypeController runs.
-        private static void EmptyLevel()
-        {
-            Block("Floor", null, new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
-            FirstPersonController player = Walker(Vector3.zero, out Camera view);
-            var level = new GameObject("Prototype level");
-            level.AddComponent<LevelPrototypeController>().Configure(level.AddComponent<GameProgressManager>(), level.AddComponent<SaveManager>(), player, view);
-        }
-
         // A first-person player, its root at the feet, and its camera at eye height.
         private static FirstPersonController Walker(Vector3 feet, out Camera view)
         {

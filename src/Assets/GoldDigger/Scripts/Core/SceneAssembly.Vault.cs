@@ -109,7 +109,6 @@ namespace GoldDigger
             }
             var discovery = Block("Buried discovery", null, new Vector3(0f, floors[floors.Length - 2] + 1f, -depth * .5f + .6f), Vector3.one * .5f)
                 .AddComponent<BuriedDiscovery>();
-            Block("Power room door", null, new Vector3(0f, floors[0] + 1f, 0f), new Vector3(1f, 2f, .2f)).AddComponent<BuriedDiscovery>().Configure(true);
             var bars = new ThrowableObject[3];
             for (int i = 0; i < bars.Length; i++)
                 bars[i] = Block("Gold bar", null, new Vector3(-.6f + .6f * i, topFloor + .04f, front + 3f), new Vector3(.25f, .07f, .12f)).AddComponent<ThrowableObject>();

@@ -21,7 +21,6 @@ namespace GoldDigger
             else if (scene.path == GameNavigation.GameScene) Vault();
             else if (scene.path == GameNavigation.SecondLevelScene) Mine();
             else if (scene.path == PrototypeScene) Prototype();
-            else if (LevelCatalog.ForScene(scene.path) is { prototype: true }) EmptyLevel();
         }
 
         private static void MainMenu()
