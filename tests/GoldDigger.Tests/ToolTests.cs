@@ -71,6 +71,7 @@ namespace GoldDigger.Tests
             int plain = Mathf.CeilToInt(8.5f / hands.interval) * hands.strength;
             Assert.True(Gain(progress, game, "mouse down left", "seconds 8.5", "mouse up left") > plain);
             Assert.Contains(tools.ProcWidgets, w => w.Text.StartsWith(label));
+            Assert.True(tools.Readout.Segments > 0);
             Assert.Empty(Engine.Errors);
         }
 

@@ -932,13 +932,6 @@ namespace GoldDigger
                     break;
             }
             if (_chargeStart >= 0f) readout.Progress = PowerScoopCharge;
-            else if (readout.Progress < 0f && pattern != CollectorPattern.PocketBank && (_progress.HeavyStrikeUnlocked || _progress.StaticDischargeUnlocked))
-            {
-                // Segments: the ready collections toward Heavy Strike's guarantee (Static Discharge's when only it is learned).
-                bool heavy = _progress.HeavyStrikeUnlocked;
-                readout.Segments = heavy ? _progress.HeavyStrikeReadyCollections(tool) : ChainGuarantee(tool);
-                readout.Progress = (heavy ? _heavyCollections : _chainCollections) / (float)readout.Segments;
-            }
             string secondary = SecondaryLabel(tool.id, now);
             if (secondary != null && (CoinTargetInRange || _chargeStart >= 0f))
             {
@@ -950,6 +943,13 @@ namespace GoldDigger
                 readout.SecondaryKey = "f";
                 readout.SecondaryLabel = "Hold to relocate the Pocket Bank";
                 if (_relocateHeld > 0f) readout.Progress = _relocateHeld / RelocateHold;
+            }
+            if (readout.Progress < 0f && pattern != CollectorPattern.PocketBank && (_progress.HeavyStrikeUnlocked || _progress.StaticDischargeUnlocked))
+            {
+                // Segments: the ready collections toward Heavy Strike's guarantee (Static Discharge's when only it is learned).
+                bool heavy = _progress.HeavyStrikeUnlocked;
+                readout.Segments = heavy ? _progress.HeavyStrikeReadyCollections(tool) : ChainGuarantee(tool);
+                readout.Progress = (heavy ? _heavyCollections : _chainCollections) / (float)readout.Segments;
             }
             if (depositing || _progress.IsBagFull && (inUse || CoinTargetInRange) && pattern is not (CollectorPattern.PocketBank or CollectorPattern.GroundPulse or CollectorPattern.Grenade))
             {
