@@ -831,10 +831,9 @@ namespace GoldDigger
         {
             int actual = _progress.CommitCarryReservation(reservation, removed);
             if (actual <= 0) return 0;
-            Vector3 point = _feedback.Count > 0 ? _feedback[0].Position : _aimPoint;
             _audio?.PlayCollection(actual, tool.id);
             _hud?.ShowPickup(actual);
-            if (!_striking) Collected(tool, actual, point);
+            if (!_striking) Collected(tool, actual, _feedback.Count > 0 ? _feedback[0].Position : _aimPoint);
             return actual;
         }
 
