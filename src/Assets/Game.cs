@@ -261,7 +261,8 @@ namespace GoldDigger
         }
         static void DisposeRebinding() { InputSystem.onEvent -= CaptureCancellationEvent; _captureCancelControl = null; _rebinding?.Dispose(); _rebinding = null; CapturingBinding = null; _releaseGate = null; _blockedThrough = -1; CaptureCancelPath = null; CancelPendingBinding(); BindingMessage = null; }
         public static bool CanSwapPending => PendingBinding != null && PendingConflicts.Count == 1 &&
-            PendingConflicts[0].Vector == PendingBinding.Vector && !string.IsNullOrEmpty(PendingBinding.Path);
+            PendingConflicts[0].Vector == PendingBinding.Vector && !string.IsNullOrEmpty(PendingBinding.Path) &&
+            ValidPath(PendingConflicts[0], PendingBinding.Path);
         public static bool CanUsePending
         {
             get

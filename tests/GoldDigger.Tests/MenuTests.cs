@@ -181,6 +181,12 @@ namespace GoldDigger.Tests
             Assert.Equal("<Keyboard>/s", GameInput.BindingPath("Move", false, "Up"));
             Assert.Equal("<Keyboard>/w", GameInput.BindingPath("Move", false, "Down"));
 
+            // The skill tree cannot open on the left mouse button: no swap is offered for the primary tool's input.
+            Rebind("Primary tool", "q");
+            Assert.Null(game.Find("Swap"));
+            game.Click("Cancel");
+            Assert.Equal("<Keyboard>/q", GameInput.BindingPath("Proficiencies", false));
+
             // A menu input does not clash with a gameplay action.
             Rebind("Pack Pocket Bank", "enter");
             Assert.Equal("<Keyboard>/enter", GameInput.BindingPath("Relocate", false));
