@@ -14,7 +14,7 @@ namespace GoldDigger
         public static int Evaluate(GameProgressManager p)
         {
             if (p == null || p.TestingLoadoutActive || !p.AchievementsEligible || p.Level.prototype)
-                return 0;
+                return p == null ? 0 : p.EarnedAchievementMask & All;
             int existing = p.EarnedAchievementMask & All;
             int added = existing;
             if (p.CollectedCoins > 0) added |= 1;
