@@ -419,6 +419,7 @@ namespace GoldDigger
                 return;
             }
 
+            _layoutDirty = true;
             field.Initialize();
             _coinsPerColumn = Mathf.Clamp(Mathf.RoundToInt(field.CellSize *
                 field.CellSize * coinsPerSquareMetre), 1, 256);
