@@ -33,12 +33,12 @@ namespace GoldDigger
                 if (match.Groups["tool"].Success)
                     return "Equip with " + (GameInput.UsesController ? tools : Label(match.Groups["tool"].Value));
 
-                string value2 = match.Value.ToLowerInvariant();
-                if (value2.StartsWith("equip with"))
+                string token = match.Value.ToLowerInvariant();
+                if (token.StartsWith("equip with"))
                     return "Equip with " + tools;
-                if (value2.StartsWith("shift"))
+                if (token.StartsWith("shift"))
                     return Label("quick_buy");
-                return Label(value2 == "rmb" || value2.StartsWith("right") ? "mouse_right" : "mouse_left");
+                return Label(token == "rmb" || token.StartsWith("right") ? "mouse_right" : "mouse_left");
             });
         }
 
@@ -245,8 +245,8 @@ namespace GoldDigger
                     default: return InputControlPath.ToHumanReadableString(path, InputControlPath.HumanReadableStringOptions.OmitDevice);
                 }
             }
-            string gamepadLabel = GamepadGlyphKey(control);
-            if (gamepadLabel != null) return DefaultLabel(gamepadLabel);
+            string gamepadKey = GamepadGlyphKey(control);
+            if (gamepadKey != null) return DefaultLabel(gamepadKey);
             switch (control)
             {
                 case "leftStick": return "LS";

@@ -368,8 +368,8 @@ namespace GoldDigger
             bool wasMagnet = _activeSuctionTool == ToolId.Magnet;
             // A short vacuum start one-shot must not prevent an unrelated
             // magnet deactivation fade from being heard.
-            bool switchingTools = _activeSuctionTool == tool || (_activeSuctionTool != ToolId.Magnet && tool != ToolId.Magnet);
-            if (_vacuumRunning == running && (!running || switchingTools)) return;
+            bool sameSuctionSound = _activeSuctionTool == tool || (_activeSuctionTool != ToolId.Magnet && tool != ToolId.Magnet);
+            if (_vacuumRunning == running && (!running || sameSuctionSound)) return;
             _vacuumRunning = running;
             if (_vacuumSource == null)
             {

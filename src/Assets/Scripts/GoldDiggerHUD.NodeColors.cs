@@ -8,7 +8,7 @@ namespace GoldDigger
         static Color BranchAccent(SkillDefinition skill) => BrowserAccents[skill.Branch % BrowserAccents.Length];
 
         // The colour a milestone's fill leans to: brass for a mastery, teal for a new mechanic (as the browser's medallions).
-        static Color QuickLine(bool keystone, bool milestone, Color accent) =>
+        static Color MilestoneTint(bool keystone, bool milestone, Color accent) =>
             !milestone ? accent : keystone ? BrowserBrass : new Color(0.32f, 0.76f, 0.81f);
     }
 }

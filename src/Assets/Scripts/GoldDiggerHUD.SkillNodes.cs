@@ -13,8 +13,8 @@ namespace GoldDigger
             GUI.Label(new Rect(left, 100f, labelWidth, 28f),
                 testable ? "Test builds" : "Empty bag first", VaultUI.Small);
             GUI.Label(new Rect(left, 140f, labelWidth, 28f), "Late builds", VaultUI.Small);
-            bool disabled = GUI.enabled;
-            GUI.enabled = disabled && testable;
+            bool wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && testable;
             string[] names = { "Hands", "Shovel", "Magnet", "Hybrid", "Late power" };
             for (int i = 0; i < names.Length; i++)
             {
@@ -41,7 +41,7 @@ namespace GoldDigger
                     FitProficiencyView();
                 }
             }
-            GUI.enabled = disabled;
+            GUI.enabled = wasEnabled;
         }
 
         void FitProficiencyView()
@@ -197,11 +197,11 @@ namespace GoldDigger
                     radius * 2f + 12f, radius * 2f + 12f), aura, radius + 6f);
             }
             Color accent = BranchAccent(skill);
-            Color line = QuickLine(skill.IsKeystone, skill.IsMilestone, accent);
+            Color milestoneTint = MilestoneTint(skill.IsKeystone, skill.IsMilestone, accent);
             Color fill = learned ? BrowserBrass :
                 affordable ? Color.Lerp(VaultUI.Cream, Color.white, 0.2f) :
                 skill.Type == SkillType.QoL ? QolNodePresentation.ReadyFill(state) :
-                skill.IsMilestone ? Color.Lerp(BrowserPaper, line, 0.8f) :
+                skill.IsMilestone ? Color.Lerp(BrowserPaper, milestoneTint, 0.8f) :
                     Color.Lerp(BrowserPaper, accent, 0.7f);
             if (state == SkillAvailability.Locked)
                 fill = Color.Lerp(BrowserInk, fill, hovered || requirement || qolChain ? 0.65f : 0.32f);

@@ -47,8 +47,8 @@ namespace GoldDigger
             _cores = Emitter("Magnetic contact glow", 64, _glow, false, 0f);
             _ringMaterial = new Material(Resources.Load<Shader>("ExcavationRing")) { name = "Excavation amber pressure rings" };
             _rings = Emitter("Excavation expanding ground rings", 16, _ringMaterial, false, 0f);
-            var shape = _rings.main;
-            shape.startRotation3D = true; // emitters provide explicit flat-ring orientation.
+            var ringMain = _rings.main;
+            ringMain.startRotation3D = true; // emitters provide explicit flat-ring orientation.
             var renderer = _rings.GetComponent<ParticleSystemRenderer>();
             renderer.alignment = ParticleSystemRenderSpace.World;
             renderer.maxParticleSize = 1f;
@@ -165,9 +165,9 @@ namespace GoldDigger
                 for (int i = 0; i < 72; i++)
                 {
                     float angle = i * Mathf.PI * 2f / 72f;
-                    Vector3 out_ = new(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-                    Vector3 tan = new(-out_.z, 0.25f, out_.x);
-                    Emit(_ions, target + out_ * safe + Vector3.up * 0.15f, -out_ * safe * 1.6f + tan * safe * 1.2f, 0.07f, 0.65f, new Color(0.25f, 1.8f, 3f, 0.85f));
+                    Vector3 outward = new(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+                    Vector3 tan = new(-outward.z, 0.25f, outward.x);
+                    Emit(_ions, target + outward * safe + Vector3.up * 0.15f, -outward * safe * 1.6f + tan * safe * 1.2f, 0.07f, 0.65f, new Color(0.25f, 1.8f, 3f, 0.85f));
                 }
             }
             int ions = pulse ? 48 : 16;

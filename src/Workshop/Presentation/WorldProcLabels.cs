@@ -94,8 +94,8 @@ namespace GoldDigger
                 }
                 RectTransformUtility.ScreenPointToLocalPointInRectangle(_canvasRect, _camera.WorldToScreenPoint(p), null, out var anchored);
                 label.rectTransform.anchoredPosition = anchored + Vector2.up * (Mathf.Min(age, Lifetime) * 24f);
-                float radius = age < 0.07f ? Mathf.Lerp(0.75f, 1.1f, age / 0.07f) : Mathf.Lerp(1.1f, 1f, Mathf.Clamp01((age - 0.07f) / 0.11f));
-                label.rectTransform.localScale = Vector3.one * radius;
+                float scale = age < 0.07f ? Mathf.Lerp(0.75f, 1.1f, age / 0.07f) : Mathf.Lerp(1.1f, 1f, Mathf.Clamp01((age - 0.07f) / 0.11f));
+                label.rectTransform.localScale = Vector3.one * scale;
                 var c = widget.Color;
                 c.a *= Mathf.Clamp01(age / 0.035f) * Mathf.Clamp01(remaining / 0.35f);
                 label.color = c;
