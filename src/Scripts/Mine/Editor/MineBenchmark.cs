@@ -142,7 +142,7 @@ namespace GoldDigger.Mine
             try
             {
                 _controller.Field.Model.ValidateInventory();
-                if (_controller.Field.Model.Remaining + _controller.Progress.CollectedCoins != 1000000) throw new InvalidOperationException("Benchmark conservation failed.");
+                if (_controller.Field.Model.Remaining + _controller.Progress.CollectedCoins != MinePileModel.CoinGoal) throw new InvalidOperationException("Benchmark conservation failed.");
                 if (!_controller.Saves.Save()) throw new InvalidOperationException("Benchmark save failed.");
                 _renderer.ReadVisibleCounts(); _times.Sort();
                 string report = (_failure == null ? "PASS" : "FAIL: " + _failure) + "\n" +
