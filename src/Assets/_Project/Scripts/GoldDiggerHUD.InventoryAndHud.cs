@@ -7,8 +7,8 @@ namespace GoldDigger
         private void DrawInventory()
         {
             CollectVisibleItems();
-            bool tablet = _visibleItems.Count <= 3;
-            float panelWidth = tablet ? 840 : 1040, panelHeight = tablet ? 630 : 680;
+            bool compact = _visibleItems.Count <= 3;
+            float panelWidth = compact ? 840 : 1040, panelHeight = compact ? 630 : 680;
             float rightX = panelWidth - 360;
             Matrix4x4 oldMatrix = GUI.matrix;
             GUI.matrix = Matrix4x4.identity;
@@ -38,9 +38,9 @@ namespace GoldDigger
             GUISkin oldSkin = GUI.skin;
             GUI.skin = VaultUI.Theme.ScrollSkin;
             _inventoryScroll = GUI.BeginScrollView(listRect, _inventoryScroll,
-                new Rect(0, 0, listRect.width - 20, Mathf.Max(listRect.height - 2, Mathf.Ceil(_visibleItems.Count / (tablet ? 2f : 3f)) * 150)), false, false);
+                new Rect(0, 0, listRect.width - 20, Mathf.Max(listRect.height - 2, Mathf.Ceil(_visibleItems.Count / (compact ? 2f : 3f)) * 150)), false, false);
             for (int i = 0; i < _visibleItems.Count; i++)
-                DrawInventoryCard(new Rect(i % (tablet ? 2 : 3) * 202, i / (tablet ? 2 : 3) * 150, 190, 138), _visibleItems[i]);
+                DrawInventoryCard(new Rect(i % (compact ? 2 : 3) * 202, i / (compact ? 2 : 3) * 150, 190, 138), _visibleItems[i]);
             GUI.EndScrollView();
             GUI.skin = oldSkin;
             if (_visibleItems.Count == 0)
@@ -63,16 +63,16 @@ namespace GoldDigger
             else if (selected.IsPassive) stats = $"{selected.DepositMultiplier:0}x base deposit speed\n{(selected.DepositMultiplier >= _progress.ItemDepositMultiplier ? "Best owned bonus · Active" : "Stronger gear already active")}";
             else if (selected.Pattern != CollectorPattern.Standard)
             {
-                ToolDefinition pattern = _tools.GetEffectiveTool(selected.Tool);
+                ToolDefinition tool = _tools.GetEffectiveTool(selected.Tool);
                 stats = selected.Pattern switch
                 {
-                    CollectorPattern.Grenade => $"{pattern.strength:N0} trap capacity / {pattern.radius:0.#}m radius\nG works with any tool equipped",
-                    CollectorPattern.PocketBank => $"Up to {pattern.strength:N0} coins/sec directly banked\n{pattern.radius:0.#}m radius / Hold F nearby to relocate",
-                    CollectorPattern.Prism => $"Up to {pattern.strength:N0} coins after four bounces\nExplodes on gold or contact five",
-                    CollectorPattern.ChargeMagnet => $"Up to {pattern.strength:N0} coins on release\n{pattern.interval:0.##}s to fully charge",
-                    CollectorPattern.Translocator => $"Up to {pattern.strength:N0} directly banked / 2s channel\nMovement interrupts transmission",
-                    CollectorPattern.Chain => $"{pattern.strength:N0} coins per pulse / 4s field\nTwo clicks to place the endpoints",
-                    _ => $"Up to {pattern.strength:N0} coins/use / {pattern.reach:0.#}m\n{pattern.interval:0.##}s between uses",
+                    CollectorPattern.Grenade => $"{tool.strength:N0} trap capacity / {tool.radius:0.#}m radius\nG works with any tool equipped",
+                    CollectorPattern.PocketBank => $"Up to {tool.strength:N0} coins/sec directly banked\n{tool.radius:0.#}m radius / Hold F nearby to relocate",
+                    CollectorPattern.Prism => $"Up to {tool.strength:N0} coins after four bounces\nExplodes on gold or contact five",
+                    CollectorPattern.ChargeMagnet => $"Up to {tool.strength:N0} coins on release\n{tool.interval:0.##}s to fully charge",
+                    CollectorPattern.Translocator => $"Up to {tool.strength:N0} directly banked / 2s channel\nMovement interrupts transmission",
+                    CollectorPattern.Chain => $"{tool.strength:N0} coins per pulse / 4s field\nTwo clicks to place the endpoints",
+                    _ => $"Up to {tool.strength:N0} coins/use / {tool.reach:0.#}m\n{tool.interval:0.##}s between uses",
                 };
             }
             else
@@ -197,8 +197,8 @@ namespace GoldDigger
             DrawRicochetReadouts(w);
             DrawGrenadeHint(w, h);
             DrawQolHint(w, h);
-            if (_tools != null && _tools.TryGetGrenadeViewport(out Vector3 throwTip))
-                InputPrompts.Draw(new Rect(throwTip.x * w - 20, (1 - throwTip.y) * h - 44, 40, 40), "mouse_right");
+            if (_tools != null && _tools.TryGetGrenadeViewport(out Vector3 grenadeViewport))
+                InputPrompts.Draw(new Rect(grenadeViewport.x * w - 20, (1 - grenadeViewport.y) * h - 44, 40, 40), "mouse_right");
             DrawTwoHandedTiming(w, h);
             bool interactive = _shopPreview != null || !string.IsNullOrEmpty(_interactionPrompt);
             VaultUI.Fill(new Rect(w * .5f - 3f, h * .5f - 3f, 6f, 6f), new Color(.08f, .06f, .04f, .6f), 3f);
@@ -285,11 +285,11 @@ namespace GoldDigger
                 GUI.DrawTexture(new Rect(dock.x + 12, dock.y + 10, 18, 18), _bagIcon, ScaleMode.ScaleToFit, true);
                 GUI.color = old;
             }
-            string label2 = _depositMachine != null && _depositMachine.IsDepositing ? $"Banking · {_depositMachine.SecondsRemaining:0.0}s" : _session != null && _session.IsDepositing ? $"Banking · {_session.DepositSecondsRemaining:0.0}s" : _progress.IsBagFull ? "Bag full" : "Bag";
-            Color old3 = _hudLabelStyle.normal.textColor;
+            string bagTitle = _depositMachine != null && _depositMachine.IsDepositing ? $"Banking · {_depositMachine.SecondsRemaining:0.0}s" : _session != null && _session.IsDepositing ? $"Banking · {_session.DepositSecondsRemaining:0.0}s" : _progress.IsBagFull ? "Bag full" : "Bag";
+            Color previousLabelColor = _hudLabelStyle.normal.textColor;
             _hudLabelStyle.normal.textColor = _progress.IsBagFull ? meterColor : VaultUI.Cream;
-            GUI.Label(new Rect(dock.x + 38, dock.y + 7, 112, 25), label2, _hudLabelStyle);
-            _hudLabelStyle.normal.textColor = old3;
+            GUI.Label(new Rect(dock.x + 38, dock.y + 7, 112, 25), bagTitle, _hudLabelStyle);
+            _hudLabelStyle.normal.textColor = previousLabelColor;
             string count = $"{_progress.CarriedCoins:N0} / {_progress.CarryCapacity:N0}";
             _bagCountStyle ??= new GUIStyle(_hudValueStyle);
             _bagCountStyle.fontSize = 18;

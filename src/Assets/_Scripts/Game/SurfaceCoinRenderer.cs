@@ -652,10 +652,10 @@ namespace GoldDigger
             {
                 GeometryUtility.CalculateFrustumPlanes(_viewCamera, _viewPlanes);
             }
-            Rect pose = field.LatestSurfaceChange;
+            Rect changedArea = field.LatestSurfaceChange;
             bool full = _surfaceRevision < 0 ||
                 field.SurfaceRevision - _surfaceRevision > 1;
-            bool linkedSlide = field.SurfaceRevision != _surfaceRevision;
+            bool surfaceChanged = field.SurfaceRevision != _surfaceRevision;
             Transform root = field.transform;
             if (_poseChanged == null || _poseChanged.Length != _coins.Count)
             {
@@ -668,11 +668,11 @@ namespace GoldDigger
             for (int i = 0; i < _coins.Count; i++)
             {
                 VisibleCoin coin = _coins[i];
-                bool settles = float.IsNaN(coin.groundHeight) || full || (linkedSlide &&
-                    coin.localPosition.x + _radius * 2f >= pose.xMin &&
-                    coin.localPosition.x - _radius * 2f <= pose.xMax &&
-                    coin.localPosition.z + _radius * 2f >= pose.yMin &&
-                    coin.localPosition.z - _radius * 2f <= pose.yMax);
+                bool settles = float.IsNaN(coin.groundHeight) || full || (surfaceChanged &&
+                    coin.localPosition.x + _radius * 2f >= changedArea.xMin &&
+                    coin.localPosition.x - _radius * 2f <= changedArea.xMax &&
+                    coin.localPosition.z + _radius * 2f >= changedArea.yMin &&
+                    coin.localPosition.z - _radius * 2f <= changedArea.yMax);
                 bool supportChanged = _supportExists[i] != CanSupport(coin);
                 _poseChanged[i] = settles || _invalidatedContacts[i] || supportChanged;
                 _invalidatedContacts[i] = false;
@@ -822,12 +822,12 @@ namespace GoldDigger
                     AccumulateGround(coin, clippedRight, clippedFront, ref result);
 
                     // Also sample where the cell's diagonal crosses the clipped rectangle.
-                    float farLeft = Mathf.Max(clippedLeft - cellLeft, clippedBack - cellBack);
-                    float farRight = Mathf.Min(clippedRight - cellLeft, clippedFront - cellBack);
-                    if (farLeft <= farRight)
+                    float diagonalStart = Mathf.Max(clippedLeft - cellLeft, clippedBack - cellBack);
+                    float diagonalEnd = Mathf.Min(clippedRight - cellLeft, clippedFront - cellBack);
+                    if (diagonalStart <= diagonalEnd)
                     {
-                        AccumulateGround(coin, cellLeft + farLeft, cellBack + farLeft, ref result);
-                        AccumulateGround(coin, cellLeft + farRight, cellBack + farRight, ref result);
+                        AccumulateGround(coin, cellLeft + diagonalStart, cellBack + diagonalStart, ref result);
+                        AccumulateGround(coin, cellLeft + diagonalEnd, cellBack + diagonalEnd, ref result);
                     }
                 }
             }
