@@ -394,9 +394,9 @@ namespace GoldDigger
 
         public bool RecordVault(string id, int completedVaults, int banked)
         {
-            if (completedVaults < 0 || banked < 0 || banked > 1000000)
+            if (completedVaults < 0 || banked < 0 || banked > GameProgressManager.TotalCoinGoal)
             { HistoryIssue = "Banking history needs recovery"; return false; }
-            Record(id, completedVaults * 1000000L + banked);
+            Record(id, completedVaults * (long)GameProgressManager.TotalCoinGoal + banked);
             return Available;
         }
 
@@ -410,8 +410,8 @@ namespace GoldDigger
                     if (!System.IO.File.Exists(file)) continue;
                     var data = UnityEngine.JsonUtility.FromJson<GameSaveData>(System.IO.File.ReadAllText(file));
                     if (!LevelCatalog.MatchesSave(data, level)
-                        || data.version is < 2 or > 39
-                        || data.completedVaults < 0 || data.collectedCoins is < 0 or > 1000000 || data.money < 0 || data.carriedCoins < 0 || data.trapCoins < 0
+                        || data.version is < 2 or > GameSaveData.CurrentVersion
+                        || data.completedVaults < 0 || data.collectedCoins is < 0 or > GameProgressManager.TotalCoinGoal || data.money < 0 || data.carriedCoins < 0 || data.trapCoins < 0
                         || !GameProgressManager.ValidSpills(data) || !GameProgressManager.ValidFinalCoin(data)) continue;
                     if (!BankingProfiles.MayCredit(data.statisticsOwnerId, OwnerId))
                     { HistoryIssue = "Saved run belongs to another account"; break; }

@@ -306,7 +306,7 @@ namespace GoldDigger
             try
             {
                 var data = JsonUtility.FromJson<GameSaveData>(File.ReadAllText(path));
-                if (data != null && data.version > 39)
+                if (data != null && data.version > GameSaveData.CurrentVersion)
                 {
                     StatusMessage = "SAVE IS FROM A NEWER GAME VERSION"; return false;
                 }
@@ -315,9 +315,9 @@ namespace GoldDigger
                     StatusMessage = "SAVE BELONGS TO ANOTHER LEVEL OR SKILL TREE"; return false;
                 }
                 if (data == null || data.version < 2 || data.completedVaults < 0
-                    || !double.IsFinite(data.pendingChuteCoins) || data.pendingChuteCoins < 0 || data.pendingChuteCoins > 999999
+                    || !double.IsFinite(data.pendingChuteCoins) || data.pendingChuteCoins < 0 || data.pendingChuteCoins > GameProgressManager.OrdinaryCoinGoal
                     || !double.IsFinite(data.firstCompletionSeconds) || data.firstCompletionSeconds < 0
-                    || data.collectedCoins < 0 || data.collectedCoins > 1000000
+                    || data.collectedCoins < 0 || data.collectedCoins > GameProgressManager.TotalCoinGoal
                     || data.money < 0 || data.carriedCoins < 0 || data.trapCoins < 0
                     || !GameProgressManager.ValidSpills(data)
                     || !GameProgressManager.ValidFinalCoin(data) || !GameProgressManager.ValidUnstuckPenalty(data)

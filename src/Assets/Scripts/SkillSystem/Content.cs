@@ -103,9 +103,9 @@ namespace GoldDigger
         [Tooltip("Cumulative collected-coin thresholds for points 1, 2, 3, ...")] public int[] pointThresholds=System.Array.Empty<int>();
         [Min(1)] public int freeplayPointCost=25_000;
         public SkillDefinition[] All=> _legacyVault ? LegacySkillCatalog.All : (useVaultCatalog ? SkillCatalog.All : _nodes ?? (_nodes=System.Array.ConvertAll(nodes,node=>node.Build())));
-        public int RunPointBudget=>_legacyVault ? 125 : (useVaultCatalog ? 125 : pointThresholds.Length);
-        public int MaximumPointCost=>_legacyVault ? 25_704 : (useVaultCatalog ? 25_704 : Mathf.Max(1,freeplayPointCost));
-        public int FinalPointCoins=>_legacyVault ? 900_000 : (useVaultCatalog ? 900_000 : pointThresholds.Length==0 ? 0 : pointThresholds[^1]);
+        public int RunPointBudget=>_legacyVault ? LegacySkillCatalog.RunPointBudget : (useVaultCatalog ? SkillCatalog.RunPointBudget : pointThresholds.Length);
+        public int MaximumPointCost=>_legacyVault ? LegacySkillCatalog.MaximumPointCost : (useVaultCatalog ? SkillCatalog.MaximumPointCost : Mathf.Max(1,freeplayPointCost));
+        public int FinalPointCoins=>_legacyVault ? LegacySkillCatalog.FinalPointCoins : (useVaultCatalog ? SkillCatalog.FinalPointCoins : pointThresholds.Length==0 ? 0 : pointThresholds[^1]);
         public int TotalPointCost { get { int t=0; foreach(SkillDefinition s in All)t+=s.Cost; return t; } }
         private SkillDefinition[] _nodes; private System.Collections.Generic.Dictionary<SkillId,SkillDefinition> _index;
         public SkillId RootId(int branch) => useVaultCatalog ? SkillCatalog.RootId(branch) : (SkillId)branches[branch].rootId;

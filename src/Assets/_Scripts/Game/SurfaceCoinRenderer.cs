@@ -935,7 +935,7 @@ namespace GoldDigger
             Vector3 scale = field != null ? Vector3.Scale(meshScale,
                 field.transform.lossyScale) : meshScale;
             int batchesPerPatch = Mathf.CeilToInt(
-                CellsPerPatch * CellsPerPatch * _coinsPerColumn / 1023f);
+                CellsPerPatch * CellsPerPatch * _coinsPerColumn / (float)BatchSize);
             int requestedCount = _patchCoins.Length * batchesPerPatch;
             while (_batchCounts.Count < requestedCount)
             {
