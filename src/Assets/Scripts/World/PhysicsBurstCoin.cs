@@ -94,9 +94,8 @@ namespace GoldDigger
 
         void UpdatePickupFlight()
         {
-            var duration = _flightDuration;
             _pickupAge += Time.deltaTime;
-            var t = Mathf.Clamp01(_pickupAge / duration);
+            var t = Mathf.Clamp01(_pickupAge / _flightDuration);
             var smooth = t * t * (3f - 2f * t);
             var forceField = _tool == ToolId.Magnet || _tool == ToolId.TinyMagnet;
             var destination = forceField

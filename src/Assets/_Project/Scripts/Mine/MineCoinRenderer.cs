@@ -148,7 +148,7 @@ namespace GoldDigger.Mine
                 if (GeometryUtility.TestPlanesAABB(_planes, expanded)) _ordered.Add(chunk);
             }
             var eye = camera.transform.position; float projection = camera.pixelHeight / (2f * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f));
-            _ordered.Sort((a, b) => { Bounds r = a.WorldBounds; return r.SqrDistance(eye).CompareTo(b.WorldBounds.SqrDistance(eye)); });
+            _ordered.Sort((a, b) => a.WorldBounds.SqrDistance(eye).CompareTo(b.WorldBounds.SqrDistance(eye)));
             foreach (MineSurfaceChunk chunk in _ordered)
             {
                 if (!_cache.TryGetValue(chunk, out Cache cached)) _cache.Add(chunk, cached = new Cache());
