@@ -156,7 +156,7 @@ namespace GoldDigger.Tests
             Assert.True(Progress.IsFreeplay);
             Assert.Equal(0, Progress.CollectedCoins);
             Assert.Equal(time, Progress.FirstCompletionSeconds, 3);
-            Assert.Equal(1_000_000, Find<CoinFieldManager>().TotalRemaining);
+            Assert.Equal(GameProgressManager.TotalCoinGoal, Find<CoinFieldManager>().TotalRemaining);
             Assert.True(Find<FirstPersonController>().enabled);
             Assert.Empty(Engine.Errors);
         }

@@ -34,7 +34,7 @@ namespace GoldDigger.Tests
             Look(game, view, view.position + new Vector3(0f, -2f, 1f));
             game.Run("mouse down left", "seconds 3", "mouse up left", "frames 2");
             Assert.InRange(progress.CarriedCoins, 2, 4);
-            Assert.Equal(1_000_000 - progress.CollectedCoins, prototype.pile.Model.Remaining);
+            Assert.Equal(GameProgressManager.TotalCoinGoal - progress.CollectedCoins, prototype.pile.Model.Remaining);
 
             Look(game, view, prototype.landings[0].deposit.transform.position);
             game.Run("key down e", "seconds 3", "key up e", "frames 2");
@@ -53,7 +53,7 @@ namespace GoldDigger.Tests
             Assert.Equal(collected, progress.CollectedCoins);
             Assert.Equal(money, progress.Money);
             Assert.Equal(0, progress.CarriedCoins);
-            Assert.Equal(1_000_000 - collected, prototype.pile.Model.Remaining);
+            Assert.Equal(GameProgressManager.TotalCoinGoal - collected, prototype.pile.Model.Remaining);
             Assert.True(Vector3.Distance(prototype.home, prototype.movement.transform.position) < .2f);
             Assert.Empty(Engine.Errors);
         }

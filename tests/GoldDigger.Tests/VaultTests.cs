@@ -117,7 +117,7 @@ namespace GoldDigger.Tests
             using var game = NewGame();
             FillBag(game);
             Assert.Equal((25, 25, 25), (Progress.CarriedCoins, Progress.CollectedCoins, Progress.CarryCapacity));
-            Assert.Equal(1_000_000 - 25, Find<CoinFieldManager>().TotalRemaining);
+            Assert.Equal(GameProgressManager.TotalCoinGoal - 25, Find<CoinFieldManager>().TotalRemaining);
             Assert.True(game.Shows("Bag full") && game.Shows("25 / 25") && game.Shows("Spend your proficiency point"));
             Assert.Equal(1, Progress.AvailableSkillPoints);
 
@@ -269,7 +269,7 @@ namespace GoldDigger.Tests
             void AssertRefused(string status)
             {
                 Assert.True(game.Shows(status), game.Screen);
-                Assert.Equal((0, 1_000_000), (Progress.CollectedCoins, Find<CoinFieldManager>().TotalRemaining));
+                Assert.Equal((0, GameProgressManager.TotalCoinGoal), (Progress.CollectedCoins, Find<CoinFieldManager>().TotalRemaining));
                 string kept = File.ReadAllText(path);
                 game.Run("key tap escape", "frames 1");
                 game.Click("Save game");

@@ -18,7 +18,7 @@ namespace UnityStandIn
             var key = keyboard.Find(control) as KeyControl ?? throw new ArgumentException($"Unknown key '{name}'.", nameof(name));
             InputSystem.Enqueue(keyboard, s => s[key.Slot] = down ? 1f : 0f);
             var (code, character) = KeyInfo(key, keyboard.shiftKey.Read(keyboard.Queued) > 0f);
-            Gui(down ? EventType.KeyDown : EventType.KeyUp, e => { e.keyCode = (KeyCode)code; e.character = down ? character : '\0'; });
+            Gui(down ? EventType.KeyDown : EventType.KeyUp, e => { e.keyCode = code; e.character = down ? character : '\0'; });
         }
 
         public static void MouseAt(float x, float y)
@@ -83,31 +83,31 @@ namespace UnityStandIn
             var e = new Event
             {
                 type = type, mousePosition = new Vector2(position.x, Screen.height - position.y),
-                modifiers = (EventModifiers)((Held("shift") ? 1 : 0) | (Held("ctrl") ? 2 : 0) | (Held("alt") ? 4 : 0) | (Held("leftMeta") || Held("rightMeta") ? 8 : 0))
+                modifiers = (Held("shift") ? EventModifiers.Shift : EventModifiers.None) | (Held("ctrl") ? EventModifiers.Control : EventModifiers.None) | (Held("alt") ? EventModifiers.Alt : EventModifiers.None) | (Held("leftMeta") || Held("rightMeta") ? EventModifiers.Command : EventModifiers.None)
             };
             fill(e);
             GuiInput.Enqueue(e);
         }
 
         // Unity's KeyCode numbers and the character IMGUI reports for a key control.
-        static (int code, char character) KeyInfo(KeyControl key, bool shift)
+        static (KeyCode code, char character) KeyInfo(KeyControl key, bool shift)
         {
             string name = key.name;
-            if (name.Length == 1 && char.IsLetter(name[0])) return (name[0], shift ? char.ToUpperInvariant(name[0]) : name[0]);
-            if (name.Length == 1) return (name[0], name[0]);
-            if (key.displayName.Length == 1) return (key.displayName[0], key.displayName[0]);
-            if (name.StartsWith("numpad") && name.Length == 7) return (256 + name[6] - '0', name[6]);
-            if (name[0] == 'f' && int.TryParse(name[1..], out int f)) return (281 + f, '\0');
+            if (name.Length == 1 && char.IsLetter(name[0])) return ((KeyCode)name[0], shift ? char.ToUpperInvariant(name[0]) : name[0]);
+            if (name.Length == 1) return ((KeyCode)name[0], name[0]);
+            if (key.displayName.Length == 1) return ((KeyCode)key.displayName[0], key.displayName[0]);
+            if (name.StartsWith("numpad") && name.Length == 7) return (KeyCode.Keypad0 + (name[6] - '0'), name[6]);
+            if (name[0] == 'f' && int.TryParse(name[1..], out int f)) return (KeyCode.F1 + (f - 1), '\0');
             int numpad = Array.IndexOf(new[] { "numpadPeriod", "numpadDivide", "numpadMultiply", "numpadMinus", "numpadPlus", "numpadEnter", "numpadEquals" }, name);
-            if (numpad >= 0) return (266 + numpad, "./*-+\n="[numpad]);
+            if (numpad >= 0) return (KeyCode.KeypadPeriod + numpad, "./*-+\n="[numpad]);
             return name switch
             {
-                "space" => (32, ' '), "enter" => (13, '\n'), "tab" => (9, '\t'), "escape" => (27, '\0'), "backspace" => (8, '\0'), "delete" => (127, '\0'),
-                "upArrow" => (273, '\0'), "downArrow" => (274, '\0'), "rightArrow" => (275, '\0'), "leftArrow" => (276, '\0'), "insert" => (277, '\0'),
-                "home" => (278, '\0'), "end" => (279, '\0'), "pageUp" => (280, '\0'), "pageDown" => (281, '\0'), "numLock" => (300, '\0'),
-                "capsLock" => (301, '\0'), "scrollLock" => (302, '\0'), "rightShift" => (303, '\0'), "leftShift" => (304, '\0'), "rightCtrl" => (305, '\0'),
-                "leftCtrl" => (306, '\0'), "rightAlt" => (307, '\0'), "leftAlt" => (308, '\0'), "rightMeta" => (309, '\0'), "leftMeta" => (310, '\0'),
-                "printScreen" => (316, '\0'), "contextMenu" => (319, '\0'), "pause" => (19, '\0'), _ => (0, '\0')
+                "space" => (KeyCode.Space, ' '), "enter" => (KeyCode.Return, '\n'), "tab" => (KeyCode.Tab, '\t'), "escape" => (KeyCode.Escape, '\0'), "backspace" => (KeyCode.Backspace, '\0'), "delete" => (KeyCode.Delete, '\0'),
+                "upArrow" => (KeyCode.UpArrow, '\0'), "downArrow" => (KeyCode.DownArrow, '\0'), "rightArrow" => (KeyCode.RightArrow, '\0'), "leftArrow" => (KeyCode.LeftArrow, '\0'), "insert" => (KeyCode.Insert, '\0'),
+                "home" => (KeyCode.Home, '\0'), "end" => (KeyCode.End, '\0'), "pageUp" => (KeyCode.PageUp, '\0'), "pageDown" => (KeyCode.PageDown, '\0'), "numLock" => (KeyCode.Numlock, '\0'),
+                "capsLock" => (KeyCode.CapsLock, '\0'), "scrollLock" => (KeyCode.ScrollLock, '\0'), "rightShift" => (KeyCode.RightShift, '\0'), "leftShift" => (KeyCode.LeftShift, '\0'), "rightCtrl" => (KeyCode.RightControl, '\0'),
+                "leftCtrl" => (KeyCode.LeftControl, '\0'), "rightAlt" => (KeyCode.RightAlt, '\0'), "leftAlt" => (KeyCode.LeftAlt, '\0'), "rightMeta" => (KeyCode.RightCommand, '\0'), "leftMeta" => (KeyCode.LeftCommand, '\0'),
+                "printScreen" => (KeyCode.Print, '\0'), "contextMenu" => (KeyCode.Menu, '\0'), "pause" => (KeyCode.Pause, '\0'), _ => (KeyCode.None, '\0')
             };
         }
     }
