@@ -155,11 +155,11 @@ namespace GoldDigger
         }
 
         // The grip's cursor runs in seconds since the right button went down; the sweet spot is the progress manager's window.
-        public bool TryGetTwoHandedTiming(out float shockwave, out float lower, out float upper)
+        public bool TryGetTwoHandedTiming(out float cursor, out float lower, out float upper)
         {
-            shockwave = lower = upper = 0f;
+            cursor = lower = upper = 0f;
             if (_gripStart < 0f || _progress == null) return false;
-            shockwave = Mathf.Clamp01(Time.time - _gripStart);
+            cursor = Mathf.Clamp01(Time.time - _gripStart);
             lower = _progress.TwoHandedSweetStart;
             upper = _progress.TwoHandedSweetEnd;
             return true;

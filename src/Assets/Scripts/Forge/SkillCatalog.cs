@@ -808,9 +808,9 @@ namespace GoldDigger
             float G(float multiplier) => Mathf.Log(multiplier);
             void Late(int branch,int track,int step,string name,string text,SkillBonuses bonuses=default)
             {
-                var tier=skills.Where(s=>s.Branch==branch&&s.Lane==track-1&&s.Tier>0
+                var laneSkills=skills.Where(s=>s.Branch==branch&&s.Lane==track-1&&s.Tier>0
                     &&!ProficiencyBrowser.IsOptionalSynergy(s)).OrderBy(s=>s.Tier).ToArray();
-                var source=tier.Last();int rank=tier.Length+1;
+                var source=laneSkills.Last();int rank=laneSkills.Length+1;
                 int cost=rank==11?3:rank==10?2:4,reward=rank==11?180000:rank==10?150000:300000;
                 skills.Add(new SkillDefinition((SkillId)(30000+branch*100+track*10+step),name,text,cost,branch,
                     source.Tier+1,track-1,source.Icon,source.Id,null,bonuses,null,reward,rank==PurchasesPerLane));
@@ -940,15 +940,15 @@ namespace GoldDigger
                 if(name!=s.Name&&s.Id!=(SkillId)1002)text=text+"\n"+DescribeDevelopment(bonus);
                 if(s.Id!=s.SourceId&&sourceNumber>=1011&&sourceNumber<=1018)name="Steady grip";
                 if(s.Id!=s.SourceId&&sourceNumber>=1411&&sourceNumber<=1418)name="Heavy blade";
-                var IDs = s.Requires.Select(id => remap[id]).ToList();
-                if (s.Id == (SkillId)1511)IDs.Add((SkillId)1502);
-                if (s.Id == (SkillId)1421) IDs.Add((SkillId)1402);
-                if (s.Id == (SkillId)1018) IDs.Add((SkillId)1002);
+                var requires = s.Requires.Select(id => remap[id]).ToList();
+                if (s.Id == (SkillId)1511)requires.Add((SkillId)1502);
+                if (s.Id == (SkillId)1421) requires.Add((SkillId)1402);
+                if (s.Id == (SkillId)1018) requires.Add((SkillId)1002);
                 RefineFeedbackCard(s.Id,s.SourceId,bonus,ref name,ref text);
                 name=PreparatoryName(s.Id,name);
                 signatures[i] = new SkillDefinition(s.Id, name, text.Trim(), s.Cost, s.Branch,
                     displayed, s.Lane, s.Icon, parent, excludes, bonus,
-                    reward, minimum, s.IsKeystone, null, IDs.ToArray(),s.SourceId);
+                    reward, minimum, s.IsKeystone, null, requires.ToArray(),s.SourceId);
             }
             AddLateSpecialties(signatures);
             EqualizeLaneLengths(signatures);
@@ -1082,10 +1082,10 @@ namespace GoldDigger
                     .Replace("Tool speed (all tools)","Tool speed").Replace("All-tool speed","Tool speed")
                     .Replace("All tools: tool speed","Tool speed").Replace("All tools: speed","Tool speed");
                 text=ReadableV11Tooltip(s.Id,b,text);
-                int controlledCost = s.Id==SkillId.UnlockShovel||s.Id==SkillId.UnlockMagnet
+                int minimumCoins = s.Id==SkillId.UnlockShovel||s.Id==SkillId.UnlockMagnet
                     ? s.MinimumCoins : 0;
                 skills[i]=new SkillDefinition(s.Id,s.Name,text,Mathf.Min(3,cost),s.Branch,s.Tier,s.Lane,s.Icon,s.Parent,s.Excludes,b,s.Reward,
-                    controlledCost,s.IsKeystone,s.Connections,s.Requires,s.SourceId,false,true);
+                    minimumCoins,s.IsKeystone,s.Connections,s.Requires,s.SourceId,false,true);
             }
             int[] gripRoute={1021,1022,1023,1024,30023,1025,10215,1027,10219,1028,30021,30022};
             for(int rank=0;rank<gripRoute.Length;rank++)

@@ -88,9 +88,9 @@ namespace GoldDigger
 
             if (_chuteOverdriveIcon is null)
             {
-                string branch = _progress.UsesLegacySkillTree ? "ProficiencyIconsV10/" : "ProficiencyIcons/";
+                string folder = _progress.UsesLegacySkillTree ? "ProficiencyIconsV10/" : "ProficiencyIcons/";
                 _chuteOverdriveIcon = Resources.Load<Texture2D>(
-                    branch + ((int)SkillCatalog.NodeId(6, 2, 1)).ToString());
+                    folder + ((int)SkillCatalog.NodeId(6, 2, 1)).ToString());
             }
 
             Color previous = GUI.color;
@@ -270,7 +270,7 @@ namespace GoldDigger
         private void DrawTwoHandedTiming(float w, float h)
         {
             if (_tools == null ||
-                !_tools.TryGetTwoHandedTiming(out float shockwave, out float lower, out float upper))
+                !_tools.TryGetTwoHandedTiming(out float cursor, out float lower, out float upper))
             {
                 return;
             }
@@ -289,7 +289,7 @@ namespace GoldDigger
             VaultUI.Fill(new Rect(bandEnd, track.y + 2f,
                     Mathf.Max(0f, track.xMax - bandEnd - 2f), track.height - 4f),
                 new Color(0.72f, 0.19f, 0.12f, 0.72f), 3f);
-            bool inside = shockwave >= lower && shockwave <= upper;
+            bool inside = cursor >= lower && cursor <= upper;
             Color band = inside ? new Color(0.63f, 1f, 0.72f) : VaultUI.Mint;
             VaultUI.Fill(new Rect(bandX - 3f, track.y - 4f, bandWidth + 6f, track.height + 8f),
                 new Color(band.r, band.g, band.b, 0.24f), 5f);
@@ -297,10 +297,10 @@ namespace GoldDigger
             VaultUI.Fill(new Rect(bandX, track.y - 3f, 2f, track.height + 6f), VaultUI.Cream, 1f);
             VaultUI.Fill(new Rect(bandEnd - 2f, track.y - 3f, 2f, track.height + 6f), VaultUI.Cream, 1f);
 
-            float cursorX = track.x + track.width * shockwave;
+            float cursorX = track.x + track.width * cursor;
             Color handCue = inside
                 ? Color.white
-                : shockwave > upper ? HudWarning : VaultTheme.GoldLight;
+                : cursor > upper ? HudWarning : VaultTheme.GoldLight;
             VaultUI.Fill(new Rect(cursorX - 2f, track.y - 7f, 4f, track.height + 14f),
                 VaultTheme.Ink, 2f);
             VaultUI.Fill(new Rect(cursorX - 1f, track.y - 6f, 2f, track.height + 12f), handCue, 1f);

@@ -278,13 +278,13 @@ public static class VaultUI
         bool showPrompt = prompt != null && (InputPrompts.Get(prompt) != null || GameInput.UsesController);
         string visibleLabel = showPrompt ? label.Substring(0, separator).TrimEnd() : label;
         bool enabled = GUI.enabled;
-        bool directorySelected = MenuNavigation.Button(rect, label);
+        bool navigationPressed = MenuNavigation.Button(rect, label);
         Event current = Event.current;
         bool fullscreenShortcut = GameInput.DisplayModeShortcutActive
             || current.alt && (current.keyCode == KeyCode.Return || current.keyCode == KeyCode.KeypadEnter);
         GUI.enabled = enabled && !fullscreenShortcut;
         bool pressed = GUI.Button(rect, enabled ? visibleLabel : string.Empty,
-            enabled ? style : GUIStyle.none) || directorySelected && !fullscreenShortcut;
+            enabled ? style : GUIStyle.none) || navigationPressed && !fullscreenShortcut;
         GUI.enabled = enabled;
         if (!enabled && Event.current.type == EventType.Repaint && style != GUIStyle.none)
         {
