@@ -908,8 +908,8 @@ namespace GoldDigger
                 case 1002: name="Nimble fingers";text=DescribeDevelopment(bonus);break;
                 case 1006: name="Flow state";text="Keep collecting to build tool speed: +10% per successful use, up to +200%. Collect again within 1.5 seconds after your tool is ready to keep the streak. Switching tools or opening a menu ends it.";break;
                 case 1008: name="In the zone";text="Your streak also increases coins collected and pickup width. At 20 stacks: collect 100% more coins across a 20% wider area.";break;
-                case 1400:text=string.Format("Equip with [2]. Scoop up to {0} coins every {1:0.#} seconds, within {2:0.#} m. Develop heavy strikes, Jackhammer or wider scoops.",4,1.2f,2.8f);break;
-                case 1500:text=string.Format("Equip with [3]. Pull up to {0} surface coins every {1:0.#} seconds, within {2:0.#} m. Develop lightning, chain power or Magnetic Pulse.",3,0.7f,5.5f);break;
+                case 1400:text=string.Format("Equip with [2]. Scoop up to {0} coins every {1:0.#} seconds, within {2:0.#} m. Develop heavy strikes, Jackhammer or wider scoops.",ItemCatalog.InitialShovelStrength,ItemCatalog.InitialShovelInterval,ItemCatalog.InitialShovelReach);break;
+                case 1500:text=string.Format("Equip with [3]. Pull up to {0} surface coins every {1:0.#} seconds, within {2:0.#} m. Develop lightning, chain power or Magnetic Pulse.",ItemCatalog.InitialMagnetStrength,ItemCatalog.InitialMagnetInterval,ItemCatalog.InitialMagnetReach);break;
                 case 1411:name="Power scoop";text="Hold right mouse for 0.65 seconds, then release a powerful shovel scoop. Collect 200% more coins across a 50% wider area. Cooldown: 6 seconds.";break;
                 case 1522:name="Magnetic Pulse";text="Press right mouse to collect a burst where you aim. Collect 100% more coins across twice the normal radius. Cooldown: 6 seconds.";break;
                 case 1524:name="Powerful pulse";text="Magnetic Pulse collects up to 3 normal pickups instead of 2. Its radius increases from twice to 2.5 times your normal pickup radius.";break;
@@ -1219,7 +1219,7 @@ namespace GoldDigger
                 "Bag capacity x2.",
                 "Deposit speed x2.",
                 "Walking collects up to 4 coins every 0.75 seconds within 0.9 m of your feet.\nCoins go into your bag; stops when full.",
-                string.Format("Available at {0:N0} collected coins. Base shovel: up to {1} coins per scoop, one scoop every {2:0.##} seconds, {3:0.#} m reach. Your learned bonuses also apply. Equip with 2.\n\nHold right mouse for 0.65 seconds, then release: the charged scoop's coin limit increases by 200% and its width by 50% compared with a normal scoop. Cooldown: 6 seconds. Normal scooping pauses while charging and for one pickup interval after release. Excavation upgrades work with every tool.", ShovelUnlockCoins, 4, 1.2f, 2.8f),
+                string.Format("Available at {0:N0} collected coins. Base shovel: up to {1} coins per scoop, one scoop every {2:0.##} seconds, {3:0.#} m reach. Your learned bonuses also apply. Equip with 2.\n\nHold right mouse for 0.65 seconds, then release: the charged scoop's coin limit increases by 200% and its width by 50% compared with a normal scoop. Cooldown: 6 seconds. Normal scooping pauses while charging and for one pickup interval after release. Excavation upgrades work with every tool.", ShovelUnlockCoins, ItemCatalog.InitialShovelStrength, ItemCatalog.InitialShovelInterval, ItemCatalog.InitialShovelReach),
                 string.Format("Available at {0:N0} collected coins. Base magnet: up to 4 surface coins per pull, one pull every 0.45 seconds, 5.5 m reach. Your learned bonuses also apply. Equip with 3; no shovel required.\n\nRight mouse releases a pulse: the coin limit and pickup radius each increase by 100% compared with a normal pull. Cooldown: 6 seconds. Aim at a visible surface within reach. Attraction upgrades work with every tool.", MagnetUnlockCoins)
             };
             SkillBonuses[] rootBonuses =
@@ -1529,7 +1529,7 @@ namespace GoldDigger
 
         public static int PointsAt(int collected, out int remainder, out int required)
         {
-            collected = Mathf.Clamp(collected, 0, 1000000);
+            collected = Mathf.Clamp(collected, 0, GameProgressManager.TotalCoinGoal);
             int points = 0;
             while (points < RunPointBudget && collected >= CoinThreshold(points + 1)) points++;
             remainder = points >= RunPointBudget ? 0 : collected - CoinThreshold(points);

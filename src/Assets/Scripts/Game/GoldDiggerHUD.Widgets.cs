@@ -403,7 +403,7 @@ namespace GoldDigger
             }
 
             int stacks = _progress.HandRhythmStacks;
-            int maximum = 20;
+            int maximum = GameProgressManager.MaximumHandRhythmStacks;
             Rect plate = new Rect(w * 0.5f - 112f, h - 158f, 224f, 46f);
             Color state = stacks == maximum ? VaultTheme.GoldLight : VaultUI.Gold;
             DrawQuietHudPlate(plate);
