@@ -391,13 +391,12 @@ namespace GoldDigger
                     text += "\nHands/magnet strikes collect 30% less.";
                 if (skill.Id == (SkillId)1502)
                     text += "\nHands/shovel lightning collects 30% less.";
-                var IDs = skill.Requires;
                 name = CoherentCardName(skill.Id, name);
                 skills[i] = new SkillDefinition(skill.Id, name, text.Trim(),
                     EffectBasedCost(skill.Id, OpeningHandCost(skill.Id, skill.Cost)),
                     skill.Branch, skill.Tier, skill.Lane, skill.Icon, skill.Parent,
                     skill.Excludes, bonus, skill.Reward, skill.MinimumCoins,
-                    skill.IsKeystone, skill.Connections, IDs, skill.SourceId);
+                    skill.IsKeystone, skill.Connections, skill.Requires, skill.SourceId);
             }
         }
 

@@ -42,8 +42,7 @@ namespace GoldDigger
             if (!_collecting) return;
             if (_target == null || _progress == null) { CancelPickup(); return; }
             _age += Time.deltaTime;
-            var duration = _flightDuration;
-            var t = Mathf.Clamp01(_age / duration);
+            var t = Mathf.Clamp01(_age / _flightDuration);
             var eased = t * t * (3f - 2f * t);
             var magnetic = _tool == ToolId.Magnet || _tool == ToolId.TinyMagnet;
             var mouth = magnetic
