@@ -16,21 +16,21 @@ namespace GoldDigger
             if (p == null || p.TestingLoadoutActive || !p.AchievementsEligible || p.Level.prototype)
                 return p == null ? 0 : p.EarnedAchievementMask & All;
             int existing = p.EarnedAchievementMask & All;
-            int added = existing;
-            if (p.CollectedCoins > 0) added |= 1;
+            int earned = existing;
+            if (p.CollectedCoins > 0) earned |= 1;
             int[] deposits = { 100, 1000, 10000, 100000, 1000000 };
             for (int i = 0; i < deposits.Length; i++)
-                if (p.TotalDepositedCoins >= deposits[i]) added |= 1 << (i + 1);
-            if (p.SpentSkillPoints > 0) added |= 1 << 6;
+                if (p.TotalDepositedCoins >= deposits[i]) earned |= 1 << (i + 1);
+            if (p.SpentSkillPoints > 0) earned |= 1 << 6;
             foreach (SkillDefinition s in p.SkillTree.All)
                 if (s.IsKeystone && s.Branch >= 0 && s.Branch < 7 && p.HasSkill(s.Id))
-                    added |= 1 << (7 + s.Branch);
-            if (p.SpentSkillPoints >= 100) added |= 1 << 14;
+                    earned |= 1 << (7 + s.Branch);
+            if (p.SpentSkillPoints >= 100) earned |= 1 << 14;
             if (p.CurrentLeaderboardEligible && p.IsComplete && p.ExactPlayTimeSeconds > 0.0 &&
                 p.ExactPlayTimeSeconds < 3600.0 && !double.IsNaN(p.ExactPlayTimeSeconds) &&
                 !double.IsInfinity(p.ExactPlayTimeSeconds))
-                added |= 1 << 15;
-            return added;
+                earned |= 1 << 15;
+            return earned;
         }
 
         /// <summary>Stable Steam API names for bits 0 through 15. Index 16 intentionally has no name.</summary>

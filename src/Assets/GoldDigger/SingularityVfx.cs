@@ -22,7 +22,7 @@ namespace GoldDigger
         public SingularityVfx(Transform anchor)
         {
             _oldCore = anchor.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer z in _oldCore) z.forceRenderingOff = true;
+            foreach (Renderer renderer in _oldCore) renderer.forceRenderingOff = true;
             _root = new GameObject("Singularity • event horizon");
             _root.transform.SetParent(anchor, false);
             _root.layer = anchor.gameObject.layer;
@@ -147,7 +147,7 @@ namespace GoldDigger
 
         public void Dispose()
         {
-            foreach (Renderer z in _oldCore) if (z != null) z.forceRenderingOff = false;
+            foreach (Renderer renderer in _oldCore) if (renderer != null) renderer.forceRenderingOff = false;
             Release(_root);
             Release(_plasma);
             Release(_dark);

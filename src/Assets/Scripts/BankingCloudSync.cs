@@ -76,16 +76,16 @@ namespace GoldDigger
                 string name = Prefix + deviceId + ".json";
                 if (Encoding.UTF8.GetByteCount(snapshot) > MaximumBytes) return BankingCloudResult.Unavailable;
                 contents.TryGetValue(name, out string priorPrimary);
-                string migrationName = name + ".bak";
-                if (contents.TryGetValue(migrationName, out string migration) && !validFiles.Contains(migrationName))
+                string backupName = name + ".bak";
+                if (contents.TryGetValue(backupName, out string backup) && !validFiles.Contains(backupName))
                 {
-                    if (!Preserve(migrationName, migration) || !cloud.Write(migrationName, snapshot)) return BankingCloudResult.Unavailable;
+                    if (!Preserve(backupName, backup) || !cloud.Write(backupName, snapshot)) return BankingCloudResult.Unavailable;
                 }
                 if (priorPrimary == snapshot) return BankingCloudResult.Saved;
                 if (priorPrimary != null)
                 {
                     if (!validFiles.Contains(name) && !Preserve(name, priorPrimary)) return BankingCloudResult.Unavailable;
-                    if (validFiles.Contains(name) && !cloud.Write(migrationName, priorPrimary)) return BankingCloudResult.Unavailable;
+                    if (validFiles.Contains(name) && !cloud.Write(backupName, priorPrimary)) return BankingCloudResult.Unavailable;
                 }
                 return cloud.Write(name, snapshot) ? BankingCloudResult.Saved : BankingCloudResult.Unavailable;
                 bool Preserve(string sourceName, string text)

@@ -461,15 +461,15 @@ namespace GoldDigger
             float horizontalScale = Mathf.Max(0.0001f, Mathf.Max(
                 Mathf.Abs(transform.lossyScale.x), Mathf.Abs(transform.lossyScale.z)));
             float localRadius = radius / horizontalScale;
-            float xMin = local.x + gridSizeX * cellSize * 0.5f;
-            float zMin = local.z + gridSizeZ * cellSize * 0.5f;
-            int minX = Mathf.Clamp(Mathf.FloorToInt((xMin - localRadius) / cellSize),
+            float centerX = local.x + gridSizeX * cellSize * 0.5f;
+            float centerZ = local.z + gridSizeZ * cellSize * 0.5f;
+            int minX = Mathf.Clamp(Mathf.FloorToInt((centerX - localRadius) / cellSize),
                 0, gridSizeX - 1);
-            int maxX = Mathf.Clamp(Mathf.FloorToInt((xMin + localRadius) / cellSize),
+            int maxX = Mathf.Clamp(Mathf.FloorToInt((centerX + localRadius) / cellSize),
                 0, gridSizeX - 1);
-            int minZ = Mathf.Clamp(Mathf.FloorToInt((zMin - localRadius) / cellSize),
+            int minZ = Mathf.Clamp(Mathf.FloorToInt((centerZ - localRadius) / cellSize),
                 0, gridSizeZ - 1);
-            int maxZ = Mathf.Clamp(Mathf.FloorToInt((zMin + localRadius) / cellSize),
+            int maxZ = Mathf.Clamp(Mathf.FloorToInt((centerZ + localRadius) / cellSize),
                 0, gridSizeZ - 1);
 
             int removed = 0;
@@ -953,8 +953,8 @@ namespace GoldDigger
             // empty every vertex is cleared to black.
             while (_coverage.Count < vertices.Count) _coverage.Add(Color.red);
             if (_totalRemaining == 0)
-                for (int changed = 0; changed < _coverage.Count; changed++)
-                    _coverage[changed] = Color.black;
+                for (int i = 0; i < _coverage.Count; i++)
+                    _coverage[i] = Color.black;
             _mesh.SetColors(_coverage);
             _mesh.RecalculateNormals();
             _mesh.RecalculateBounds();

@@ -326,12 +326,12 @@ namespace GoldDigger
                 return false;
 
             Vector3 localPoint = _coinField.transform.InverseTransformPoint(hit.point);
-            bool beneathPlayer = _coinField.IsInClearArea(localPoint.x, localPoint.z, 0.05f);
+            bool inClearArea = _coinField.IsInClearArea(localPoint.x, localPoint.z, 0.05f);
 
             // No gold footstep on a cleared area or where the matching column is empty.
-            return !beneathPlayer && _coinField.TryGetColumn(hit.point,
-                out int column, out int stackIndex)
-                && _coinField.GetRemainingCoins(column, stackIndex) > 0;
+            return !inClearArea && _coinField.TryGetColumn(hit.point,
+                out int x, out int z)
+                && _coinField.GetRemainingCoins(x, z) > 0;
         }
     }
 }
