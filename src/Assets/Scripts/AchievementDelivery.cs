@@ -9,13 +9,13 @@ namespace GoldDigger
         public int InFlight { get; private set; }
         public AchievementDelivery(int pending, System.Action<int> persist)
         {
-            Pending = _seen = pending & 0xFFFF;
+            Pending = _seen = pending & AchievementRules.All;
             _persist = persist;
             if (Pending != pending) _persist(Pending);
         }
         public void Queue(int mask)
         {
-            int fresh = mask & 0xFFFF & ~_seen;
+            int fresh = mask & AchievementRules.All & ~_seen;
             if (fresh == 0) return;
             _seen |= fresh;
             Pending |= fresh;

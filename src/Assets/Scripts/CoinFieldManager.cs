@@ -16,9 +16,9 @@ namespace GoldDigger
         [SerializeField] GranularCoinPile granularPile;
 
         [Header("Placeable pile volume")]
-        [SerializeField, Min(4)] int gridSizeX = 32;
-        [SerializeField, Min(4)] int gridSizeZ = 32;
-        [SerializeField, Min(0.25f)] float cellSize = 1f;
+        [SerializeField, Min(4)] int gridSizeX = DefaultGridSize;
+        [SerializeField, Min(4)] int gridSizeZ = DefaultGridSize;
+        [SerializeField, Min(0.25f)] float cellSize = DefaultCellSize;
         [SerializeField, Min(1f)] float baseHeight = 8.7f;
         [SerializeField, Min(0f)] float moundHeight = 4.8f;
         [SerializeField] int randomSeed = 1977;
@@ -342,7 +342,7 @@ namespace GoldDigger
             _visualHeights = new float[CellCount];
 
             GenerateInitialPile();
-            _totalRemaining = 1_000_000;
+            _totalRemaining = GameProgressManager.TotalCoinGoal;
             Array.Copy(_initialHeights, _visualHeights, CellCount);
             EnsureMesh();
             RebuildMesh();
@@ -666,7 +666,7 @@ namespace GoldDigger
             if (UsesGranularPile)
             {
                 bool restored = Granular.Model.Restore(
-                    encoded, 1_000_000 - expectedCollected);
+                    encoded, GameProgressManager.TotalCoinGoal - expectedCollected);
                 if (restored)
                 { Granular.RefreshCollision(); Granular.RefreshInstances(); FieldChanged?.Invoke(); }
                 return restored;
@@ -685,7 +685,7 @@ namespace GoldDigger
                     if (decoded[i] < 0 || decoded[i] > _initialCoins[i]) return false;
                     sum += decoded[i];
                 }
-                if (expectedCollected >= 0 && sum + expectedCollected != 1_000_000) return false;
+                if (expectedCollected >= 0 && sum + expectedCollected != GameProgressManager.TotalCoinGoal) return false;
                 Array.Copy(decoded, _remainingCoins, decoded.Length);
                 _totalRemaining = (int)sum;
                 SnapVisualSurfaceToLogicalState();
@@ -717,11 +717,11 @@ namespace GoldDigger
                 long retained = 0;
                 for (int i = 0; i < source.Length; i++)
                 {
-                    if (source[i] < 0 || source[i] > 1_000_000) return false;
+                    if (source[i] < 0 || source[i] > GameProgressManager.TotalCoinGoal) return false;
                     retained += source[i];
                 }
-                if (collected < 0 || collected > 1_000_000 ||
-                    retained + collected != 1_000_000)
+                if (collected < 0 || collected > GameProgressManager.TotalCoinGoal ||
+                    retained + collected != GameProgressManager.TotalCoinGoal)
                     return false;
                 var columns = new List<int>[CellCount];
                 for (int i = 0; i < columns.Length; i++)
@@ -777,7 +777,7 @@ namespace GoldDigger
             int allocated = 0;
             for (int i = 0; i < CellCount; i++)
             {
-                int count = Mathf.FloorToInt(1_000_000 * (_initialHeights[i] / total));
+                int count = Mathf.FloorToInt(GameProgressManager.TotalCoinGoal * (_initialHeights[i] / total));
                 _initialCoins[i] = count;
                 _remainingCoins[i] = count;
                 allocated += count;
@@ -785,7 +785,7 @@ namespace GoldDigger
             // Hand out the rounding remainder one coin at a time along a prime
             // stride so the full stock is always placed.
             int probe = Mathf.Abs(randomSeed) % CellCount;
-            while (allocated < 1_000_000)
+            while (allocated < GameProgressManager.TotalCoinGoal)
             {
                 _initialCoins[probe]++;
                 _remainingCoins[probe]++;

@@ -73,7 +73,7 @@ namespace GoldDigger
             var result = new Result {
                 device = SystemInfo.graphicsDeviceName, cpu = SystemInfo.processorType,
                 scope = "1600x1000 offscreen standalone: pile update + pickup + camera render with a 1-pixel GPU completion readback. Work timings exclude window idle, GUI, travel and banking. Fixed-position 3000/sec stress excavation; not a progression playtest or presented-FPS claim.",
-                frames = frame.Count, collected = 1_000_000 - game.pile.Model.Remaining,
+                frames = frame.Count, collected = GameProgressManager.TotalCoinGoal - game.pile.Model.Remaining,
                 remaining = game.pile.Model.Remaining, instances = game.pile.RenderedInstances,
                 batches = game.pile.RenderedBatches, meanWorkMs = frame.Average(),
                 p95WorkMs = frame[(int)(frame.Count * 0.95f)],

@@ -17,7 +17,7 @@ namespace GoldDigger
             const int columns = 36;
             const float pitch = .245f, rise = .055f;
             float width = (columns + .5f) * pitch, depth = columns * pitch * Mathf.Sin(Mathf.PI / 3f), front = -depth * .5f - 4f;
-            float topFloor = floors[floors.Length - 1], height = floors[0] + 1_000_000 * rise / (columns * columns) + 3f;
+            float topFloor = floors[floors.Length - 1], height = floors[0] + GameProgressManager.TotalCoinGoal * rise / (columns * columns) + 3f;
             var mesh = Resources.Load<Mesh>("Meshes/Coin");
             var material = Resources.Load<Material>("Materials/Coin");
 
@@ -35,7 +35,7 @@ namespace GoldDigger
             var pile = pileObject.AddComponent<GranularCoinPile>();
             pile.Configure(mesh, material, Vector3.one * .7f, new Vector3(270f, 0f, 0f));
             pile.ConfigureVolume(columns, pitch, rise);
-            pile.ConfigureInventory(1_000_000, 0);
+            pile.ConfigureInventory(GameProgressManager.TotalCoinGoal, 0);
             var field = pileObject.AddComponent<CoinFieldManager>();
             field.ConfigureGranular(pile);
             pileObject.SetActive(true);
