@@ -15,8 +15,7 @@ namespace GoldDigger
         {
             if (p == null || p.TestingLoadoutActive || !p.AchievementsEligible || p.Level.prototype)
                 return p == null ? 0 : p.EarnedAchievementMask & All;
-            int existing = p.EarnedAchievementMask & All;
-            int earned = existing;
+            int earned = p.EarnedAchievementMask & All;
             if (p.CollectedCoins > 0) earned |= 1;
             int[] deposits = { 100, 1000, 10000, 100000, 1000000 };
             for (int i = 0; i < deposits.Length; i++)

@@ -19,7 +19,7 @@ namespace GoldDigger
             return Mathf.Max(-1, PlayerPrefs.GetInt(MinimumKey(owner), -1));
         }
         public static long MinimumBanked(string owner)
-            => Math.Max(0L, (long)MinimumScore(owner) * CollectorsRanking.CoinsPerScore);
+            => Math.Max(0L, MinimumScore(owner) * CollectorsRanking.CoinsPerScore);
         public static void RememberSteamMinimum(string owner, int score, Action flush = null)
         {
             if (!ValidOwner(owner) || score < 0) return;

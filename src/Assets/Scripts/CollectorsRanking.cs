@@ -13,11 +13,11 @@ namespace GoldDigger
         {
             score = 0;
             if (banked <= 0) return false;
-            score = (int)Math.Min((long)int.MaxValue, banked / CoinsPerScore);
+            score = (int)Math.Min(int.MaxValue, banked / CoinsPerScore);
             return true;
         }
         public static string FormatCoins(int score)
             => (score == int.MaxValue ? "≥ " : "")
-                + (Math.Max(0L, (long)score) * CoinsPerScore).ToString("N0", CultureInfo.CurrentCulture);
+                + (Math.Max(0L, score) * CoinsPerScore).ToString("N0", CultureInfo.CurrentCulture);
     }
 }

@@ -55,7 +55,6 @@ namespace GoldDigger
             GUI.Label(new Rect(panel.x + 20f, panel.y + 22f, panel.width - 40f, 44f), "Atlas cargo lift", _notificationStyle);
             for (int i = count - 1; i >= 0; i--)
             {
-                int value = i;
                 float y = panel.y + 72f + (count - 1 - i) * 54f;
                 bool unlocked = _cargoElevator.IsAuthorized(i) && _cargoElevator.IsLayerAccessible(i) && i != _cargoElevator.CurrentFloor;
                 string suffix = i == _cargoElevator.CurrentFloor ? " · You are here" : !_cargoElevator.IsAuthorized(i) ? " · Not authorized" : !_cargoElevator.IsLayerAccessible(i) ? " · Excavate landing" : "";
@@ -64,7 +63,7 @@ namespace GoldDigger
                 {
                     _elevatorOpen = false;
                     SetCursorLocked(true);
-                    _cargoElevator.TravelTo(value);
+                    _cargoElevator.TravelTo(i);
                 }
                 GUI.enabled = true;
             }
