@@ -804,9 +804,9 @@ namespace GoldDigger
             for (int i = 0; i < signatures.Count; i++)
             {
                 var skill = signatures[i];
-                int branch = skill.Branch * 3 + skill.Lane + 1;
-                int tier = skill.Tier == 0 ? 0 : authored.TryGetValue(branch, out int previous) ? previous + 1 : 1;
-                if (tier > 0) authored[branch] = tier;
+                int route = skill.Branch * 3 + skill.Lane + 1;
+                int tier = skill.Tier == 0 ? 0 : authored.TryGetValue(route, out int previous) ? previous + 1 : 1;
+                if (tier > 0) authored[route] = tier;
                 SkillId? parent = skill.Parent.HasValue ? remap[skill.Parent.Value] : (SkillId?)null;
                 SkillId? excludes = skill.Excludes.HasValue ? remap[skill.Excludes.Value] : (SkillId?)null;
                 var bonus = skill.Bonuses;

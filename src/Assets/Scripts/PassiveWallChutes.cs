@@ -51,19 +51,19 @@ namespace GoldDigger
             var usedMounts = new System.Collections.Generic.List<Transform>();
             var usedIntakes = new System.Collections.Generic.List<Transform>();
             var mountPlacement = new WallChutePlacement(pile.gameObject.scene);
-            var auditCenter = pile.transform.TransformPoint(new Vector3(0f, 0f, pile.Model.Depth * 0.5f));
-            float finiteCap = pile.transform.TransformPoint(Vector3.up * pile.Model.InitialSurfaceHeight).y;
+            var wallCenter = pile.transform.TransformPoint(new Vector3(0f, 0f, pile.Model.Depth * 0.5f));
+            float initialSurface = pile.transform.TransformPoint(Vector3.up * pile.Model.InitialSurfaceHeight).y;
             var mountPrefab = Resources.Load<GameObject>("Infrastructure/WallChute");
             if (mountPrefab == null) Debug.LogError("Missing Resources/Infrastructure/WallChute prefab.");
-            for (int assigned = 0; assigned < sorted.Length; assigned++)
+            for (int floorIndex = 0; floorIndex < sorted.Length; floorIndex++)
             {
-                float floorCeiling = assigned + 1 < sorted.Length ? sorted[assigned + 1] : float.PositiveInfinity;
+                float floorCeiling = floorIndex + 1 < sorted.Length ? sorted[floorIndex + 1] : float.PositiveInfinity;
                 if (!mountPlacement.TryPlace(
-                    auditCenter,
+                    wallCenter,
                     pile.transform.rotation,
-                    sorted[assigned],
+                    sorted[floorIndex],
                     floorCeiling,
-                    finiteCap,
+                    initialSurface,
                     pile.Model.Width * Mathf.Abs(pile.transform.lossyScale.x) * 0.5f,
                     out Vector3 spawnPosition))
                 {
@@ -74,8 +74,8 @@ namespace GoldDigger
                     : new GameObject("Wall chute");
                 mount.transform.SetParent(transform, true);
                 mount.transform.SetPositionAndRotation(spawnPosition, pile.transform.rotation);
-                mount.name = "Wall chute - floor " + ((sorted.Length - 1) - assigned).ToString("00");
-                usedFloors.Add(sorted[assigned]);
+                mount.name = "Wall chute - floor " + ((sorted.Length - 1) - floorIndex).ToString("00");
+                usedFloors.Add(sorted[floorIndex]);
                 usedMounts.Add(mount.transform);
                 usedIntakes.Add(mount.transform.Find("Intake") ?? mount.transform);
             }
@@ -181,14 +181,14 @@ namespace GoldDigger
             float audioVolume = _audio != null ? _audio.EffectsVolume : Mathf.Clamp01(PlayerPrefs.GetFloat("audio.effectsVolume", 0.8f));
             foreach (var hum in _humSources)
             {
-                float floorDistance = _listener == null ? 0f :
+                float floorFalloff = _listener == null ? 0f :
                     Mathf.Exp(-2f * Mathf.Max(0f, Mathf.Abs(_listener.position.y - hum.transform.position.y) - 1.75f));
                 bool audibleByListener = _listener != null &&
                     Vector3.Distance(_listener.position, hum.transform.position) < HumRange;
                 hum.pitch = _progress.ChuteOverdriveActive ? 1.55f : 1f;
                 hum.volume = audibleByListener && hum.gameObject.activeInHierarchy
                     ? HumVolume * (_progress.ChuteOverdriveActive ? OverdriveHumMultiplier : 1f) *
-                        audioVolume * _humFade * floorDistance
+                        audioVolume * _humFade * floorFalloff
                     : 0f;
                 if (hum.volume <= 0.0001f) { if (hum.isPlaying) hum.Stop(); }
                 else if (Application.isPlaying && !hum.isPlaying && hum.clip != null) hum.Play();
@@ -202,7 +202,7 @@ namespace GoldDigger
                 _progress.ChuteOverdriveReady && _pile.Model.Remaining > 0 && _listener != null;
             int selected = -1;
             float selectedStrength = 0f;
-            float selectedFloorDistance = 0f;
+            float selectedFloorFalloff = 0f;
             if (ready)
             {
                 for (int source = 0; source < _readyBeepSources.Length; source++)
@@ -211,13 +211,13 @@ namespace GoldDigger
                     if (beep == null || beep.clip == null || !beep.gameObject.activeInHierarchy) continue;
                     float distance = Vector3.Distance(_listener.position, beep.transform.position);
                     if (distance >= ReadyBeepRange) continue;
-                    float floorDistance = Mathf.Exp(-2f * Mathf.Max(0f,
+                    float floorFalloff = Mathf.Exp(-2f * Mathf.Max(0f,
                         Mathf.Abs(_listener.position.y - beep.transform.position.y) - 1.75f));
-                    float strength = floorDistance * (1f - distance / ReadyBeepRange);
+                    float strength = floorFalloff * (1f - distance / ReadyBeepRange);
                     if (strength <= selectedStrength) continue;
                     selected = source;
                     selectedStrength = strength;
-                    selectedFloorDistance = floorDistance;
+                    selectedFloorFalloff = floorFalloff;
                 }
             }
             if (selected < 0) { StopReadyBeep(); return false; }
@@ -225,10 +225,10 @@ namespace GoldDigger
             _readyBeepTimer -= Mathf.Max(0f, seconds);
             if (_readyBeepTimer > 0f) return false;
 
-            var source_ = _readyBeepSources[selected];
+            var selectedBeep = _readyBeepSources[selected];
             float audioVolume = _audio != null ? _audio.EffectsVolume : Mathf.Clamp01(PlayerPrefs.GetFloat("audio.effectsVolume", 0.8f));
-            source_.volume = ReadyBeepVolume * audioVolume * selectedFloorDistance;
-            if (Application.isPlaying) source_.Play();
+            selectedBeep.volume = ReadyBeepVolume * audioVolume * selectedFloorFalloff;
+            if (Application.isPlaying) selectedBeep.Play();
             _readyBeepTimer = ReadyBeepInterval;
             return true;
         }
@@ -268,17 +268,17 @@ namespace GoldDigger
             int toClaim = Mathf.Min(banked, _progress.UnclaimedWorldCoins);
             if (toClaim <= 0) return 0;
             int moved = 0;
-            for (int assigned = _floors.Length - 1; assigned >= 0 && moved < toClaim; assigned--)
+            for (int floorIndex = _floors.Length - 1; floorIndex >= 0 && moved < toClaim; floorIndex--)
             {
-                float floor = assigned == 0 ? float.NegativeInfinity : _floors[assigned];
-                float ceiling = assigned == _floors.Length - 1 ? float.PositiveInfinity : _floors[assigned + 1];
+                float floor = floorIndex == 0 ? float.NegativeInfinity : _floors[floorIndex];
+                float ceiling = floorIndex == _floors.Length - 1 ? float.PositiveInfinity : _floors[floorIndex + 1];
                 int removed = _field != null
-                    ? _field.ExtractWallCoins(_intakes[assigned].position, floor, ceiling, toClaim - moved, _feedback)
-                    : _pile.ExtractWallCoins(_intakes[assigned].position, floor, ceiling, toClaim - moved, _feedback);
+                    ? _field.ExtractWallCoins(_intakes[floorIndex].position, floor, ceiling, toClaim - moved, _feedback)
+                    : _pile.ExtractWallCoins(_intakes[floorIndex].position, floor, ceiling, toClaim - moved, _feedback);
                 if (removed == 0) continue;
                 _progress.BankWorldCoins(removed); moved += removed;
                 if (_flights != null) foreach (var pose in _feedback)
-                    { _flights.FlyCoin(pose.Position, pose.Rotation, _intakes[assigned], ToolId.Hands,
+                    { _flights.FlyCoin(pose.Position, pose.Rotation, _intakes[floorIndex], ToolId.Hands,
                         0.65f, null, true, new Vector3(0f, 0.36f, -0.95f)); }
             }
             return moved;
@@ -300,11 +300,11 @@ namespace GoldDigger
             _progress.AccrueChuteDrain(seconds);
             int toClaim = Mathf.Min(_progress.EarnedChuteCoins, _progress.UnclaimedWorldCoins);
             int moved = 0;
-            for (int assigned = _floors.Length - 1; assigned >= 0 && moved < toClaim; assigned--)
+            for (int floorIndex = _floors.Length - 1; floorIndex >= 0 && moved < toClaim; floorIndex--)
             {
-                float floor = assigned == 0 ? float.NegativeInfinity : _floors[assigned];
-                float ceiling = assigned == _floors.Length - 1 ? float.PositiveInfinity : _floors[assigned + 1];
-                var intake = _intakes[assigned];
+                float floor = floorIndex == 0 ? float.NegativeInfinity : _floors[floorIndex];
+                float ceiling = floorIndex == _floors.Length - 1 ? float.PositiveInfinity : _floors[floorIndex + 1];
+                var intake = _intakes[floorIndex];
                 int removed = _field != null
                     ? _field.ExtractWallCoins(intake.position, floor, ceiling, toClaim - moved, _feedback)
                     : _pile.ExtractWallCoins(intake.position, floor, ceiling, toClaim - moved, _feedback);

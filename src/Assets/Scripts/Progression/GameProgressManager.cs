@@ -68,8 +68,8 @@ namespace GoldDigger
         private int LearnedRanks(int branch, int track)
         {
             int ranks = 0;
-            for (int lane = 1; lane <= 8; lane++)
-                if (HasSkill(SkillCatalog.NodeId(branch, track, lane))) ranks++;
+            for (int rank = 1; rank <= 8; rank++)
+                if (HasSkill(SkillCatalog.NodeId(branch, track, rank))) ranks++;
             return ranks;
         }
 
@@ -728,13 +728,13 @@ namespace GoldDigger
             foreach (int branch in new[] { 0, 4, 5, 1, 2 })
             {
                 ids.Add(SkillCatalog.RootId(branch));
-                int tier1 = lateGame ? 8 : 2;
-                for (int lane = 1; lane <= tier1; lane++) ids.Add(SkillCatalog.NodeId(branch, 0, lane));
+                int track0Ranks = lateGame ? 8 : 2;
+                for (int rank = 1; rank <= track0Ranks; rank++) ids.Add(SkillCatalog.NodeId(branch, 0, rank));
                 if (!lateGame) continue;
-                int tier2 = branch == 5 ? 2 : branch == 4 ? 7 : branch == 2 ? 0 : branch == 1 ? 8 : 5;
-                for (int lane = 1; lane <= tier2; lane++) ids.Add(SkillCatalog.NodeId(branch, 1, lane));
+                int track1Ranks = branch == 5 ? 2 : branch == 4 ? 7 : branch == 2 ? 0 : branch == 1 ? 8 : 5;
+                for (int rank = 1; rank <= track1Ranks; rank++) ids.Add(SkillCatalog.NodeId(branch, 1, rank));
                 if (branch is 0 or 4 or 5)
-                    for (int lane = 1; lane <= 5; lane++) ids.Add(SkillCatalog.NodeId(branch, 2, lane));
+                    for (int rank = 1; rank <= 5; rank++) ids.Add(SkillCatalog.NodeId(branch, 2, rank));
             }
             return ids.ToArray();
         }
@@ -1274,8 +1274,8 @@ namespace GoldDigger
         public float NormalChuteFlushInterval => 15f * Mathf.Exp(-_skillBonuses.FlushSpeedGrowth);
         public float ChuteFlushInterval
         { get {
-            float v11 = 15f * Mathf.Exp(-_skillBonuses.FlushSpeedGrowth - (ChuteOverdriveActive ? _skillBonuses.OverdriveFlushGrowth : 0f));
-            return v11 / (GoldRushActive ? 2 : 1);
+            float interval = 15f * Mathf.Exp(-_skillBonuses.FlushSpeedGrowth - (ChuteOverdriveActive ? _skillBonuses.OverdriveFlushGrowth : 0f));
+            return interval / (GoldRushActive ? 2 : 1);
         } }
         public float ChuteOverdriveDuration => 8f + _skillBonuses.OverdriveSeconds;
         public float ChuteOverdriveCooldown => 45f;
