@@ -126,7 +126,7 @@ namespace GoldDigger
             for (int track = 0; track < 3; track++) for (int rank = 1; rank <= 8; rank++)
                 skills.Add(new SkillDefinition(NodeId(6, track, rank), track == 1 ? names[rank - 1] : track == 0 ? "Chute throughput " + rank : overdriveNames[rank - 1],
                     track == 1 ? effects[rank - 1] : track == 0 ? "Total chute drain rate increases by 65%. Shared across all wall chutes; coins go directly to the bank." : overdriveEffects[rank - 1],
-                    RankCost(rank), 6, rank, track - 1, (ItemId)7,
+                    RankCost(rank), 6, rank, track - 1, ItemId.Chute,
                     rank == 1 ? RootId(6) : NodeId(6, track, rank - 1),
                     keystone: rank == 8 && track == 2,
                     requires: track == 2 && rank == 8 ? new[] { NodeId(6, 1, 1) } : null));
@@ -993,7 +993,7 @@ namespace GoldDigger
 
         public static int PointsAt(int collected, out int remainder, out int required)
         {
-            collected = Mathf.Clamp(collected, 0, 1000000);
+            collected = Mathf.Clamp(collected, 0, GameProgressManager.TotalCoinGoal);
             int points = 0;
             while (points < RunPointBudget && collected >= CoinThreshold(points + 1)) points++;
             remainder = points >= RunPointBudget ? 0 : collected - CoinThreshold(points);

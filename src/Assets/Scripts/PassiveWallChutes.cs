@@ -343,7 +343,7 @@ namespace GoldDigger
         int _pumpGoal, _pumpTransferred;
         Vector3 _lastPosition;
         public bool PumpCycleActive { get { return _pumpGoal > 0; } }
-        public float PumpCycleProgress { get { return Mathf.Clamp01(_pumpElapsed / 1f); } }
+        public float PumpCycleProgress { get { return Mathf.Clamp01(_pumpElapsed / GameProgressManager.BagPumpCycleSeconds); } }
         public float PumpNextCycleSeconds { get { return Mathf.Max(0f, _progress.BagPumpInterval - _pumpClock); } }
         public int PumpCycleAmount { get { return _pumpGoal; } }
         public int LastPumpDeposited { get; private set; }
@@ -409,7 +409,7 @@ namespace GoldDigger
             _pumpClock += seconds;
             if (PumpCycleActive)
             {
-                _pumpElapsed = Mathf.Min(1f, _pumpElapsed + seconds);
+                _pumpElapsed = Mathf.Min(GameProgressManager.BagPumpCycleSeconds, _pumpElapsed + seconds);
                 int due = Mathf.FloorToInt(_pumpGoal * PumpCycleProgress + 0.0001f) - _pumpTransferred;
                 _pumpTransferred += _progress.PumpCarriedCoins(due);
                 if (PumpCycleProgress >= 1f || _progress.CarriedCoins == 0)
@@ -424,7 +424,7 @@ namespace GoldDigger
             if (!overflow && _pumpClock < _progress.BagPumpInterval) return;
             _pumpGoal = Mathf.Min(_progress.CarriedCoins, _progress.BagPumpBatch);
             _pumpElapsed = 0f; _pumpTransferred = 0;
-            if (overflow) _overflowCooldown = 60f; else _pumpClock = 0f;
+            if (overflow) _overflowCooldown = GameProgressManager.OverflowPumpCooldown; else _pumpClock = 0f;
         }
 
         void CollectShoes()

@@ -39,7 +39,7 @@ namespace GoldDigger
             s.StartingTool = basic.First(t => t.id == selected);
             s.SelectedTool = p.ToolForStats(s.StartingTool, s.FullStreak);
             var tool = s.SelectedTool; var start = s.StartingTool;
-            int streak = s.FullStreak ? 20 : 0;
+            int streak = s.FullStreak ? GameProgressManager.MaximumHandRhythmStacks : 0;
             var effects = p.PickupEffectsForStats(tool, streak);
             s.Add("tool.speed", "Tool speed", 1f / tool.interval, 1f / start.interval, "/ second", "faster",
                 "How many times your tool collects per second.");
@@ -48,11 +48,11 @@ namespace GoldDigger
             s.Add("tool.reach", "Reach", tool.reach, start.reach, "m", "farther",
                 selected == ToolId.Shovel ? "Aimed shovel pickups have a hard maximum reach of 5 m. Jackhammer has its own 25 m leap range." : "How far away you can collect.");
             s.Add("tool.width", "Pickup width", tool.radius * 2f, start.radius * 2f, "m", "wider", "Width of the area you collect from.");
-            s.Add("bag.capacity", "Bag capacity", p.CarryCapacity, 25f, "coins", "larger", "How much you can carry.");
+            s.Add("bag.capacity", "Bag capacity", p.CarryCapacity, GameProgressManager.BaseCarryCapacity, "coins", "larger", "How much you can carry.");
             float depositRate = 6f * p.DepositSpeedMultiplier * p.DepositInfrastructureMultiplier
                                 * p.ItemDepositMultiplier * p.InfrastructureThroughputMultiplier;
             s.Add("deposit.rate", "Deposit speed", depositRate, 6f, "coins / sec", "faster", "How fast a station empties your bag.");
-            s.Add("movement.speed", "Movement speed", 6f * p.MovementSpeedMultiplier, 6f, "m / sec", "faster", "How fast you move.");
+            s.Add("movement.speed", "Movement speed", FirstPersonController.BaseMoveSpeed * p.MovementSpeedMultiplier, FirstPersonController.BaseMoveSpeed, "m / sec", "faster", "How fast you move.");
             s.Add("heavy.coins", "Heavy-strike strength", effects.HeavyCoins,
                 Mathf.RoundToInt(Mathf.Max(12, start.strength * 3) * (selected == ToolId.Shovel ? 1f : .7f)), "coins", "more coins",
                 "Maximum coins per impact with this tool; shovel has full heavy-strike strength.", p.HeavyStrikeUnlocked);

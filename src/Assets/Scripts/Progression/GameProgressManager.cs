@@ -62,7 +62,7 @@ namespace GoldDigger
         public void RecordAchievements(int mask)
         {
             if (AchievementsEligible && !TestingLoadoutActive && !Level.prototype)
-                EarnedAchievementMask |= mask & 0xFFFF;
+                EarnedAchievementMask |= mask & AchievementRules.All;
         }
 
         private int LearnedRanks(int branch, int track)
@@ -634,7 +634,7 @@ namespace GoldDigger
             if (data.version < 19) RankingEligible = false;
             StationDeployed = data.version >= 19 && data.stationDeployed && OwnsItem(ItemId.Cyclone);
             if (StationDeployed && EquippedTool == ToolId.Cyclone) EquippedTool = ToolId.Hands;
-            EarnedAchievementMask = data.version >= 22 && AchievementsEligible ? data.earnedAchievementMask & 0xFFFF : 0;
+            EarnedAchievementMask = data.version >= 22 && AchievementsEligible ? data.earnedAchievementMask & AchievementRules.All : 0;
             _completionRaised = IsComplete;
             ProgressChanged?.Invoke();
             RunRestored?.Invoke();
@@ -1125,7 +1125,7 @@ namespace GoldDigger
                 var pending = new List<SkillId>();
                 if (!Close((SkillId)value, pending, new HashSet<SkillId>())) return false;
                 int cost = 0; foreach (SkillId id in pending) cost += SkillCatalog.Get(id).Cost;
-                if (spent + cost > 125) return false;
+                if (spent + cost > SkillCatalog.RunPointBudget) return false;
                 foreach (SkillId id in pending) { chosen.Add(id); ordered.Add(id); }
                 spent += cost; return true;
             }
@@ -1144,7 +1144,7 @@ namespace GoldDigger
             }
             foreach (int id in preferred) if (!Add(id)) return Array.Empty<SkillId>();
             foreach (int id in secondary) Add(id);
-            for (int tier = 0; tier <= 12; tier++)
+            for (int tier = 0; tier <= SkillCatalog.PurchasesPerLane; tier++)
                 foreach (int branch in branchOrder) foreach (SkillDefinition node in SkillCatalog.All)
                     if (node.Branch == branch && node.Tier == tier && !chosen.Contains(node.Id)) Add((int)node.Id);
             return ordered.ToArray();
