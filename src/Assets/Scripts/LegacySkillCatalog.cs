@@ -247,12 +247,11 @@ namespace GoldDigger
                     text = text + "\nHands/magnet strikes collect 30% less.";
                 if (skill.Id == SkillId.HighVoltage)
                     text = text + "\nHands/shovel lightning collects 30% less.";
-                var requires = skill.Requires;
                 name = CoherentCardName(skill.Id, name);
                 skills[i] = new SkillDefinition(skill.Id, name, text.Trim(),
                     EffectBasedCost(skill.Id, OpeningHandCost(skill.Id, skill.Cost)), skill.Branch, skill.Tier, skill.Lane,
                     skill.Icon, skill.Parent, skill.Excludes, b, skill.Reward, skill.MinimumCoins,
-                    skill.IsKeystone, skill.Connections, requires, skill.SourceId);
+                    skill.IsKeystone, skill.Connections, skill.Requires, skill.SourceId);
             }
         }
         static SkillId DevelopmentId(SkillDefinition source, int step) =>

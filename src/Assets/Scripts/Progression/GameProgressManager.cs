@@ -585,7 +585,7 @@ namespace GoldDigger
                 for (int i = 0; i < _upgradeLevels.Length; i++)
                     for (int rank = 0; rank < _upgradeLevels[i]; rank++)
                         refund += UpgradeCatalog.Defaults[i].PriceForRank(rank);
-            Money += (int)Math.Min(refund, (long)Math.Max(0, CollectedCoins - CarriedCoins - Money));
+            Money += (int)Math.Min(refund, Math.Max(0, CollectedCoins - CarriedCoins - Money));
             Array.Clear(_upgradeLevels, 0, _upgradeLevels.Length);
             _reservedCarryCoins = 0;
             _ownedItems.Clear();
@@ -934,8 +934,7 @@ namespace GoldDigger
                 bool progressed = false;
                 foreach (SkillDefinition skill in SkillTree.All)
                 {
-                    bool toolUnlock = preserveToolUnlocks;
-                    if (!saved.Contains(skill.Id) || SkillLockReason(skill.Id, !preserveOwnedAllocation, toolUnlock, SkillTree.IsVault) != null) continue;
+                    if (!saved.Contains(skill.Id) || SkillLockReason(skill.Id, !preserveOwnedAllocation, preserveToolUnlocks, SkillTree.IsVault) != null) continue;
                     _learnedSkills.Add(skill.Id); SpentSkillPoints += skill.Cost; ApplyLearnedReward(skill); progressed = true;
                 }
                 if (!progressed) break;
