@@ -139,9 +139,9 @@ namespace GoldDigger
             Mouse mouse = Mouse.current;
             if (keyboard == null || mouse == null) return;
 
-            bool skillTreeWillOpen = _skillTreeWasOpen;
+            bool skillTreeWasOpenLastFrame = _skillTreeWasOpen;
             _skillTreeWasOpen = _skillHud.SkillTreeVisible;
-            if (_skillTreeWasOpen || skillTreeWillOpen || keyboard.qKey.wasPressedThisFrame)
+            if (_skillTreeWasOpen || skillTreeWasOpenLastFrame || keyboard.qKey.wasPressedThisFrame)
             {
                 _inventory = false;
                 movement.enabled = true;

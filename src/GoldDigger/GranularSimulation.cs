@@ -267,18 +267,18 @@ namespace GoldDigger
                             int index = layer * 5 + local;
                             if (local >= count) { Poses[index] = new GranularCoinPose { Id = -1 }; continue; }
                             int id = coins[source + count - 1 - local].Id;
-                            int archetype = id - FirstId;
+                            int slot = id - FirstId;
                             float3 rest = GranularFlowSystem.RestPosition(id, column, count - local, Size, Pitch, Rise,
                                 Bases[layer]);
-                            float3 current = Positions[archetype];
-                            float3 next = Valid[archetype] == 0 || math.distance(current, rest) > 2f
+                            float3 current = Positions[slot];
+                            float3 next = Valid[slot] == 0 || math.distance(current, rest) > 2f
                                 || current.y < Bases[layer] || current.y > Ceilings[layer] ? rest
                                 : math.lerp(current, rest, math.min(1f, Dt * 18f));
                             next.xz = rest.xz;
                             next.y = math.clamp(next.y, rest.y - Rise * .25f, rest.y + Rise * .25f);
                             next.y = math.max(next.y, Bases[layer] + Rise * .1f);
-                            Positions[archetype] = next;
-                            Valid[archetype] = 1;
+                            Positions[slot] = next;
+                            Valid[slot] = 1;
                             Poses[index] = new GranularCoinPose
                             {
                                 Id = id, Position = next, Rotation = GranularFlowSystem.Rotation(id)
@@ -318,17 +318,17 @@ namespace GoldDigger
             Instances.Clear();
             Batches.Clear();
             int patches = (Size + 7) / 8;
-            for (int archetype = 0; archetype < Columns.Length; archetype++)
+            for (int layer = 0; layer < Columns.Length; layer++)
             {
-                int column = Columns[archetype];
+                int column = Columns[layer];
                 int patch = column % Size / 8 + column / Size / 8 * patches;
-                bool enclosed = ShellIsEnclosed(archetype, column);
+                bool enclosed = ShellIsEnclosed(layer, column);
                 if (!enclosed) for (int local = 0; local < 5; local++)
                 {
-                    var coin = Poses[archetype * 5 + local];
+                    var coin = Poses[layer * 5 + local];
                     if (coin.Id >= 0) Add(patch, coin);
                 }
-                for (int i = SideStarts[archetype]; i < SideStarts[archetype + 1]; i++) Add(patch, Sides[i]);
+                for (int i = SideStarts[layer]; i < SideStarts[layer + 1]; i++) Add(patch, Sides[i]);
             }
 
             Instances.Sort();

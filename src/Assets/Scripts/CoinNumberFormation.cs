@@ -332,14 +332,14 @@ namespace GoldDigger
                         continue;
                     }
 
-                    UnityEngine.Vector2 bestOffset = stacks[column][level - 1];
-                    UnityEngine.Vector2 bestPosition = direction;
+                    UnityEngine.Vector2 belowOffset = stacks[column][level - 1];
+                    UnityEngine.Vector2 bestOffset = direction;
                     for (int attempt = 0; attempt < 16; attempt++)
                     {
                         float candidateAngle = (float)random.NextDouble() * Mathf.PI * 2;
                         float candidateDistance = (float)random.NextDouble() * diameter * 0.06f;
                         UnityEngine.Vector2 candidate = direction + new UnityEngine.Vector2(Mathf.Cos(candidateAngle), Mathf.Sin(candidateAngle)) * candidateDistance;
-                        if ((candidate - bestOffset).magnitude > diameter * 0.45f)
+                        if ((candidate - belowOffset).magnitude > diameter * 0.45f)
                         {
                             continue;
                         }
@@ -369,12 +369,12 @@ namespace GoldDigger
                         }
                         if (clear)
                         {
-                            bestPosition = candidate;
+                            bestOffset = candidate;
                             guide[column] = world;
                             break;
                         }
                     }
-                    stacks[column].Add(bestPosition);
+                    stacks[column].Add(bestOffset);
                 }
             }
             return stacks;

@@ -102,13 +102,13 @@ namespace GoldDigger
             if(_endingFraction!=fraction){Model.SetEndingFill(fraction);RefreshInstances();_endingFraction=fraction;}
             _endingRainCount=0; if(fraction<=0 || fraction>=1)return;
             if(_endingRain==null)_endingRain=new Matrix4x4[EndingRainBudget];
-            float fuel=Model.InitialSurfaceHeight*fraction,rise=3.9999998f;
+            float fillHeight=Model.InitialSurfaceHeight*fraction,rise=3.9999998f;
             for(int i=0;i<EndingRainBudget;i++)
             {
                 float spawnAge=Mathf.Repeat(secondsSinceRefill+i*.618034f,.72f),born=secondsSinceRefill-spawnAge;if(born<0)continue;
                 float feed=Mathf.SmoothStep(0,1,Mathf.Clamp01(born/rise))*Model.InitialSurfaceHeight;
                 float y=Mathf.Min(Model.InitialSurfaceHeight+2,feed+7)-spawnAge*3-spawnAge*spawnAge*14;
-                if(y<=fuel+.1f)continue;
+                if(y<=fillHeight+.1f)continue;
                 float x=(Mathf.Repeat(i*.7548777f,1)-.5f)*Model.Width*.94f;
                 float z=(Mathf.Repeat(i*.5698403f,1)-.5f)*Model.Depth*.94f;
                 Quaternion orientation=transform.rotation*Quaternion.Euler(i*71+spawnAge*370,i*29+spawnAge*260,spawnAge*190)*Quaternion.Euler(meshEuler);
@@ -193,14 +193,14 @@ namespace GoldDigger
                 if(!collider.enabled || collider.isTrigger || collider.attachedRigidbody!=null || collider is CharacterController || (staticGeometryLayers.value & (1<<collider.gameObject.layer))==0 || collider.GetComponentInParent<GranularCoinPile>()!=null || collider.GetComponentInParent<FirstPersonController>()!=null || collider.GetComponentInParent<ThrowableObject>()!=null || collider.GetComponentInParent<CargoElevator>()!=null || collider.GetComponentInParent<ElevatorLandingGate>()!=null)continue;
                 _staticColliders.Add(collider);
             }
-            int pitchCount=gridSize*gridSize;var starts=new int[pitchCount+1];var floors=new List<float>();var ceilings=new List<float>();var supportSamples=new List<Vector2>();var upEntries=new List<RaycastHit>();var downExits=new List<float>();
+            int cellCount=gridSize*gridSize;var starts=new int[cellCount+1];var floors=new List<float>();var ceilings=new List<float>();var supportSamples=new List<Vector2>();var upEntries=new List<RaycastHit>();var downExits=new List<float>();
             float rowPitch=pitch*Mathf.Sin(Mathf.PI/3),width=(gridSize+.5f)*pitch,depth=gridSize*rowPitch,surface=initialCoins*coinRise/(gridSize*gridSize);
             float entryRadius=pitch*.4f;
             Vector3[] supportCircle=new Vector3[8];for(int q=0;q<supportCircle.Length;q++){float angle=q*Mathf.PI*.25f;supportCircle[q]=transform.TransformVector(new Vector3(Mathf.Cos(angle)*entryRadius,0,Mathf.Sin(angle)*rowPitch*.4f));}
-            for(int pitchIndex=0;pitchIndex<pitchCount;pitchIndex++)
+            for(int cell=0;cell<cellCount;cell++)
             {
-                supportSamples.Clear();starts[pitchIndex]=floors.Count;
-                int column=pitchIndex%gridSize,row=pitchIndex/gridSize;float rowOffset=(row&1)*.5f;
+                supportSamples.Clear();starts[cell]=floors.Count;
+                int column=cell%gridSize,row=cell/gridSize;float rowOffset=(row&1)*.5f;
                 Vector3 localSample=new Vector3((column+.5f+rowOffset)*pitch-width*.5f,surface,(row+.5f)*rowPitch-depth*.5f);
                 Ray ray=new Ray(transform.TransformPoint(localSample),-transform.up);float worldSurface=surface*transform.lossyScale.y;
                 foreach(Collider collider in _staticColliders)
@@ -241,7 +241,7 @@ namespace GoldDigger
                 }
                 floors.Add(cavityBase);ceilings.Add(float.PositiveInfinity);
             }
-            starts[pitchCount]=floors.Count;return new PileSupportGeometry(starts,floors.ToArray(),ceilings.ToArray());
+            starts[cellCount]=floors.Count;return new PileSupportGeometry(starts,floors.ToArray(),ceilings.ToArray());
         }
         bool HasBroadSupport(Collider collider,RaycastHit center,Vector3[] offsets)
         {
@@ -426,7 +426,7 @@ namespace GoldDigger
             // A few resident blockers are valid for the whole request. Checking each
             // candidate against this small set is much cheaper than repeating the scene
             // query, while still keeping the measured route line-of-sight.
-            _pickupBlockers.Clear();float care=(radius+.03f)*(radius+.03f);
+            _pickupBlockers.Clear();float blockerRangeSquared=(radius+.03f)*(radius+.03f);
             foreach(Collider collider in _staticColliders)
                 if(collider!=null && collider.enabled && collider.gameObject.activeInHierarchy)
                 {
@@ -434,13 +434,13 @@ namespace GoldDigger
                     // A remote solid slab can still overlap this local volume's bounds.
                     // Resident blockers must be within the radius too; otherwise its
                     // narrow line test can reject a normal coin still within range.
-                    if(bounds.SqrDistance(worldCenter)>care || PlayerWorldRaycast.IsPickupFixture(collider))continue;
+                    if(bounds.SqrDistance(worldCenter)>blockerRangeSquared || PlayerWorldRaycast.IsPickupFixture(collider))continue;
                     _pickupBlockers.Add(new StaticBlocker{collider=collider,bounds=bounds});
                 }
-            Matrix4x4 localToWorld = transform.worldToLocalMatrix;
-            Vector3 localCenter = localToWorld.MultiplyPoint3x4(worldCenter);
-            float localRadiusX = radius * new Vector3(localToWorld.m00, localToWorld.m01, localToWorld.m02).magnitude;
-            float localRadiusZ = radius * new Vector3(localToWorld.m20, localToWorld.m21, localToWorld.m22).magnitude;
+            Matrix4x4 worldToLocal = transform.worldToLocalMatrix;
+            Vector3 localCenter = worldToLocal.MultiplyPoint3x4(worldCenter);
+            float localRadiusX = radius * new Vector3(worldToLocal.m00, worldToLocal.m01, worldToLocal.m02).magnitude;
+            float localRadiusZ = radius * new Vector3(worldToLocal.m20, worldToLocal.m21, worldToLocal.m22).magnitude;
             int startRow = Mathf.Max(0, Mathf.FloorToInt((localCenter.z - localRadiusZ + Model.Depth * .5f) / Model.RowPitch) - 1);
             int endRow = Mathf.Min(Model.Size - 1,
                 Mathf.CeilToInt((localCenter.z + localRadiusZ + Model.Depth * .5f) / Model.RowPitch));
@@ -452,8 +452,8 @@ namespace GoldDigger
                     Mathf.CeilToInt((localCenter.x + localRadiusX + Model.Width * .5f) / Model.Pitch - rowStagger));
                 for (int column = startColumn; column <= endColumn; column++)
                 {
-                    int pitch = column + row * Model.Size;
-                    for (int layer = Model.ColumnLayerStarts[pitch]; layer < Model.ColumnLayerStarts[pitch + 1]; layer++)
+                    int cell = column + row * Model.Size;
+                    for (int layer = Model.ColumnLayerStarts[cell]; layer < Model.ColumnLayerStarts[cell + 1]; layer++)
                     {
                         if (Model.LayerCounts[layer] == 0) continue;
                         float distance = (world.MultiplyPoint3x4(Model.LayerCenter(layer)) - worldCenter).sqrMagnitude;
@@ -502,10 +502,10 @@ namespace GoldDigger
             {
             Initialize();
             feedback.Clear();_candidates.Clear();if(maximum<=0 || Model.Remaining==0)return 0;
-            for(int layer=0;layer<Model.Counts.Length;layer++)if(Model.Counts[layer]>0)
+            for(int cell=0;cell<Model.Counts.Length;cell++)if(Model.Counts[cell]>0)
             {
-                Vector3 local=Model.Center(layer),world=transform.TransformPoint(local);if(world.y<floorY || world.y>=ceilingY)continue;world.y=0;intake.y=0;
-                _candidates.Add(new Candidate{cell=layer,distance=(world-intake).sqrMagnitude});
+                Vector3 local=Model.Center(cell),world=transform.TransformPoint(local);if(world.y<floorY || world.y>=ceilingY)continue;world.y=0;intake.y=0;
+                _candidates.Add(new Candidate{cell=cell,distance=(world-intake).sqrMagnitude});
             }
             _candidates.Sort((a,b)=>a.distance.CompareTo(b.distance));
             int extracted=0;bool usedWork=true;
