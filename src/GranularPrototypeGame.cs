@@ -74,7 +74,7 @@ namespace GoldDigger
             foreach (GranularLanding landing in landings)
             {
                 landing.shop.gameObject.SetActive(false);
-                landing.deposit.Configure(6f, landing.floor);
+                landing.deposit.Configure(DepositMachine.DefaultCoinsPerSecond, landing.floor);
                 landing.deposit.SetAlwaysExposed(true);
                 landing.deposit.Initialize(progress, movement.transform);
                 landing.deposit.SetFeedback(flights, audioManager, view.transform);
@@ -424,13 +424,13 @@ namespace GoldDigger
                     save.version != 1 ||
                     coreSave == null ||
                     coreSave.collectedCoins < 0 ||
-                    coreSave.collectedCoins > 1000000 ||
+                    coreSave.collectedCoins > GameProgressManager.TotalCoinGoal ||
                     coreSave.carriedCoins < 0 ||
                     coreSave.money < 0 ||
                     (long)coreSave.money + coreSave.carriedCoins > coreSave.collectedCoins||
                     !GameProgressManager.ValidFinalCoin(coreSave) ||
                     !pile.Model.Restore(save.coins,
-                        1000000 - coreSave.collectedCoins -
+                        GameProgressManager.TotalCoinGoal - coreSave.collectedCoins -
                         GameProgressManager.PodiumCoinsInSave(coreSave)))
                     throw new InvalidDataException("Prototype save validation failed.");
                 progress.Restore(coreSave);

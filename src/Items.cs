@@ -24,14 +24,14 @@ public static class ItemCatalog
     public const float InitialMagnetRadius = 1.1f;
     public static readonly ItemDefinition[] All = {
         new ItemDefinition(ItemId.Hands, "HANDS", "Keep collecting to build resonance: up to x4 triggered-effect coins and 65% shorter effect recovery at full momentum.", 0, 0, null, 0, 1f ,false, CollectorPattern.Scoop),
-        new ItemDefinition(ItemId.Shovel, "SHOVEL", $"Hold left mouse for close directional scoops through dense gold. Learn Jackhammer for a charged right-mouse slam where you aim. Unlock for 1 point after collecting {1500:N0} coins.",
+        new ItemDefinition(ItemId.Shovel, "SHOVEL", $"Hold left mouse for close directional scoops through dense gold. Learn Jackhammer for a charged right-mouse slam where you aim. Unlock for 1 point after collecting {SkillCatalog.ShovelUnlockCoins:N0} coins.",
             0, 0, null,  0, 1f, false, CollectorPattern.Scoop),
         new ItemDefinition(ItemId.Pouch,       "POUCH",       "+500 carry and 3x base deposit speed. Longer trips, quicker unloading.",                  200, 500, null, 0, 3f, false, CollectorPattern.Scoop),
         new ItemDefinition(ItemId.TinyMagnet,  "TINY MAGNET", "Click for a snappy 12-coin pull. Hold to keep snapping gold into your hand. No charging.",        450, 0, null,  0, 1f, false, CollectorPattern.ChargeMagnet),
         new ItemDefinition(ItemId.CoinRake, "COIN RAKE", "Hold LMB and walk to rake up gold. Each moving stroke sweeps up to 16 coins; standing still stops collection.", 325, 0, null, 0, 1f, false, CollectorPattern.WalkingRake),
         new ItemDefinition(ItemId.SpringBoots, "SPRING BOOTS", "Jump 65% higher. Passive; no fuel, no slot, no prerequisites.", 300, 0, null, 0, 1f, true, CollectorPattern.Scoop),
         new ItemDefinition(ItemId.MagneticBoots, "MAGNETIC BOOTS", "Walking over gold sweeps up to 6 nearby coins every half second. Stops when your bag is full.", 550, 0, null, 0, 1f, true, CollectorPattern.Scoop),
-        new ItemDefinition(ItemId.Magnet,      "MAGNET",      $"Hold left mouse for surface pulls at long reach. Purchase Magnetic Pulse  to unlock a right-mouse burst. Unlock for 1 point after collecting {3000:N0} coins; shovel optional.",
+        new ItemDefinition(ItemId.Magnet,      "MAGNET",      $"Hold left mouse for surface pulls at long reach. Purchase Magnetic Pulse  to unlock a right-mouse burst. Unlock for 1 point after collecting {SkillCatalog.MagnetUnlockCoins:N0} coins; shovel optional.",
             0, 0, null, 0, 1f, false, CollectorPattern.Scoop),
         new ItemDefinition(ItemId.Backpack, "BACKPACK", "+3,250 carry. 4,000 total with the pouch, before skill bonuses.", 1400,  3250, null, 1, 1f, false, CollectorPattern.Scoop),
         new ItemDefinition(ItemId.QuickDump,   "QUICK-DUMP LINER","8x base deposit speed at every hopper. Strongest coupler applies.",    900, 0, null, 1, 8f, false, CollectorPattern.Scoop),
@@ -90,7 +90,7 @@ public static class ItemCatalog
 
     public static ToolDefinition[] CreateToolTuning() => new[]
     {
-        new ToolDefinition(ToolId.Hands,        "HANDS",        0.22f,  1,  1f,   0.52f, 2.6f),
+        new ToolDefinition(ToolId.Hands,        "HANDS",        0.22f,  1,  InitialHandInterval,   0.52f, 2.6f),
         new ToolDefinition(ToolId.Shovel,       "SHOVEL",       InitialShovelRadius, InitialShovelStrength, InitialShovelInterval, 0.24f, InitialShovelReach),
         new ToolDefinition(ToolId.TinyMagnet,   "TINY MAGNET",  1.05f, 12,  0.24f, 0.20f, 3.8f),
         new ToolDefinition(ToolId.Magnet,       "MAGNET",       InitialMagnetRadius, InitialMagnetStrength, InitialMagnetInterval, 0.23f, InitialMagnetReach),

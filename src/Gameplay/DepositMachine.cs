@@ -14,11 +14,11 @@ namespace GoldDigger
         public const float MinimumFeedbackInterval = 0.095f;
         public const float DefaultCoinsPerSecond = 6f;
 
-        [SerializeField][Min(1f)][Tooltip("Carried coins banked per second before upgrades.")] private float baseCoinsPerSecond = 6f;
+        [SerializeField][Min(1f)][Tooltip("Carried coins banked per second before upgrades.")] private float baseCoinsPerSecond = DefaultCoinsPerSecond;
         [SerializeField][Min(0)][Tooltip("Deep Relay Network rank required to use this station.")] private int requiredStationRank;
         [SerializeField] private bool alwaysExposed;
         [SerializeField][Min(2f)] private float cancelDistance = 4f;
-        [SerializeField][Min(0.095f)][Tooltip("Sound/coin feedback interval at base deposit speed.")] private float feedbackInterval = 0.15f;
+        [SerializeField][Min(MinimumFeedbackInterval)][Tooltip("Sound/coin feedback interval at base deposit speed.")] private float feedbackInterval = 0.15f;
 
         private GameProgressManager _progress;
         private GoldDiggerHUD _hud;

@@ -196,7 +196,7 @@ namespace GoldDigger
                     return 0;
                 return System.Math.Max(
                     BankingProfiles.MinimumBanked(UserId.ToString(CultureInfo.InvariantCulture)),
-                    System.Math.Max(0L, _observedBankingMinimum * 1000L));
+                    System.Math.Max(0L, _observedBankingMinimum * CollectorsRanking.CoinsPerScore));
             }
         }
 
@@ -354,7 +354,7 @@ namespace GoldDigger
             if (stats.Available)
                 foreach (var recoveryLevel in LevelCatalog.ReleaseLevels)
                     stats.ImportSave(LevelCatalog.SavePath(recoveryLevel, Application.persistentDataPath), recoveryLevel);
-            if (stats.Available && stats.TotalBanked < recovered * 1000L)
+            if (stats.Available && stats.TotalBanked < recovered * CollectorsRanking.CoinsPerScore)
                 _bankingRecoveryScore = System.Math.Max(_bankingRecoveryScore, recovered);
             if (_bankingDevice != null)
                 _bankingCloudResult = BankingCloudSync.Sync(stats, new SteamBankingCloud(), _bankingDevice, _bankingRecoveryScore);
@@ -374,7 +374,7 @@ namespace GoldDigger
                 ReportBankingIssue(stats.HistoryIssue ?? "Banking history needs recovery");
                 return;
             }
-            if (stats.TotalBanked < recovered * 1000L)
+            if (stats.TotalBanked < recovered * CollectorsRanking.CoinsPerScore)
                 _bankingRecoveryScore = System.Math.Max(_bankingRecoveryScore, recovered);
             if (stats.TotalBanked != before || _bankingRecoveryScore != cloudRecovery)
                 if (_bankingDevice != null)
@@ -480,9 +480,9 @@ namespace GoldDigger
         public LevelDefinition BoardLevel => _boardLevel ? _boardLevel : GameNavigation.SelectedLevel;
         public int SelectedSeason => _boardSeason;
         public bool ViewingArchivedSeason => !ViewingCollectors && _boardSeason > 0;
-        public int GlobalLeaderboardLimit => ViewingCollectors ? 1000 : 100;
+        public int GlobalLeaderboardLimit => ViewingCollectors ? CollectorsRanking.TopLimit : 100;
         public string SelectedLeaderboardName =>
-            ViewingCollectors ? "totalcoins" : BoardLevel.LeaderboardNameAt(_boardSeason);
+            ViewingCollectors ? CollectorsRanking.LeaderboardName : BoardLevel.LeaderboardNameAt(_boardSeason);
         public static string PendingScoreKey(ulong userId, string levelId) =>
             $"Steam.{AppId}.{userId}.PendingSpeedrun" + (levelId == "vault" ? "" : "." + levelId);
         public static string PendingScoreKey(ulong userId, string levelId, string boardName)

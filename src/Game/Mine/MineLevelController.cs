@@ -47,7 +47,7 @@ namespace GoldDigger.Mine
         public string BagFullHint => "Deposit gold at a cart";
         public bool CoinTargetInRange => _coinTarget;
         public bool IsDepositing => _depositing;
-        private float DepositRate => 6f * progress.ItemDepositMultiplier *
+        private float DepositRate => DepositMachine.DefaultCoinsPerSecond * progress.ItemDepositMultiplier *
             progress.DepositSpeedMultiplier * progress.DepositInfrastructureMultiplier *
             progress.InfrastructureThroughputMultiplier;
         public float DepositSecondsRemaining =>
@@ -156,7 +156,7 @@ namespace GoldDigger.Mine
             if (!primaryHeld) { progress.InterruptHandRhythm(); return 0; }
             if (!_ready || _hud.BlocksGameplay || progress.IsBagFull || now < _nextUseTime) return 0;
             ToolDefinition hands = HandTuning;
-            _nextUseTime = now + Mathf.Max(0.02f, hands.interval);
+            _nextUseTime = now + Mathf.Max(ItemCatalog.MinimumCorePickupInterval, hands.interval);
             int delivered = Collect(ray, hands.radius, hands.strength);
             if (delivered > 0) progress.RecordHandPickup(delivered, now, hands.interval);
             return delivered;
