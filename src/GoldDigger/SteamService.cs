@@ -273,8 +273,7 @@ namespace GoldDigger
             try
             {
                 PersistObservedBankingMinimum();
-                var updateIdentity = !_bankingBound;
-                if (updateIdentity)
+                if (!_bankingBound)
                 {
                     BankingProfiles.BindAccount(UserId);
                     _bankingDevice = BankingCloudSync.DeviceId(BankingProfiles.Root);

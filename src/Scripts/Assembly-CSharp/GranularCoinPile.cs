@@ -333,9 +333,7 @@ namespace GoldDigger
                     Triangles = _surfaceTriangles, Size = gridSize,
                     Pitch = pitch, Rise = Model.PackedRise
                 };
-                JobHandle dependency = default;
-                dependency = job.Schedule(dependency);
-                dependency.Complete();
+                job.Schedule().Complete();
                 _collisionMesh.Clear();
                 _collisionMesh.SetVertices(_collisionVertices.AsArray());
                 _collisionMesh.SetIndices(_surfaceTriangles.AsArray(), MeshTopology.Triangles, 0);
@@ -362,7 +360,7 @@ namespace GoldDigger
                 MeshCenter = coinMesh.bounds.center, MeshExtents = coinMesh.bounds.extents
             }.Schedule().Complete();
             if(!Model.ExtractExposedCoin(_pickedCoin[0],_pickedCoin[1],out GranularCoinPose pose))return 0;
-            pose.Position=(float3)transform.TransformPoint(pose.Position);
+            pose.Position=transform.TransformPoint(pose.Position);
             pose.Rotation=transform.rotation*pose.Rotation*Quaternion.Euler(meshEuler);
             feedback.Add(pose);CompleteExtraction();return 1;
         }
@@ -482,7 +480,7 @@ namespace GoldDigger
                     {
                         if(feedback.Count<ExposedCandidatesPerPickup)
                         {
-                            pose.Position=(float3)transform.TransformPoint(pose.Position);
+                            pose.Position=transform.TransformPoint(pose.Position);
                             pose.Rotation=transform.rotation*pose.Rotation*Quaternion.Euler(meshEuler);
                             feedback.Add(pose);
                         }
@@ -517,7 +515,7 @@ namespace GoldDigger
                     if(extracted>=maximum)break;if(Model.Counts[candidate.cell]==0)continue;
                     Vector3 world=transform.TransformPoint(Model.Center(candidate.cell));
                     if(world.y<floorY || world.y>=ceilingY || !Model.ExtractTop(candidate.cell,out GranularCoinPose pose))continue;
-                    if(feedback.Count<8){pose.Position=(float3)transform.TransformPoint(pose.Position);pose.Rotation=transform.rotation*pose.Rotation*Quaternion.Euler(meshEuler);feedback.Add(pose);}
+                    if(feedback.Count<8){pose.Position=transform.TransformPoint(pose.Position);pose.Rotation=transform.rotation*pose.Rotation*Quaternion.Euler(meshEuler);feedback.Add(pose);}
                     extracted++;usedWork=true;
                 }
             }
@@ -558,7 +556,7 @@ namespace GoldDigger
                     extracted++;
                     if(feedback.Count<ExposedCandidatesPerPickup)
                     {
-                        pose.Position=(float3)transform.TransformPoint(pose.Position);
+                        pose.Position=transform.TransformPoint(pose.Position);
                         pose.Rotation=transform.rotation*pose.Rotation*Quaternion.Euler(meshEuler);
                         feedback.Add(pose);
                     }
