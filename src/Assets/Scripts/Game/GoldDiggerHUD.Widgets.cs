@@ -213,7 +213,7 @@ namespace GoldDigger
             Color stateColor = readout.Warning
                 ? new Color(1f, 0.43f, 0.27f)
                 : readout.Active ? VaultUI.Mint : VaultUI.Cream;
-            bool mastering = readout.Item == ItemId.Vacuum && _tools.SuctionRepairRemaining <= 0f;
+            bool suctionMeter = readout.Item == ItemId.Vacuum && _tools.SuctionRepairRemaining <= 0f;
             bool meterVisible = readout.Progress >= 0f;
             bool primaryRelevant = !string.IsNullOrEmpty(readout.Key)
                                    && readout.Key != "mouse_left"
@@ -221,7 +221,7 @@ namespace GoldDigger
             if (meterVisible)
             {
                 Rect meter = NextAimMeter(w);
-                if (mastering)
+                if (suctionMeter)
                 {
                     VaultUI.Fill(meter, VaultUI.Raised, 3f);
                     float lower = Mathf.Clamp01(_tools.SuctionTarget - _tools.SuctionTargetWidth * 0.5f);

@@ -28,12 +28,12 @@ namespace GoldDigger
         private AudioSource _lidSound;
 
         private float _reveal;
-        private float _lidAngle;
+        private float _lidOpening;
         private bool _built;
         private bool _syncing;
 
         public bool PresentationReady => _reveal >= 4f;
-        public bool LidFullyOpen => _lidAngle >= 1f;
+        public bool LidFullyOpen => _lidOpening >= 1f;
         public Vector3 CoinDisplayPosition => _coin.position;
 
         public void ShowCurse(float power)
@@ -102,7 +102,7 @@ namespace GoldDigger
             var settled = _progress.FinalCoinStage != FinalCoinStage.Ready;
             Sync();
             _reveal = settled ? 4f : 0f;
-            _lidAngle = _progress.FinalCoinStage >= FinalCoinStage.Open ? 1f : 0f;
+            _lidOpening = _progress.FinalCoinStage >= FinalCoinStage.Open ? 1f : 0f;
             StopMotionSounds();
             ApplyPose();
         }
@@ -132,13 +132,13 @@ namespace GoldDigger
                 _reveal = Mathf.Min(4f, _reveal + seconds);
             }
             if (PresentationReady && _progress.FinalCoinStage >= FinalCoinStage.Open)
-                _lidAngle = Mathf.Min(1f, _lidAngle + seconds / 1.1f);
+                _lidOpening = Mathf.Min(1f, _lidOpening + seconds / 1.1f);
             ApplyPose();
             UpdateMotionSound(_liftSound, _reveal > 1.5f && _reveal < 4f,
                 Mathf.Clamp01((4f - _reveal) / .2f));
             UpdateMotionSound(_lidSound, PresentationReady &&
-                _progress.FinalCoinStage >= FinalCoinStage.Open && _lidAngle < 1f,
-                Mathf.Clamp01((1f - _lidAngle) / .15f));
+                _progress.FinalCoinStage >= FinalCoinStage.Open && _lidOpening < 1f,
+                Mathf.Clamp01((1f - _lidOpening) / .15f));
         }
 
         private AudioSource CreateMotionSound(string resource)
@@ -184,7 +184,7 @@ namespace GoldDigger
 
             var rise = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((_reveal - 1.5f) / 2.5f));
             _podium.localPosition = new Vector3(0f, Mathf.Lerp(-2.25f, .12f, rise), 0f);
-            _lid.localRotation = Quaternion.Euler(112f * Mathf.SmoothStep(0f, 1f, _lidAngle), 0f, 0f);
+            _lid.localRotation = Quaternion.Euler(112f * Mathf.SmoothStep(0f, 1f, _lidOpening), 0f, 0f);
         }
 
         public string Prompt

@@ -66,8 +66,8 @@ namespace GoldDigger
                 Rect obstacle = new(position.x - padding, position.y - padding, padding * 2, padding * 2);
                 if (!TreeViewport.Overlaps(obstacle)) continue;
                 _nodeObstacles.Add(obstacle);
-                bool prominentNewMechanic = _treeZoom > .65f && _progress.IsSkillDiscovered(skill.Id);
-                if (skill.Tier > 0 && (prominentNewMechanic || _selectedSkill == skill.Id || _hoveredSkill == skill.Id || skill.IsMilestone)) _labelOrder.Add(skill);
+                bool zoomedInDiscovered = _treeZoom > .65f && _progress.IsSkillDiscovered(skill.Id);
+                if (skill.Tier > 0 && (zoomedInDiscovered || _selectedSkill == skill.Id || _hoveredSkill == skill.Id || skill.IsMilestone)) _labelOrder.Add(skill);
             }
             _labelOrder.Sort((a, b) => { int priority = LabelPriority(a).CompareTo(LabelPriority(b)); return priority == 0 ? a.Id.CompareTo(b.Id) : priority; });
             foreach (SkillDefinition skill in _labelOrder)
